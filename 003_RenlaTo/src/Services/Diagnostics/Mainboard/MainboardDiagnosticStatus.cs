@@ -1,0 +1,17 @@
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
+
+namespace RenlaTo.Services.Diagnostics.Mainboard;
+
+/// <summary>
+/// Ok is 0, so an unset status reads as Ok.
+/// </summary>
+public enum MainboardDiagnosticStatus
+{
+    Ok,
+    Notice,
+    Warning,
+    Critical,
+    Unavailable,
+    ReadIssue
+}

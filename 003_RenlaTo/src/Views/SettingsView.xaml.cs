@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace RenlaTo.Views;
+
+public partial class SettingsView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; this view has no code logic.
+    /// </summary>
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
+}

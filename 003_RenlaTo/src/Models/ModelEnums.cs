@@ -71,5 +71,6 @@ public enum SensorKind
     Flow,
     Time,
     Noise,
-    Status
+    Status,
+    Unknown
 }

@@ -546,11 +546,7 @@ public sealed class AdditionalDiagnosticsViewModel : BaseViewModel
 
     private static bool ShouldShowStandaloneReport(AdditionalDiagnosticArea area) => area is
         AdditionalDiagnosticArea.Audio or
-        AdditionalDiagnosticArea.Memory or
-        AdditionalDiagnosticArea.Display or
-        AdditionalDiagnosticArea.Cpu or
-        AdditionalDiagnosticArea.Gpu or
-        AdditionalDiagnosticArea.Storage;
+        AdditionalDiagnosticArea.Display;
 
     private void ShowStandaloneReport(DiagnosticAreaResult result)
     {

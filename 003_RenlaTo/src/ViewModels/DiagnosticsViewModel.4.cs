@@ -1,17 +1,8 @@
-using ComputeSharp;
 using RenlaTo.Services.Diagnostics;
 using RenlaTo.Services.Diagnostics.Audio;
-using RenlaTo.Services.Diagnostics.BIOS;
 using RenlaTo.Services.Diagnostics.Common;
-using RenlaTo.Services.Diagnostics.GPU;
 using RenlaTo.Services.Diagnostics.Mainboard;
 using RenlaTo.Services.Diagnostics.Network;
-using RenlaTo.Services.Diagnostics.Peripheral;
-using RenlaTo.Services.Diagnostics.Psu;
-using RenlaTo.Services.Diagnostics.Ram;
-using RenlaTo.Services.Diagnostics.Security;
-using RenlaTo.Services.Diagnostics.Sensor;
-using RenlaTo.Services.Diagnostics.Storage;
 using RenlaTo.Services.Localization;
 using System;
 using System.Collections.Generic;

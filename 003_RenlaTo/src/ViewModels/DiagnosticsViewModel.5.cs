@@ -12,9 +12,7 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using RenlaTo.Services;
-using RenlaTo.Services.Diagnostics.CPU;
 using RenlaTo.Services.Diagnostics.Common;
-using RenlaTo.Utils;
 
 namespace RenlaTo.ViewModels
 {

@@ -42,10 +42,10 @@ public partial class DriveDiagnosticSummaryWindow : Window
         // wins. Kritisch and Warnung outside Quick mode fall through to StatusText.
         ResultText.Text = result.Status switch
         {
-            DriveDiagnosticStatus.Bestanden when result.Mode == DriveDiagnosticMode.Quick => "Schnelltest: keine Fehler",
+            DriveDiagnosticStatus.Bestanden when result.Mode == DriveTestMode.Schnelltest => "Schnelltest: keine Fehler",
             DriveDiagnosticStatus.Bestanden => "Bestanden",
-            DriveDiagnosticStatus.Warnung when result.Mode == DriveDiagnosticMode.Quick => "Schnelltest: Auffälligkeiten",
-            DriveDiagnosticStatus.Kritisch when result.Mode == DriveDiagnosticMode.Quick => "Schnelltest: Fehler erkannt",
+            DriveDiagnosticStatus.Warnung when result.Mode == DriveTestMode.Schnelltest => "Schnelltest: Auffälligkeiten",
+            DriveDiagnosticStatus.Kritisch when result.Mode == DriveTestMode.Schnelltest => "Schnelltest: Fehler erkannt",
             _ => result.StatusText
         };
         ResultText.Foreground = accent;
@@ -69,7 +69,7 @@ public partial class DriveDiagnosticSummaryWindow : Window
     private static string BuildNarrative(DriveDiagnosticResult result)
     {
         string firstSentence;
-        if (result.Mode == DriveDiagnosticMode.Quick)
+        if (result.Mode == DriveTestMode.Schnelltest)
         {
             firstSentence = result.Status switch
             {
@@ -93,7 +93,7 @@ public partial class DriveDiagnosticSummaryWindow : Window
                     ? $"Die vollständige Oberflächenprüfung wurde mit direkter Regeneration ausgeführt. {result.RegeneratedBlocks:N0} von {result.RegenerationAttempts:N0} Regenerationsversuchen waren erfolgreich; {result.RegenerationFailures:N0} sind fehlgeschlagen."
                     : "Die vollständige Oberflächenprüfung wurde als rein lesender Rohscan ausgeführt."
                 : "Die vollständige Oberflächenprüfung wurde angefordert, aber Windows hat keinen rohen Datenträger- oder Volume-Zugriff zugelassen. Es wurde kein Dateiscan als Ersatz ausgeführt."
-            : result.Mode == DriveDiagnosticMode.Quick
+            : result.Mode == DriveTestMode.Schnelltest
                 ? "Der Schnelltest wurde über eine temporäre Testdatei mit Schreib-, Lese- und Musterprüfung ausgeführt. Ein zusätzlicher Rohzugriff war nicht erforderlich."
                 : "Es wurde eine lesende Rohprüfung ausgeführt.";
 
@@ -123,7 +123,7 @@ public partial class DriveDiagnosticSummaryWindow : Window
                 ? result.RegenerationAttempts > 0
                     ? "Vollständige Oberflächenprüfung mit direkter Regeneration und Verifizierung"
                     : "Vollständige Oberflächenprüfung per Rohscan, nur lesend"
-                : result.Mode == DriveDiagnosticMode.Quick
+                : result.Mode == DriveTestMode.Schnelltest
                     ? "Dateibasierte Schreib-, Lese- und Musterprüfung"
                     : "Lesende Rohprüfung"
         };

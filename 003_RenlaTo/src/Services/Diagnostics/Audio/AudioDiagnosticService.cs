@@ -6,12 +6,6 @@ using RenlaTo.Services.Diagnostics.Network;
 
 namespace RenlaTo.Services.Diagnostics.Audio;
 
-public enum AudioDeviceFlow
-{
-  Playback = 0,
-  Recording = 1
-}
-
 public sealed class AudioDeviceInfo : ObservableObject
 {
   private double _peakValue;

@@ -1,7 +1,5 @@
 using RenlaTo.Helpers;
-using RenlaTo.Services.Diagnostics.Disk;
 using RenlaTo.Services.Diagnostics.Network;
-using RenlaTo.Services.Diagnostics.Store;
 
 namespace RenlaTo.Services.Diagnostics.Common;
 

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
-using ComputeSharp;
 using RenlaTo.Helpers;
 using RenlaTo.Services.Localization;
 using Microsoft.Win32;

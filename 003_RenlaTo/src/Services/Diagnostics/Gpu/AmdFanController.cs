@@ -1,4 +1,3 @@
-using RenlaTo.Services.Fans;
 using System;
 using System.Collections.Generic;
 using System.Linq;

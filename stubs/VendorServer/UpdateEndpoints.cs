@@ -1,0 +1,8 @@
+namespace VendorServer;
+
+internal static class UpdateEndpoints
+{
+    public static void Map(VendorServerHost host)
+    {
+    }
+}

@@ -59,8 +59,8 @@ public partial class App : Application
                 CreateStartMenuShortcut: !HasFlag(args, "--no-start-menu"),
                 CreateQuickLaunchShortcut: HasFlag(args, "--quick-launch"),
                 LanguageCode: language,
-                LegalAccepted: true,
-                LegalAcceptanceVersion: "SWX-QSYS-LEGAL-2026-05-11",
+                AcceptedLegalTerms: true,
+                LegalVersion: "SWX-QSYS-LEGAL-2026-05-11",
                 true);
 
             var service = new InstallerService();

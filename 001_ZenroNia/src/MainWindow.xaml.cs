@@ -14,7 +14,7 @@ namespace ZenroNia;
 
 public partial class MainWindow : Window
 {
-    private const string DisplayVersion = "2026 Build 1.1.59_1008";
+    internal const string DisplayVersion = "2026 Build 1.1.59_1008";
 
     private readonly InstallerService _installerService = new();
 

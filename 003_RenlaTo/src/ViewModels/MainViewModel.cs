@@ -238,6 +238,7 @@ public sealed class MainViewModel : BaseViewModel
         HardwareViewModel hardwareViewModel = new(_hardwareDetectionService, _dashboardViewModel);
         BenchmarkViewModel benchmarkViewModel = new(new PcBenchmarkService(_hardwareDetectionService));
         SensorsViewModel sensorsViewModel = new(_dashboardViewModel);
+        NetworkViewModel networkViewModel = new(_hardwareDetectionService);
         AlertsViewModel alertsViewModel = new(_alertService);
         HistoryViewModel historyViewModel = new(_alertService);
         DiagnosticsViewModel diagnosticsViewModel = new(settings, _licenseService, _hardwareDetectionService, _sensorMonitoringService);
@@ -265,6 +266,10 @@ public sealed class MainViewModel : BaseViewModel
             "Nav.Sensors",
             "M16,5 A11,11 0 1 0 16,27 A11,11 0 1 0 16,5 M16,9 L16,16 L21,20 M8,16 L11,16 M21,16 L24,16 M16,8 L16,11 M16,21 L16,24",
             sensorsViewModel));
+        _primaryNavigationItems.Add(new NavigationItemViewModel(
+            "Nav.Network",
+            "M16,7 L16,14 M8,23 L24,23 M8,23 L8,18 L24,18 L24,23 M16,14 L8,18 M16,14 L24,18 M13,7 L19,7 L19,13 L13,13 Z",
+            networkViewModel));
 
         // Every child of this item points at the same DiagnosticsViewModel and only carries an
         // action that opens its section. The parent itself has no action, so Navigate sends it
@@ -322,6 +327,7 @@ public sealed class MainViewModel : BaseViewModel
         // awaits are still running.
         await _dashboardViewModel.InitializeAsync(cancellationToken);
         await hardwareViewModel.InitializeAsync(cancellationToken);
+        await networkViewModel.InitializeAsync(cancellationToken);
         await diagnosticsViewModel.InitializeAsync(cancellationToken);
         SystemStatusText = LocalizationManager.Text("Status.SystemOk");
         SystemSubtitle = $"{systemStatus.MachineName} | {systemStatus.OperatingSystem}";

@@ -26,8 +26,8 @@ namespace RenlaTo.Services.Benchmark;
 /// </summary>
 public sealed class PcBenchmarkService
 {
-    private const string SubmitUrl = "https://ranking-server.example/api/zalberio/submit.php";
-    private const string PublicNameUrl = "https://ranking-server.example/api/zalberio/public-name.php";
+    private static string SubmitUrl => (Environment.GetEnvironmentVariable("RENLATO_RANKING_SERVER") ?? "https://ranking-server.example").TrimEnd('/') + "/api/zalberio/submit.php";
+    private static string PublicNameUrl => (Environment.GetEnvironmentVariable("RENLATO_RANKING_SERVER") ?? "https://ranking-server.example").TrimEnd('/') + "/api/zalberio/public-name.php";
 
     private readonly IHardwareDetectionService _hardware;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
@@ -865,7 +865,7 @@ public sealed class PcBenchmarkService
     {
         // The registry value is only read; if it is missing, the machine name is used, which makes
         // the ID less stable across renames.
-        using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+        using var key = Registry.LocalMachine?.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
         var machineGuid = key?.GetValue("MachineGuid")?.ToString();
         if (string.IsNullOrWhiteSpace(machineGuid)) machineGuid = Environment.MachineName;
         // Hashing with a fixed prefix gives a 64-character lowercase hex ID, so the raw machine

@@ -3,9 +3,10 @@
 // LibreHardwareMonitor stand-in (SystemTree.cs).
 namespace OpenHardwareMonitor.Hardware;
 
-public enum HardwareType { Motherboard, SuperIO, Cpu, Memory, GpuNvidia, GpuAmd, GpuIntel, Storage }
+// Memory and drives are not enabled through this library, so their types are not listed.
+public enum HardwareType { Motherboard, SuperIO, Cpu, GpuNvidia, GpuAmd, GpuIntel }
 
-public enum SensorType { Voltage, Current, Clock, Temperature, Load, Fan, Control, Level, Power, Data }
+public enum SensorType { Voltage, Current, Clock, Temperature, Load, Fan, Control, Power }
 
 public sealed class Identifier(string path)
 {

@@ -129,7 +129,7 @@ internal static class NativeStorageBenchmark
         return samples / sw.Elapsed.TotalSeconds;
     }
 
-    private static SafeFileHandle Open(string path, uint access, uint share, uint disposition, uint flags)
+    internal static SafeFileHandle Open(string path, uint access, uint share, uint disposition, uint flags)
     {
         var file = CreateFile(path, access, share, IntPtr.Zero, disposition, flags, IntPtr.Zero);
         if (file.IsInvalid) ThrowLastError();
@@ -150,5 +150,5 @@ internal static class NativeStorageBenchmark
     [DllImport("kernel32.dll", SetLastError=true)] private static extern bool FlushFileBuffers(SafeFileHandle file);
     [DllImport("kernel32.dll", SetLastError=true)] private static extern bool SetFilePointerEx(SafeFileHandle file,long distance,out long newPosition,uint moveMethod);
     private const int ChunkSize=4*1024*1024, FileSizeMiB=2048;
-    private const uint GenericRead=0x80000000, GenericWrite=0x40000000, ShareRead=1, CreateNew=1, OpenExisting=3, FlagNoBuffering=0x20000000, FlagWriteThrough=0x80000000, FlagSequentialScan=0x08000000, FlagRandomAccess=0x10000000, MoveBegin=0;
+    internal const uint GenericRead=0x80000000, GenericWrite=0x40000000, ShareRead=1, CreateNew=1, OpenExisting=3, FlagNoBuffering=0x20000000, FlagWriteThrough=0x80000000, FlagSequentialScan=0x08000000, FlagRandomAccess=0x10000000, MoveBegin=0;
 }

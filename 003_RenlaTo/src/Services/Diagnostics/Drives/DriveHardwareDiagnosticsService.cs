@@ -1,10 +1,14 @@
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Management;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Windows;
 using RenlaTo.Helpers;
+using RenlaTo.Services.Benchmark;
 using RenlaTo.Services.Localization;
 using Microsoft.Win32;
+using Microsoft.Win32.SafeHandles;
 
 namespace RenlaTo.Services.Diagnostics.Drives;
 
@@ -507,4 +511,393 @@ public sealed class DriveDiagnosticResult
         DriveDiagnosticStatus.NichtBewertbar => "#A8B9D8",
         _ => "#17D8FF"
     };
+}
+
+/// <summary>
+/// Lists the physical drives: identity from WMI (Win32_DiskDrive, MSFT_PhysicalDisk, MSFT_Disk),
+/// volumes from the partition letters and DriveInfo, BitLocker from Win32_EncryptableVolume, and
+/// the health figures from the NVMe health log, the ATA SMART attributes and the storage
+/// reliability counters. A source that is missing or refused (most need administrator rights)
+/// leaves its figures unknown.
+/// </summary>
+public sealed class DriveHardwareDiagnosticsService
+{
+    private const string CimScope = @"root\CIMV2";
+    private const string StorageScope = @"root\Microsoft\Windows\Storage";
+    private const string WmiScope = @"root\WMI";
+    private const string BitLockerScope = @"root\CIMV2\Security\MicrosoftVolumeEncryption";
+    private const uint IoctlStorageQueryProperty = 0x2D1400;
+    private const uint IoctlDiskGetLengthInfo = 0x7405C;
+
+    public Task<IReadOnlyList<DriveDeviceInfo>> ScanDrivesAsync(CancellationToken cancellationToken = default) =>
+        Task.Run(ScanDrives, cancellationToken);
+
+    /// <summary>
+    /// Current temperature of a physical disk from the NVMe health log or the reliability counter;
+    /// null when neither answers.
+    /// </summary>
+    public double? ReadTemperatureCelsius(int diskNumber)
+    {
+        if (!OperatingSystem.IsWindows() || diskNumber < 0)
+        {
+            return null;
+        }
+
+        var figures = new HealthFigures();
+        figures.AddNvme(ReadNvmeHealthLog(diskNumber));
+        figures.AddReliability(Query(StorageScope, "SELECT * FROM MSFT_StorageReliabilityCounter")
+            .FirstOrDefault(counter => Text(counter, "DeviceId") == diskNumber.ToString()));
+        return figures.Temperature;
+    }
+
+    /// <summary>
+    /// Exact length of a raw disk or volume handle (IOCTL_DISK_GET_LENGTH_INFO); null for files or
+    /// when the device refuses.
+    /// </summary>
+    internal static long? ReadDeviceLength(SafeFileHandle device)
+    {
+        var buffer = new byte[8];
+        return OperatingSystem.IsWindows() && DeviceIoControl(device, IoctlDiskGetLengthInfo, null, 0, buffer, buffer.Length, out var returned, IntPtr.Zero) && returned == 8
+            ? BitConverter.ToInt64(buffer)
+            : null;
+    }
+
+    private static IReadOnlyList<DriveDeviceInfo> ScanDrives()
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            return [];
+        }
+
+        var physicalDisks = Query(StorageScope, "SELECT DeviceId, Manufacturer, MediaType, BusType, HealthStatus FROM MSFT_PhysicalDisk");
+        var disks = Query(StorageScope, "SELECT Number, Size, IsReadOnly, IsOffline FROM MSFT_Disk");
+        var reliability = Query(StorageScope, "SELECT * FROM MSFT_StorageReliabilityCounter");
+        var predictStatus = Query(WmiScope, "SELECT InstanceName, PredictFailure FROM MSStorageDriver_FailurePredictStatus");
+        var predictData = Query(WmiScope, "SELECT InstanceName, VendorSpecific FROM MSStorageDriver_FailurePredictData");
+        var bitLocker = Query(BitLockerScope, "SELECT DriveLetter, ProtectionStatus FROM Win32_EncryptableVolume");
+        var letters = ReadDriveLetters();
+        var systemRoot = Path.GetPathRoot(Environment.SystemDirectory) ?? string.Empty;
+        var drives = new List<DriveDeviceInfo>();
+
+        foreach (var disk in Query(CimScope, "SELECT Index, Model, Manufacturer, SerialNumber, FirmwareRevision, InterfaceType, PNPDeviceID, MediaType, Size FROM Win32_DiskDrive")
+                     .OrderBy(disk => Number(disk, "Index")))
+        {
+            var index = (int)(Number(disk, "Index") ?? -1);
+            var key = index.ToString();
+            var physical = physicalDisks.FirstOrDefault(item => Text(item, "DeviceId") == key);
+            var diskInfo = disks.FirstOrDefault(item => Number(item, "Number") == index);
+            var pnp = Text(disk, "PNPDeviceID") ?? string.Empty;
+            var busType = physical is null ? -1 : Number(physical, "BusType") ?? -1;
+            var isUsb = busType == 7 || pnp.StartsWith("USB", StringComparison.OrdinalIgnoreCase) || Text(disk, "InterfaceType") == "USB";
+            var model = Text(disk, "Model") ?? "Datenträger";
+
+            var figures = new HealthFigures();
+            figures.AddNvme(ReadNvmeHealthLog(index));
+            figures.AddAta(predictData.FirstOrDefault(item => pnp.Length > 0 && Text(item, "InstanceName")?.StartsWith(pnp, StringComparison.OrdinalIgnoreCase) == true)?["VendorSpecific"] as byte[]);
+            figures.AddReliability(reliability.FirstOrDefault(item => Text(item, "DeviceId") == key));
+            var predicted = predictStatus.FirstOrDefault(item => pnp.Length > 0 && Text(item, "InstanceName")?.StartsWith(pnp, StringComparison.OrdinalIgnoreCase) == true);
+            // MSFT_PhysicalDisk.HealthStatus 2 (Unhealthy) is the storage stack's own failure verdict.
+            var failurePredicted = predicted is not null
+                ? predicted["PredictFailure"] as bool?
+                : physical is not null && Number(physical, "HealthStatus") is { } health ? health == 2 : null;
+
+            var diskLetters = letters.Where(item => item.Disk == index).Select(item => item.Letter).Distinct().Order().ToList();
+            var volumes = diskLetters.Select(letter => new DriveInfo(letter)).Where(IsReady).ToList();
+            var primary = volumes.FirstOrDefault(volume => string.Equals(volume.RootDirectory.FullName, systemRoot, StringComparison.OrdinalIgnoreCase)) ?? volumes.FirstOrDefault();
+            var protection = bitLocker.Where(item => primary is not null && string.Equals(Text(item, "DriveLetter") + "\\", primary.Name, StringComparison.OrdinalIgnoreCase))
+                .Select(item => Number(item, "ProtectionStatus")).FirstOrDefault();
+
+            var drive = new DriveDeviceInfo
+            {
+                Id = pnp.Length > 0 ? pnp : $"Disk {index}",
+                DiskNumber = index,
+                Model = model,
+                Manufacturer = NotEmpty(physical is null ? null : Text(physical, "Manufacturer")) ?? (Text(disk, "Manufacturer") is { Length: > 0 } maker && !maker.StartsWith('(') ? maker : "n. v."),
+                SerialNumber = NotEmpty(Text(disk, "SerialNumber")) ?? "n. v.",
+                FirmwareVersion = NotEmpty(Text(disk, "FirmwareRevision")) ?? "n. v.",
+                InterfaceText = BusTypeText(busType) ?? NotEmpty(Text(disk, "InterfaceType")) ?? "n. v.",
+                DriveTypeText = MediaTypeText(physical is null ? null : Number(physical, "MediaType"), busType) ?? NotEmpty(Text(disk, "MediaType")) ?? "n. v.",
+                DriveLettersText = diskLetters.Count == 0 ? "n. v." : string.Join(", ", diskLetters),
+                PrimaryRootPath = primary?.RootDirectory.FullName ?? string.Empty,
+                FileSystemText = volumes.Count == 0 ? "n. v." : string.Join(", ", volumes.Select(volume => volume.DriveFormat).Distinct()),
+                VolumeLabelText = NotEmpty(string.Join(", ", volumes.Select(volume => volume.VolumeLabel).Where(label => !string.IsNullOrWhiteSpace(label)))) ?? "n. v.",
+                CapacityBytes = (diskInfo is null ? null : Number(diskInfo, "Size")) ?? Number(disk, "Size") ?? 0,
+                FreeBytes = volumes.Sum(volume => volume.AvailableFreeSpace),
+                IsSystemDrive = primary is not null && string.Equals(primary.RootDirectory.FullName, systemRoot, StringComparison.OrdinalIgnoreCase),
+                IsUsb = isUsb,
+                IsVirtual = busType is 14 or 15 or 16,
+                IsReadOnly = diskInfo?["IsReadOnly"] as bool? == true,
+                IsOffline = diskInfo?["IsOffline"] as bool? == true,
+                // USBSTOR is the bulk-only mass storage driver; a USB drive under SCSI\ runs on UASP.
+                UsbVersionText = !isUsb ? "n. v." : pnp.StartsWith("USBSTOR", StringComparison.OrdinalIgnoreCase) ? "USB-Massenspeicher (BOT)" : "USB Attached SCSI (UASP)",
+                BitLockerText = protection switch { 1 => "Aktiv", 0 => "Aus", 2 => "Unbekannt", _ => "n. v." },
+                TemperatureCelsius = figures.Temperature,
+                TemperatureSensor1Celsius = figures.Sensor1,
+                TemperatureSensor2Celsius = figures.Sensor2,
+                MaximumTemperatureCelsius = figures.MaximumTemperature,
+                RemainingLifePercent = figures.RemainingLife,
+                WearLevelPercent = figures.Wear,
+                PowerOnHours = figures.PowerOnHours,
+                PowerOnCount = figures.PowerOnCount,
+                ReallocatedSectors = figures.Reallocated,
+                PendingSectors = figures.Pending,
+                UncorrectableErrors = figures.Uncorrectable,
+                CrcErrors = figures.Crc,
+                ReadErrorsTotal = figures.ReadErrors,
+                WriteErrorsTotal = figures.WriteErrors,
+                PercentageUsed = figures.PercentageUsed,
+                DataUnitsRead = figures.DataUnitsRead,
+                DataUnitsWritten = figures.DataUnitsWritten,
+                CriticalWarning = figures.CriticalWarning,
+                MediaErrors = figures.MediaErrors,
+                UnsafeShutdowns = figures.UnsafeShutdowns,
+                AvailableSpare = figures.AvailableSpare,
+                SmartFailurePredicted = failurePredicted
+            };
+
+            foreach (var value in BuildSmartValues(drive))
+            {
+                drive.SmartValues.Add(value);
+            }
+
+            drive.ApplyAssessment();
+            drives.Add(drive);
+        }
+
+        return drives;
+    }
+
+    /// <summary>
+    /// One value per reported figure; the rated ones use the thresholds of ApplyAssessment.
+    /// </summary>
+    private static IEnumerable<DriveSmartValue> BuildSmartValues(DriveDeviceInfo d)
+    {
+        const DriveDiagnosticStatus ok = DriveDiagnosticStatus.Bestanden, warn = DriveDiagnosticStatus.Warnung, crit = DriveDiagnosticStatus.Kritisch, info = DriveDiagnosticStatus.Info;
+        if (d.SmartFailurePredicted is { } predicted) yield return new("Ausfallvorhersage", predicted ? "Ausfall vorhergesagt" : "Kein Ausfall vorhergesagt", predicted ? crit : ok);
+        if (d.CriticalWarning is { } critical) yield return new("Kritische Warnung", $"0x{critical:X2}", critical > 0 ? crit : ok);
+        if (d.TemperatureCelsius is { } temperature) yield return new("Temperatur", $"{temperature:0.#} °C", temperature >= 80 ? crit : temperature >= 60 ? warn : ok);
+        if (d.MaximumTemperatureCelsius is { } maximum) yield return new("Höchsttemperatur", $"{maximum:0.#} °C", info);
+        if (d.RemainingLifePercent is { } life) yield return new("Restlebensdauer", $"{life:0} %", life <= 5 ? crit : life < 20 ? warn : ok);
+        if (d.PercentageUsed is { } used) yield return new("Abnutzung (Percentage Used)", $"{used} %", used >= 100 ? crit : used >= 80 ? warn : ok);
+        if (d.WearLevelPercent is { } wear) yield return new("Verschleiß", $"{wear:0} %", info);
+        if (d.AvailableSpare is { } spare) yield return new("Verfügbare Reserve", $"{spare} %", spare <= 5 ? crit : spare <= 10 ? warn : ok);
+        if (d.MediaErrors is { } media) yield return new("Medien- und Datenintegritätsfehler", $"{media:N0}", media >= 100 ? crit : media > 0 ? warn : ok);
+        if (d.UncorrectableErrors is { } uncorrectable) yield return new("Nicht korrigierbare Fehler", $"{uncorrectable:N0}", uncorrectable >= 100 ? crit : uncorrectable > 0 ? warn : ok);
+        if (d.PendingSectors is { } pending) yield return new("Schwebende Sektoren", $"{pending:N0}", pending >= 500 ? crit : pending > 0 ? warn : ok);
+        if (d.ReallocatedSectors is { } reallocated) yield return new("Reallokierte Sektoren", $"{reallocated:N0}", reallocated >= 1000 ? crit : reallocated > 0 ? warn : ok);
+        if (d.CrcErrors is { } crc) yield return new("CRC-Fehler", $"{crc:N0}", crc > 0 ? warn : ok);
+        if (d.ReadErrorsTotal is { } readErrors) yield return new("Lesefehler gesamt", $"{readErrors:N0}", readErrors >= 1000 ? warn : ok);
+        if (d.WriteErrorsTotal is { } writeErrors) yield return new("Schreibfehler gesamt", $"{writeErrors:N0}", writeErrors >= 1000 ? warn : ok);
+        if (d.PowerOnHours is { } hours) yield return new("Betriebsstunden", $"{hours:N0} h", info);
+        if (d.PowerOnCount is { } cycles) yield return new("Einschaltvorgänge", $"{cycles:N0}", info);
+        if (d.UnsafeShutdowns is { } unsafeShutdowns) yield return new("Unsichere Abschaltungen", $"{unsafeShutdowns:N0}", info);
+        // NVMe data units are thousands of 512-byte blocks.
+        if (d.DataUnitsRead is { } unitsRead) yield return new("Gelesene Daten", $"{unitsRead * 512_000d / 1e12:N1} TB", info);
+        if (d.DataUnitsWritten is { } unitsWritten) yield return new("Geschriebene Daten", $"{unitsWritten * 512_000d / 1e12:N1} TB", info);
+    }
+
+    /// <summary>
+    /// Reads the NVMe SMART/health log page (02h) through IOCTL_STORAGE_QUERY_PROPERTY
+    /// (StorageDeviceProtocolSpecificProperty); null for non-NVMe drives or without access.
+    /// </summary>
+    private static byte[]? ReadNvmeHealthLog(int diskNumber)
+    {
+        try
+        {
+            using var device = NativeStorageBenchmark.Open($@"\\.\PhysicalDrive{diskNumber}", NativeStorageBenchmark.GenericRead | NativeStorageBenchmark.GenericWrite, 3, NativeStorageBenchmark.OpenExisting, 0);
+            // STORAGE_PROPERTY_QUERY (8 bytes) + STORAGE_PROTOCOL_SPECIFIC_DATA (40 bytes) + 512-byte log.
+            var buffer = new byte[8 + 40 + 512];
+            BitConverter.TryWriteBytes(buffer.AsSpan(0), 50);   // StorageDeviceProtocolSpecificProperty
+            BitConverter.TryWriteBytes(buffer.AsSpan(8), 3);    // ProtocolTypeNvme
+            BitConverter.TryWriteBytes(buffer.AsSpan(12), 2);   // NVMeDataTypeLogPage
+            BitConverter.TryWriteBytes(buffer.AsSpan(16), 2);   // NVME_LOG_PAGE_HEALTH_INFO
+            BitConverter.TryWriteBytes(buffer.AsSpan(24), 40);  // ProtocolDataOffset
+            BitConverter.TryWriteBytes(buffer.AsSpan(28), 512); // ProtocolDataLength
+            return DeviceIoControl(device, IoctlStorageQueryProperty, buffer, buffer.Length, buffer, buffer.Length, out var returned, IntPtr.Zero) && returned >= buffer.Length
+                ? buffer.AsSpan(48, 512).ToArray()
+                : null;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Disk number and letter of every volume from Win32_LogicalDiskToPartition, whose references
+    /// read Win32_DiskPartition.DeviceID="Disk #0, Partition #1" and Win32_LogicalDisk.DeviceID="C:".
+    /// </summary>
+    private static List<(int Disk, string Letter)> ReadDriveLetters()
+    {
+        var letters = new List<(int, string)>();
+        foreach (var link in Query(CimScope, "SELECT Antecedent, Dependent FROM Win32_LogicalDiskToPartition"))
+        {
+            var disk = Regex.Match(Text(link, "Antecedent") ?? string.Empty, @"Disk #(\d+)");
+            var letter = Regex.Match(Text(link, "Dependent") ?? string.Empty, @"DeviceID=""([A-Za-z]:)""");
+            if (disk.Success && letter.Success)
+            {
+                letters.Add((int.Parse(disk.Groups[1].Value), letter.Groups[1].Value.ToUpperInvariant()));
+            }
+        }
+
+        return letters;
+    }
+
+    private static bool IsReady(DriveInfo volume)
+    {
+        try
+        {
+            return volume.IsReady && volume.DriveType != DriveType.Network;
+        }
+        catch (IOException)
+        {
+            return false;
+        }
+    }
+
+    private static string? BusTypeText(long busType) => busType switch
+    {
+        1 => "SCSI", 2 => "ATAPI", 3 => "ATA", 4 => "IEEE 1394", 6 => "Fibre Channel", 7 => "USB", 8 => "RAID",
+        9 => "iSCSI", 10 => "SAS", 11 => "SATA", 12 => "SD", 13 => "MMC", 14 => "Virtuell", 15 => "Virtuell (Datei)",
+        16 => "Speicherplätze", 17 => "NVMe", 18 => "SCM", 19 => "UFS", _ => null
+    };
+
+    private static string? MediaTypeText(long? mediaType, long busType) => mediaType switch
+    {
+        3 => "HDD",
+        4 => busType == 17 ? "NVMe SSD" : "SSD",
+        5 => "SCM",
+        _ => busType == 17 ? "NVMe SSD" : null
+    };
+
+    /// <summary>
+    /// A namespace or class that is missing, or refused without administrator rights, yields no
+    /// objects, so its figures stay unknown.
+    /// </summary>
+    private static List<ManagementBaseObject> Query(string scope, string query)
+    {
+        try
+        {
+            using var searcher = new ManagementObjectSearcher(scope, query);
+            return searcher.Get().Cast<ManagementBaseObject>().ToList();
+        }
+        catch
+        {
+            return [];
+        }
+    }
+
+    private static string? Text(ManagementBaseObject item, string property)
+    {
+        try
+        {
+            return item[property]?.ToString()?.Trim();
+        }
+        catch (ManagementException)
+        {
+            return null;
+        }
+    }
+
+    private static long? Number(ManagementBaseObject item, string property) =>
+        long.TryParse(Text(item, property), out var value) ? value : null;
+
+    private static string? NotEmpty(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool DeviceIoControl(SafeFileHandle device, uint code, byte[]? inBuffer, int inSize, byte[] outBuffer, int outSize, out int returned, IntPtr overlapped);
+
+    /// <summary>
+    /// Health figures gathered from up to three sources; the first source that reports a figure
+    /// keeps it, so the NVMe log outranks the ATA attributes, which outrank the reliability counter.
+    /// </summary>
+    private sealed class HealthFigures
+    {
+        public double? Temperature, Sensor1, Sensor2, MaximumTemperature, RemainingLife, Wear;
+        public long? PowerOnHours, PowerOnCount, Reallocated, Pending, Uncorrectable, Crc, ReadErrors, WriteErrors,
+            PercentageUsed, DataUnitsRead, DataUnitsWritten, CriticalWarning, MediaErrors, UnsafeShutdowns, AvailableSpare;
+
+        /// <summary>
+        /// NVMe health log: temperatures in Kelvin (0 = not reported), 128-bit counters of which
+        /// the low 64 bits are read.
+        /// </summary>
+        public void AddNvme(byte[]? log)
+        {
+            if (log is null)
+            {
+                return;
+            }
+
+            CriticalWarning ??= log[0];
+            Temperature ??= Kelvin(BitConverter.ToUInt16(log, 1));
+            AvailableSpare ??= log[3];
+            PercentageUsed ??= log[5];
+            DataUnitsRead ??= (long)BitConverter.ToUInt64(log, 32);
+            DataUnitsWritten ??= (long)BitConverter.ToUInt64(log, 48);
+            PowerOnCount ??= (long)BitConverter.ToUInt64(log, 112);
+            PowerOnHours ??= (long)BitConverter.ToUInt64(log, 128);
+            UnsafeShutdowns ??= (long)BitConverter.ToUInt64(log, 144);
+            MediaErrors ??= (long)BitConverter.ToUInt64(log, 160);
+            Sensor1 ??= Kelvin(BitConverter.ToUInt16(log, 200));
+            Sensor2 ??= Kelvin(BitConverter.ToUInt16(log, 202));
+        }
+
+        /// <summary>
+        /// ATA SMART data (MSStorageDriver_FailurePredictData.VendorSpecific): after a 2-byte
+        /// revision, 30 entries of 12 bytes: id, 2 flag bytes, normalized value, worst, 6-byte raw.
+        /// </summary>
+        public void AddAta(byte[]? data)
+        {
+            if (data is null)
+            {
+                return;
+            }
+
+            for (var offset = 2; offset + 12 <= data.Length && offset < 2 + 30 * 12; offset += 12)
+            {
+                long raw = 0;
+                for (var i = 5; i >= 0; i--)
+                {
+                    raw = raw << 8 | data[offset + 5 + i];
+                }
+
+                byte normalized = data[offset + 3];
+                switch (data[offset])
+                {
+                    case 5: Reallocated ??= raw; break;
+                    case 9: PowerOnHours ??= raw & 0xFFFFFFFF; break;
+                    case 12: PowerOnCount ??= raw; break;
+                    case 187 or 198: Uncorrectable = Math.Max(Uncorrectable ?? 0, raw); break;
+                    case 190 or 194: Temperature ??= raw & 0xFF; break;
+                    case 197: Pending ??= raw; break;
+                    case 199: Crc ??= raw; break;
+                    // Vendor life attributes (SSD Life Left, Media Wearout, Wear Leveling Count,
+                    // Percent Lifetime Remaining) carry the remaining life as normalized value.
+                    case 169 or 177 or 202 or 231 or 233: RemainingLife ??= Math.Min(normalized, (byte)100); break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// MSFT_StorageReliabilityCounter; a temperature of 0 means not reported.
+        /// </summary>
+        public void AddReliability(ManagementBaseObject? counter)
+        {
+            if (counter is null)
+            {
+                return;
+            }
+
+            Temperature ??= Number(counter, "Temperature") is > 0 and var temperature ? temperature : null;
+            MaximumTemperature ??= Number(counter, "TemperatureMax") is > 0 and var maximum ? maximum : null;
+            Wear ??= Number(counter, "Wear");
+            PowerOnHours ??= Number(counter, "PowerOnHours");
+            PowerOnCount ??= Number(counter, "StartStopCycleCount");
+            ReadErrors ??= Number(counter, "ReadErrorsTotal");
+            WriteErrors ??= Number(counter, "WriteErrorsTotal");
+            Uncorrectable ??= Number(counter, "ReadErrorsUncorrected");
+        }
+
+        private static double? Kelvin(ushort value) => value == 0 ? null : value - 273;
+    }
 }

@@ -131,7 +131,7 @@ public sealed class DriveDiagnosticService
         return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
     }
 
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         string[] units = ["B", "KB", "MB", "GB", "TB", "PB"];
         double value = Math.Max(0, bytes);
@@ -339,8 +339,9 @@ public sealed class DriveDiagnosticService
                         Directory.Delete(folder);
                     }
                 }
-                catch (IOException)
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                 {
+                    // A leftover test file must not turn a finished test into a failure.
                 }
             }
         }

@@ -743,13 +743,16 @@ public sealed class DriveHardwareDiagnosticsService
         return letters;
     }
 
+    /// <summary>
+    /// A volume counts when its file system, label and free space can be read.
+    /// </summary>
     private static bool IsReady(DriveInfo volume)
     {
         try
         {
-            return volume.IsReady && volume.DriveType != DriveType.Network;
+            return volume.IsReady && volume.DriveType != DriveType.Network && volume.DriveFormat is not null && volume.VolumeLabel is not null && volume.AvailableFreeSpace >= 0;
         }
-        catch (IOException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             return false;
         }

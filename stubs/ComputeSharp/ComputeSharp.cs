@@ -96,6 +96,9 @@ public sealed class ReadWriteBuffer<T> : IDisposable where T : unmanaged
     public void CopyTo(T[] destination, int sourceOffset, int destinationOffset, int count) =>
         Array.Copy(_data, sourceOffset, destination, destinationOffset, count);
 
+    public void CopyFrom(T[] source, int sourceOffset, int destinationOffset, int count) =>
+        Array.Copy(source, sourceOffset, _data, destinationOffset, count);
+
     public void Dispose()
     {
     }

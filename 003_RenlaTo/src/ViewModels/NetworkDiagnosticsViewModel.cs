@@ -786,9 +786,9 @@ namespace RenlaTo.ViewModels
 
         private async Task ProbeLatencyAsync(NetworkAdapterInfo adapter)
         {
-            // The probe pings the adapter's gateway when one is known, otherwise a fixed public
-            // address.
-            string target = string.IsNullOrWhiteSpace(adapter.PrimaryGateway) ? "1.1.1.1" : adapter.PrimaryGateway;
+            // The probe pings the adapter's gateway when one is known, otherwise the network test's
+            // first ping target.
+            string target = string.IsNullOrWhiteSpace(adapter.PrimaryGateway) ? NetworkDiagnosticService.LivePingTarget : adapter.PrimaryGateway;
             double? sample = null;
 
             try
@@ -830,7 +830,7 @@ namespace RenlaTo.ViewModels
             {
                 // The lookup is capped at 1500 ms; a timeout, an exception or an empty address
                 // list all show "n. v." and add a 0 sample.
-                IPAddress[] addresses = await Dns.GetHostAddressesAsync("cloudflare.com").WaitAsync(TimeSpan.FromMilliseconds(1500)).ConfigureAwait(true);
+                IPAddress[] addresses = await Dns.GetHostAddressesAsync(NetworkDiagnosticService.LiveDnsName).WaitAsync(TimeSpan.FromMilliseconds(1500)).ConfigureAwait(true);
                 stopwatch.Stop();
                 if (addresses.Length != 0)
                 {

@@ -60,6 +60,10 @@ public sealed class NetworkDiagnosticService
     private static readonly byte[] PingBuffer = new byte[32];
     private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
 
+    /// <summary>The first ping and DNS targets, which the live monitor probes as well.</summary>
+    internal static string LivePingTarget => TestTargets.Resolve().LatencyTargets[0];
+    internal static string LiveDnsName => TestTargets.Resolve().DnsNames[0];
+
     /// <summary>
     /// Lists every adapter except loopback and tunnel pseudo-interfaces. Never throws: an unreadable
     /// adapter list gives an empty result.

@@ -12,7 +12,7 @@ namespace RenlaTo.Services;
 /// </summary>
 public sealed class SupportDiagnosticService
 {
-    private const string VersionText = "2026 Build 1.1.58_2109";
+    internal const string VersionText = "2026 Build 1.1.58_2109";
 
     private readonly IHardwareDetectionService _hardwareDetectionService;
     private readonly ISensorMonitoringService _sensorMonitoringService;
@@ -422,7 +422,7 @@ public sealed class SupportDiagnosticService
         return $"{value:0.##} {units[index]}";
     }
 
-    private static bool TryGetMemoryStatus(out MemoryStatusEx status)
+    internal static bool TryGetMemoryStatus(out MemoryStatusEx status)
     {
         // GlobalMemoryStatusEx requires the length field to hold the struct size before it is
         // called.
@@ -442,7 +442,7 @@ public sealed class SupportDiagnosticService
     /// layout.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
-    private struct MemoryStatusEx
+    internal struct MemoryStatusEx
     {
         public uint Length;
         public uint MemoryLoad;

@@ -125,6 +125,12 @@ public sealed class HardwareDeviceCardViewModel : ObservableObject
     {
         _latestReadings.Clear();
         _latestReadings.AddRange(readings.Where(MatchesDeviceReading));
+        // The device's own sensors take their reading's value; a device with sensors is online
+        // while at least one of them reports.
+        var ownReadings = Device.Sensors.Select(sensor => (Sensor: sensor, Reading: _latestReadings.FirstOrDefault(reading => reading.SensorId.Equals(sensor.Id, StringComparison.OrdinalIgnoreCase) && !double.IsNaN(reading.Value)))).Where(pair => pair.Reading is not null).ToList();
+        foreach (var (sensor, reading) in ownReadings) sensor.CurrentValue = reading!.Value;
+        if (Device.Sensors.Count > 0) Device.IsOnline = ownReadings.Count > 0;
+        if (ownReadings.Count > 0) Device.LastSeen = ownReadings.Max(pair => pair.Reading!.Timestamp);
 
         var live = SelectLiveReading();
         if (live is not null && !double.IsNaN(live.Value))

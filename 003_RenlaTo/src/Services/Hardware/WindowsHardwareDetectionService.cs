@@ -90,7 +90,7 @@ public sealed class WindowsHardwareDetectionService : IHardwareDetectionService
     private static List<HardwareDevice> DetectMemory()
     {
         var visibleBytes = Query("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem").Select(system => Number(system, "TotalPhysicalMemory")).FirstOrDefault();
-        var slots = Query("SELECT MemoryDevices FROM Win32_PhysicalMemoryArray").Sum(array => Number(array, "MemoryDevices"));
+        var slots = Query("SELECT MemoryDevices FROM Win32_PhysicalMemoryArray WHERE Use = 3").Sum(array => Number(array, "MemoryDevices"));
         var modules = Query("SELECT BankLabel, DeviceLocator, Manufacturer, PartNumber, Capacity, Speed, ConfiguredClockSpeed, SMBIOSMemoryType, FormFactor FROM Win32_PhysicalMemory")
             .Select((stick, index) => new
             {

@@ -37,10 +37,12 @@ public class ShellTests
         var english = Texts("en");
         Assert.Equal(german.Keys.Order(), english.Keys.Order());
 
-        // Keys are "Area.Name" literals in C# (Text/Format/T calls, navigation and language keys,
-        // SetResourceReference) and dotted DynamicResource keys in XAML.
-        var used = Matches("\"([A-Z][A-Za-z]+\\.[A-Z][A-Za-z]+)\"", "*.cs")
-            .Where(key => !key.StartsWith("System.") && !key.StartsWith("Microsoft."))
+        // Keys are the C# literals handed to Text/Format/T/SetResourceReference, every other
+        // "Area.Name" literal of a known area (navigation, language and metric keys), and dotted
+        // DynamicResource keys in XAML.
+        var areas = german.Keys.Select(key => key[..key.IndexOf('.')]).ToHashSet();
+        var used = Matches("(?:Text|Format|T|SetResourceReference)\\([^\"\\n]*\"([A-Z][A-Za-z]+\\.[A-Z][A-Za-z]+)\"", "*.cs")
+            .Concat(Matches("\"([A-Z][A-Za-z]+\\.[A-Z][A-Za-z]+)\"", "*.cs").Where(key => areas.Contains(key[..key.IndexOf('.')])))
             .Concat(Matches(@"\{DynamicResource\s+(\w+\.[\w.]+)\s*\}", "*.xaml"))
             .Distinct();
         Assert.Empty(used.Where(key => !german.ContainsKey(key)).Order());

@@ -272,7 +272,8 @@ namespace RenlaTo.ViewModels
             foreach (var result in _cpuSuiteResults)
             {
                 string testName = GetMetricValue(result, "Test");
-                metrics.Add(Metric(testName, $"{result.StatusText} | {result.DurationText} | {GetMetricValue(result, "Iterationen")} Iterationen", result.Status));
+                var verdict = TestVerdict(result);
+                metrics.Add(Metric(testName, $"{verdict.StatusText} | {result.DurationText} | {GetMetricValue(result, "Iterationen")} Iterationen", verdict.Status));
             }
 
             // Distinct drops identical messages, since every single-test result carries the same
@@ -325,16 +326,20 @@ namespace RenlaTo.ViewModels
             _runHadErrors || ErrorCount > 0 || TotalIterations <= 0 || completionReason.Contains("fehlgeschlagen", StringComparison.OrdinalIgnoreCase) ? DiagnosticResultStatus.Kritisch : completionReason == "Dauer erreicht" ? DiagnosticResultStatus.Bestanden : DiagnosticResultStatus.Abgebrochen;
 
         /// <summary>
-        /// Worst status wins: Kritisch, then Abgebrochen, then Warnung. NichtVollstaendigBewertbar
-        /// from single tests folds into Warnung, so an empty collection returns Bestanden.
+        /// Worst verdict wins: Kritisch, then Abgebrochen, then Warnung. Each test counts with its
+        /// own verdict (its "Test" metric), not with the area status that downgrades a single clean
+        /// test to NichtVollstaendigBewertbar, so six clean tests give Bestanden; an empty
+        /// collection returns Bestanden too.
         /// </summary>
         private static DiagnosticResultStatus DetermineAggregateStatus(IReadOnlyCollection<DiagnosticAreaResult> results)
         {
-            if (results.Any(result => result.Status == DiagnosticResultStatus.Kritisch)) return DiagnosticResultStatus.Kritisch;
-            if (results.Any(result => result.Status == DiagnosticResultStatus.Abgebrochen)) return DiagnosticResultStatus.Abgebrochen;
-            if (results.Any(result => result.Status == DiagnosticResultStatus.Warnung || result.Status == DiagnosticResultStatus.NichtVollstaendigBewertbar)) return DiagnosticResultStatus.Warnung;
+            if (results.Any(result => TestVerdict(result).Status == DiagnosticResultStatus.Kritisch)) return DiagnosticResultStatus.Kritisch;
+            if (results.Any(result => TestVerdict(result).Status == DiagnosticResultStatus.Abgebrochen)) return DiagnosticResultStatus.Abgebrochen;
+            if (results.Any(result => TestVerdict(result).Status == DiagnosticResultStatus.Warnung || TestVerdict(result).Status == DiagnosticResultStatus.NichtVollstaendigBewertbar)) return DiagnosticResultStatus.Warnung;
             return DiagnosticResultStatus.Bestanden;
         }
+
+        private static DiagnosticMetric TestVerdict(DiagnosticAreaResult result) => result.Metrics.First(metric => metric.Name == "Test");
 
         private static DiagnosticResultStatus MapStressLogStatus(StressTestLogEntry entry)
         {

@@ -1052,7 +1052,7 @@ public sealed class RamStabilityTestService
             : 0L;
     }
 
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         // Zero or negative sizes show as "0 MB". Otherwise units are divided by 1024, so 1536 MB
         // prints as "1.5 GB".

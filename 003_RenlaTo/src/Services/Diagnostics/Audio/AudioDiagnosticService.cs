@@ -1,6 +1,10 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Runtime.CompilerServices;
+using NAudio.CoreAudioApi;
+using NAudio.CoreAudioApi.Interfaces;
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 using RenlaTo.Helpers;
 using RenlaTo.Services.Diagnostics.Network;
 
@@ -157,4 +161,217 @@ public sealed class AudioDiagnosticSnapshot
   public AudioDeviceInfo? DefaultRecordingDevice { get; init; }
   public DateTime CapturedAt { get; init; } = DateTime.Now;
   public string ErrorMessage { get; init; } = string.Empty;
+}
+
+/// <summary>
+/// Reads the Windows Core Audio endpoints through NAudio. GetSnapshot runs on the UI thread every
+/// 350 ms, so the enumerator and each endpoint's fixed data (format, period, form factor) are
+/// cached; only level, state and session activity are read on every call.
+/// </summary>
+public sealed class AudioDiagnosticService
+{
+  private readonly Dictionary<string, EndpointFacts> _facts = new(StringComparer.OrdinalIgnoreCase);
+  private MMDeviceEnumerator? _enumerator;
+
+  public AudioDiagnosticSnapshot GetSnapshot()
+  {
+    try
+    {
+      _enumerator ??= new MMDeviceEnumerator();
+      var defaultPlaybackId = DefaultEndpointId(DataFlow.Render);
+      var defaultRecordingId = DefaultEndpointId(DataFlow.Capture);
+      var devices = new List<AudioDeviceInfo>();
+      foreach (var endpoint in _enumerator.EnumerateAudioEndPoints(DataFlow.All, DeviceState.Active | DeviceState.Disabled))
+      {
+        using (endpoint)
+        {
+          devices.Add(ReadDevice(endpoint, defaultPlaybackId, defaultRecordingId));
+        }
+      }
+
+      // Playback first, then recording; each group keeps the Windows order, so the IDs the view
+      // model compares stay in a stable sequence.
+      devices = devices.OrderBy(device => device.Flow).ToList();
+      return new AudioDiagnosticSnapshot
+      {
+        Devices = devices,
+        DefaultPlaybackDevice = devices.FirstOrDefault(device => device.Flow == AudioDeviceFlow.Playback && device.IsDefault),
+        DefaultRecordingDevice = devices.FirstOrDefault(device => device.Flow == AudioDeviceFlow.Recording && device.IsDefault),
+        CapturedAt = DateTime.Now,
+        ErrorMessage = devices.Count == 0 ? "Windows meldet keine aktiven Audioendpunkte." : string.Empty
+      };
+    }
+    catch (Exception ex)
+    {
+      return new AudioDiagnosticSnapshot { CapturedAt = DateTime.Now, ErrorMessage = "Audioendpunkte konnten nicht gelesen werden: " + ex.Message };
+    }
+  }
+
+  /// <summary>
+  /// Opens a stream on the endpoint for the given time and returns the highest master peak seen:
+  /// playback endpoints get a quiet 440 Hz tone, recording endpoints a capture stream (without an
+  /// open stream a capture meter stays at 0). Also reports whether the endpoint is muted and its
+  /// volume (0..1).
+  /// </summary>
+  public (double Peak, bool IsMuted, double Volume) MeasureEndpoint(string deviceId, TimeSpan duration, CancellationToken token)
+  {
+    using var enumerator = new MMDeviceEnumerator();
+    using var endpoint = enumerator.GetDevice(deviceId);
+    var volume = endpoint.AudioEndpointVolume;
+    IDisposable stream;
+    if (endpoint.DataFlow == DataFlow.Render)
+    {
+      var output = new WasapiPlayerBuilder().WithDevice(endpoint).WithSharedMode().Build();
+      WaveFormat format;
+      using (var client = endpoint.CreateAudioClient()) format = client.MixFormat;
+      output.Init(new SignalGenerator(format.SampleRate, format.Channels) { Frequency = 440, Gain = 0.15 }.Take(duration).ToWaveProvider());
+      output.Play();
+      stream = output;
+    }
+    else
+    {
+      var capture = new WasapiCapture(endpoint);
+      // Captured data is not needed; the endpoint meter measures it once the stream runs.
+      capture.DataAvailable += (_, _) => { };
+      capture.StartRecording();
+      stream = capture;
+    }
+
+    double peak = 0;
+    try
+    {
+      var end = DateTime.UtcNow + duration;
+      while (DateTime.UtcNow < end)
+      {
+        token.ThrowIfCancellationRequested();
+        peak = Math.Max(peak, endpoint.AudioMeterInformation.MasterPeakValue);
+        Thread.Sleep(40);
+      }
+    }
+    finally
+    {
+      stream.Dispose();
+    }
+
+    return (peak, volume.Mute, volume.MasterVolumeLevelScalar);
+  }
+
+  private string? DefaultEndpointId(DataFlow flow)
+  {
+    if (_enumerator is null || !_enumerator.HasDefaultAudioEndpoint(flow, Role.Multimedia)) return null;
+    using var endpoint = _enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia);
+    return endpoint.ID;
+  }
+
+  private AudioDeviceInfo ReadDevice(MMDevice endpoint, string? defaultPlaybackId, string? defaultRecordingId)
+  {
+    var id = endpoint.ID;
+    var isActive = endpoint.State == DeviceState.Active;
+    if (!_facts.TryGetValue(id, out var facts) || facts.IsActive != isActive)
+    {
+      facts = ReadFacts(endpoint, isActive);
+      _facts[id] = facts;
+    }
+
+    var flow = endpoint.DataFlow == DataFlow.Render ? AudioDeviceFlow.Playback : AudioDeviceFlow.Recording;
+    var device = new AudioDeviceInfo
+    {
+      Id = id,
+      Name = facts.Name,
+      Manufacturer = facts.Manufacturer,
+      Flow = flow,
+      IsDefault = string.Equals(id, flow == AudioDeviceFlow.Playback ? defaultPlaybackId : defaultRecordingId, StringComparison.OrdinalIgnoreCase),
+      IsActive = isActive,
+      DeviceStateText = endpoint.State switch
+      {
+        DeviceState.Active => "Aktiv",
+        DeviceState.Disabled => "Deaktiviert",
+        DeviceState.Unplugged => "Nicht angeschlossen",
+        _ => "Nicht vorhanden"
+      },
+      ChannelCount = facts.ChannelCount,
+      SampleRate = facts.SampleRate,
+      BitsPerSample = facts.BitsPerSample,
+      LatencyMs = facts.LatencyMs,
+      FormFactor = facts.FormFactor,
+      IsEndpointInUse = isActive && IsInUse(endpoint)
+    };
+    device.UpdateLevel(isActive ? ReadPeak(endpoint) : 0);
+    device.PopulateDetails();
+    return device;
+  }
+
+  private static EndpointFacts ReadFacts(MMDevice endpoint, bool isActive)
+  {
+    var facts = new EndpointFacts { IsActive = isActive, Name = endpoint.FriendlyName, Manufacturer = endpoint.DeviceFriendlyName };
+    try
+    {
+      if (endpoint.Properties.Contains(PropertyKeys.PKEY_AudioEndpoint_FormFactor))
+        facts.FormFactor = Convert.ToInt32(endpoint.Properties[PropertyKeys.PKEY_AudioEndpoint_FormFactor].Value, CultureInfo.InvariantCulture);
+    }
+    catch (Exception)
+    {
+      // The form factor stays unknown.
+    }
+
+    if (!isActive) return facts;
+    try
+    {
+      using var client = endpoint.CreateAudioClient();
+      var format = client.MixFormat;
+      facts.SampleRate = format.SampleRate;
+      facts.ChannelCount = format.Channels;
+      facts.BitsPerSample = format.BitsPerSample;
+      // The period comes in 100-ns units.
+      facts.LatencyMs = client.DefaultDevicePeriod / 10_000d;
+    }
+    catch (Exception)
+    {
+      // Format and period stay "n. v." when the engine refuses the client.
+    }
+
+    return facts;
+  }
+
+  private static double ReadPeak(MMDevice endpoint)
+  {
+    try
+    {
+      return endpoint.AudioMeterInformation.MasterPeakValue;
+    }
+    catch (Exception)
+    {
+      return 0;
+    }
+  }
+
+  private static bool IsInUse(MMDevice endpoint)
+  {
+    try
+    {
+      var sessions = endpoint.AudioSessionManager.Sessions;
+      for (var index = 0; index < sessions.Count; index++)
+      {
+        if (sessions[index].State == AudioSessionState.AudioSessionStateActive) return true;
+      }
+    }
+    catch (Exception)
+    {
+      // No session data: the endpoint counts as unused.
+    }
+
+    return false;
+  }
+
+  private sealed class EndpointFacts
+  {
+    public bool IsActive { get; init; }
+    public string Name { get; init; } = "Audiogerät";
+    public string Manufacturer { get; init; } = "n. v.";
+    public int FormFactor { get; set; } = -1;
+    public int SampleRate { get; set; }
+    public int ChannelCount { get; set; }
+    public int BitsPerSample { get; set; }
+    public double LatencyMs { get; set; } = double.NaN;
+  }
 }

@@ -255,7 +255,7 @@ public sealed partial class AdditionalDiagnosticService
             else if (status == DiagnosticResultStatus.Warnung) findings.Warnings.Add($"{name} erreicht {peak.Value:0} °C (Warnung ab {warning:0} °C).");
         }
 
-        var hottest = peaks.MaxBy(item => item.Peak.Value);
+        var hottest = peaks.OrderByDescending(item => item.Peak.Value).FirstOrDefault();
         var isHot = peaks.Any(item => item.Status != DiagnosticResultStatus.Bestanden);
         foreach (var values in fans)
         {

@@ -230,9 +230,8 @@ public sealed class AudioDiagnosticService
     }
     else
     {
-      var capture = new WasapiCapture(endpoint);
       // Captured data is not needed; the endpoint meter measures it once the stream runs.
-      capture.DataAvailable += (_, _) => { };
+      var capture = new WasapiRecorderBuilder().WithDevice(endpoint).WithSharedMode().Build();
       capture.StartRecording();
       stream = capture;
     }

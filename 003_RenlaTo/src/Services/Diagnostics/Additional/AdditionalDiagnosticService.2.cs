@@ -56,7 +56,7 @@ public sealed partial class AdditionalDiagnosticService
 
                 status = problems.Count == 0 ? DiagnosticResultStatus.Bestanden : DiagnosticResultStatus.Warnung;
                 findings.Warnings.AddRange(problems.Select(problem => $"{endpoint.Name} {problem}."));
-                findings.Log.Add(Log(endpoint.FlowText, problems.Count == 0 ? $"{endpoint.Name}: Signal gemessen ({levelText})." : $"{endpoint.Name}: {string.Join(", ", problems)}.", status));
+                if (problems.Count == 0) findings.Log.Add(Log(endpoint.FlowText, $"{endpoint.Name}: Signal gemessen ({levelText}).", status));
                 findings.Metrics.Add(Metric(endpoint.Name, $"{endpoint.FlowText} | {endpoint.MixFormatText} | Periode {endpoint.LatencyText} | Pegel {levelText}", status));
             }
 

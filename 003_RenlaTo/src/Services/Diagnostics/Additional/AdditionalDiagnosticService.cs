@@ -242,14 +242,14 @@ public sealed partial class AdditionalDiagnosticService
         var findings = new AreaFindings();
         var temperatures = series.Where(values => values[0].Kind == SensorKind.Temperature && values.Max(reading => reading.Value) is > 0 and < 150).ToList();
         var fans = series.Where(values => values[0].Kind == SensorKind.FanSpeed).ToList();
-        var peaks = new List<(SensorReading Peak, DiagnosticResultStatus Status, double Warning)>();
+        var peaks = new List<(SensorReading Peak, DiagnosticResultStatus Status)>();
         foreach (var values in temperatures)
         {
             var peak = values.MaxBy(reading => reading.Value)!;
             var (warning, critical) = TemperatureLimits(peak);
             var status = peak.Value >= critical ? DiagnosticResultStatus.Kritisch : peak.Value >= warning ? DiagnosticResultStatus.Warnung : DiagnosticResultStatus.Bestanden;
             var name = $"{peak.DeviceName} – {peak.SensorName}";
-            peaks.Add((peak, status, warning));
+            peaks.Add((peak, status));
             findings.Metrics.Add(Metric(name, peak.DisplayValue, status));
             if (status == DiagnosticResultStatus.Kritisch) findings.Errors.Add($"{name} erreicht {peak.Value:0} °C (kritisch ab {critical:0} °C).");
             else if (status == DiagnosticResultStatus.Warnung) findings.Warnings.Add($"{name} erreicht {peak.Value:0} °C (Warnung ab {warning:0} °C).");
@@ -334,7 +334,7 @@ public sealed partial class AdditionalDiagnosticService
             findings.Metrics.Add(Metric(result.Title, result.StatusText, result.Status));
             findings.Warnings.AddRange(result.Warnings.Select(warning => $"{result.Title}: {warning}"));
             findings.Errors.AddRange(result.Errors.Select(error => $"{result.Title}: {error}"));
-            findings.Recommendations.AddRange(result.Recommendations.Where(item => !findings.Recommendations.Contains(item)));
+            findings.Recommendations.AddRange(result.Recommendations);
             findings.Log.Add(new DiagnosticLogEntry { Timestamp = result.EndTime, Category = result.Title, Message = result.Summary, Status = result.Status });
         }
 
@@ -458,7 +458,7 @@ public sealed partial class AdditionalDiagnosticService
     private static readonly (string[] Phrases, DiagnosticResultStatus Status, string Summary, string? Recommendation)[] SystemCommandOutcomes =
     [
         (["did not find any integrity violations", "keine integritätsverletzungen"], DiagnosticResultStatus.Bestanden, "Es wurden keine Integritätsverletzungen gefunden.", null),
-        (["unable to fix", "konnte einige", "nicht reparieren"], DiagnosticResultStatus.Kritisch, "Beschädigte Systemdateien wurden gefunden und konnten nicht alle repariert werden.", "DISM /Online /Cleanup-Image /RestoreHealth ausführen und danach sfc /scannow wiederholen."),
+        (["unable to fix", "nicht reparieren"], DiagnosticResultStatus.Kritisch, "Beschädigte Systemdateien wurden gefunden und konnten nicht alle repariert werden.", "DISM /Online /Cleanup-Image /RestoreHealth ausführen und danach sfc /scannow wiederholen."),
         (["successfully repaired", "erfolgreich repariert"], DiagnosticResultStatus.Warnung, "Beschädigte Systemdateien wurden gefunden und repariert.", "Den PC neu starten, damit die reparierten Dateien geladen werden."),
         (["no component store corruption detected", "keine komponentenspeicherbeschädigung"], DiagnosticResultStatus.Bestanden, "Im Komponentenspeicher wurde keine Beschädigung erkannt.", null),
         (["cannot be repaired", "kann nicht repariert"], DiagnosticResultStatus.Kritisch, "Der Komponentenspeicher ist beschädigt und nicht reparierbar.", "Eine Windows-Reparaturinstallation (Inplace-Upgrade) in Betracht ziehen."),

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -14,6 +16,14 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+
+        // Apps & features starts the uninstaller unelevated; a machine-wide install is removed by
+        // an elevated copy of it, whose exit code this one passes on.
+        if (HasFlag(e.Args, "--uninstall") && RunElevatedUninstall(e.Args) is { } exitCode)
+        {
+            Shutdown(exitCode);
+            return;
+        }
 
         // This check must come before the plain --uninstall branch, or a silent uninstall would
         // open the uninstall window instead.
@@ -100,6 +110,28 @@ public partial class App : Application
                 Path.Combine(Path.GetTempPath(), "ZenroNia-SilentUninstall.log"),
                 ex.ToString());
             Shutdown(1);
+        }
+    }
+
+    /// <summary>
+    /// Null when no elevation is needed or the user declined it; the uninstall then runs here.
+    /// </summary>
+    private static int? RunElevatedUninstall(IReadOnlyList<string> args)
+    {
+        var target = GetArgumentValue(args, "--target")
+            ?? (HasFlag(args, "--silent") ? InstallerService.GetDefaultMachineInstallPath() : Path.GetDirectoryName(Environment.ProcessPath));
+        if (Environment.IsPrivilegedProcess || target is null || !InstallerService.IsMachineWideInstall(target))
+            return null;
+
+        try
+        {
+            using var elevated = Process.Start(new ProcessStartInfo(Environment.ProcessPath!, args) { UseShellExecute = true, Verb = "runas" });
+            elevated?.WaitForExit();
+            return elevated?.ExitCode ?? 0;
+        }
+        catch (Win32Exception)
+        {
+            return null;
         }
     }
 

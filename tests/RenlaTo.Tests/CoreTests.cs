@@ -91,18 +91,18 @@ public class AlertServiceTests
 public class SensorReadingTests
 {
     [Theory]
-    [InlineData(79, false, MetricStatus.Normal)]
-    [InlineData(80, false, MetricStatus.Warning)]
-    [InlineData(95, false, MetricStatus.Critical)]
-    [InlineData(500, true, MetricStatus.Warning)]
-    [InlineData(300, true, MetricStatus.Critical)]
-    public void StatusFollowsThresholdsAndDirection(double value, bool lowerIsWorse, MetricStatus expected)
+    [InlineData(79, false, "Normal")]
+    [InlineData(80, false, "Warning")]
+    [InlineData(95, false, "Critical")]
+    [InlineData(500, true, "Warning")]
+    [InlineData(300, true, "Critical")]
+    public void StatusFollowsThresholdsAndDirection(double value, bool lowerIsWorse, string expected)
     {
         var reading = lowerIsWorse
             ? new SensorReading { Value = value, WarningThreshold = 500, CriticalThreshold = 300, IsLowerValueWorse = true }
             : new SensorReading { Value = value, WarningThreshold = 80, CriticalThreshold = 95 };
 
-        Assert.Equal(expected, reading.Status);
+        Assert.Equal(expected, reading.Status.ToString());
     }
 
     [Fact]

@@ -20,6 +20,18 @@ public sealed class DriveDiagnosticTests : IDisposable
     }
 
     [Fact]
+    public async Task AFolderThatCannotBeMadeLeavesTheFileTestNotAssessable()
+    {
+        // A file where the test folder belongs makes Directory.CreateDirectory fail.
+        await File.WriteAllTextAsync(Path.Combine(_folder, "RenlaToDriveTest"), "");
+
+        var result = await new DriveDiagnosticService().RunDiagnosticAsync(_folder, null, DriveTestMode.Schnelltest, false, false, null, null, CancellationToken.None);
+
+        Assert.Equal(DriveDiagnosticStatus.NichtBewertbar, result.Status);
+        Assert.Contains(result.WarningReasons, reason => reason.Contains("Testordner"));
+    }
+
+    [Fact]
     public async Task SurfaceScanReadsEveryBlockOfTheRawTarget()
     {
         var device = Path.Combine(_folder, "device.img");

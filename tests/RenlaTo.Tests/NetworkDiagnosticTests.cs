@@ -18,6 +18,7 @@ public sealed class NetworkDiagnosticTests
         Name = "Testadapter",
         Kind = NetworkAdapterKind.Lan,
         IsUp = true,
+        IsPrimary = true,
         PrimaryGateway = "127.0.0.1",
         HealthStatusText = "OK"
     };
@@ -70,6 +71,33 @@ public sealed class NetworkDiagnosticTests
     }
 
     [Fact]
+    public async Task Adapter_off_the_primary_route_gets_no_internet_figures()
+    {
+        using var server = StartServer();
+        NetworkAdapterInfo adapter = new() { Id = "second", Name = "Zweitadapter", IsUp = true, PrimaryGateway = "127.0.0.1", HealthStatusText = "OK" };
+
+        NetworkDiagnosticResult result = await new NetworkDiagnosticService()
+            .RunDiagnosticAsync(adapter, NetworkTestMode.Schnelltest, new Progress<NetworkTestProgress>(), CancellationToken.None);
+
+        Assert.Equal(NetworkDiagnosticStatus.NichtBewertbar, result.Status);
+        Assert.NotNull(result.GatewayAverageMs);
+        Assert.True(result is { InternetAverageMs: null, DnsAverageMs: null, DownloadMbPerSecond: 0, UploadMbPerSecond: 0, RoutingText: "n. v." });
+    }
+
+    [Fact]
+    public async Task Test_server_given_as_an_IP_address_leaves_DNS_not_assessable()
+    {
+        using var server = StartServer("127.0.0.1");
+
+        NetworkDiagnosticResult result = await new NetworkDiagnosticService()
+            .RunDiagnosticAsync(LocalAdapter, NetworkTestMode.Schnelltest, new Progress<NetworkTestProgress>(), CancellationToken.None);
+
+        Assert.Null(result.DnsAverageMs);
+        Assert.Contains(result.LogEntries, entry => entry is { Type: "DNS", Status: NetworkDiagnosticStatus.NichtBewertbar });
+        Assert.True(result.Status == NetworkDiagnosticStatus.Bestanden, string.Join(" ", result.WarningReasons));
+    }
+
+    [Fact]
     public async Task Cancelled_test_returns_Abgebrochen()
     {
         using var server = StartServer();
@@ -84,17 +112,17 @@ public sealed class NetworkDiagnosticTests
     }
 
     [Theory]
-    [InlineData(NetworkInterfaceType.Wireless80211, "Intel(R) Wi-Fi 6 AX201", NetworkAdapterKind.Wlan)]
-    [InlineData(NetworkInterfaceType.Ethernet, "Bluetooth Device (Personal Area Network)", NetworkAdapterKind.Bluetooth)]
-    [InlineData(NetworkInterfaceType.Ethernet, "Realtek USB GbE Family Controller", NetworkAdapterKind.UsbLan)]
-    [InlineData(NetworkInterfaceType.Ethernet, "TAP-Windows Adapter V9", NetworkAdapterKind.Vpn)]
-    [InlineData(NetworkInterfaceType.Ppp, "WAN Miniport (IKEv2)", NetworkAdapterKind.Vpn)]
-    [InlineData(NetworkInterfaceType.Ethernet, "Hyper-V Virtual Ethernet Adapter", NetworkAdapterKind.Virtuell)]
-    [InlineData(NetworkInterfaceType.GigabitEthernet, "Intel(R) Ethernet Connection I219-V", NetworkAdapterKind.Lan)]
-    [InlineData(NetworkInterfaceType.Unknown, "Unbekanntes Gerät", NetworkAdapterKind.Unbekannt)]
-    public void ClassifyAdapter_sorts_by_type_and_description(NetworkInterfaceType type, string description, NetworkAdapterKind expected)
+    [InlineData(NetworkInterfaceType.Wireless80211, "Intel(R) Wi-Fi 6 AX201", "Wlan")]
+    [InlineData(NetworkInterfaceType.Ethernet, "Bluetooth Device (Personal Area Network)", "Bluetooth")]
+    [InlineData(NetworkInterfaceType.Ethernet, "Realtek USB GbE Family Controller", "UsbLan")]
+    [InlineData(NetworkInterfaceType.Ethernet, "TAP-Windows Adapter V9", "Vpn")]
+    [InlineData(NetworkInterfaceType.Ppp, "WAN Miniport (IKEv2)", "Vpn")]
+    [InlineData(NetworkInterfaceType.Ethernet, "Hyper-V Virtual Ethernet Adapter", "Virtuell")]
+    [InlineData(NetworkInterfaceType.GigabitEthernet, "Intel(R) Ethernet Connection I219-V", "Lan")]
+    [InlineData(NetworkInterfaceType.Unknown, "Unbekanntes Gerät", "Unbekannt")]
+    public void ClassifyAdapter_sorts_by_type_and_description(NetworkInterfaceType type, string description, string expected)
     {
-        Assert.Equal(expected, NetworkDiagnosticService.ClassifyAdapter(type, "Adapter", description));
+        Assert.Equal(expected, NetworkDiagnosticService.ClassifyAdapter(type, "Adapter", description).ToString());
     }
 
     [Theory]
@@ -109,9 +137,9 @@ public sealed class NetworkDiagnosticTests
         Assert.Equal(expected, NetworkDiagnosticService.DetermineHealthStatus(isUp, parsed, hasGateway));
     }
 
-    private static VendorServerHost StartServer()
+    private static VendorServerHost StartServer(string hostName = "localhost")
     {
-        VendorServerHost host = new($"http://localhost:{FreePort()}/");
+        VendorServerHost host = new($"http://{hostName}:{FreePort()}/");
         Environment.SetEnvironmentVariable("RENLATO_NETWORK_TEST_SERVER", host.BaseUrl);
         return host;
     }

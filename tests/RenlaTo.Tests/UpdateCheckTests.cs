@@ -16,7 +16,8 @@ public class UpdateCheckTests
         File.WriteAllText(releasesFile, JsonSerializer.Serialize(releases));
         Environment.SetEnvironmentVariable("VENDORSERVER_RELEASES", releasesFile);
         using var server = new VendorServerHost($"http://127.0.0.1:{FreePort()}/");
-        Environment.SetEnvironmentVariable("RENLATO_UPDATE_SERVER", server.BaseUrl);
+        // Host and port without a scheme: the app takes it as http://.
+        Environment.SetEnvironmentVariable("RENLATO_UPDATE_SERVER", new Uri(server.BaseUrl).Authority);
         return await UpdateCheckService.CheckForUpdatesAsync();
     }
 

@@ -79,6 +79,23 @@ public sealed class InstallerService
         }
     }
 
+    /// <summary>
+    /// True when the manifest in the folder says the install is machine-wide (Program Files, HKLM,
+    /// all-users Start menu), which only an elevated process can remove.
+    /// </summary>
+    public static bool IsMachineWideInstall(string installPath)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(installPath, InfoFileName)));
+            return document.RootElement.GetProperty("machine_wide").GetBoolean();
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
     public static void StartInstalledApplication(string executablePath)
     {
         try

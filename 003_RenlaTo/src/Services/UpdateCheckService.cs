@@ -20,8 +20,7 @@ public static class UpdateCheckService
     /// </summary>
     public static async Task<UpdateCheckResult?> CheckForUpdatesAsync()
     {
-        var server = Environment.GetEnvironmentVariable("RENLATO_UPDATE_SERVER");
-        var url = $"{(string.IsNullOrWhiteSpace(server) ? DefaultServer : server.Trim().TrimEnd('/'))}{UpdatePath}?version={Uri.EscapeDataString(SupportDiagnosticService.VersionText)}";
+        var url = $"{ServerSettings.BaseUrl("RENLATO_UPDATE_SERVER", DefaultServer)}{UpdatePath}?version={Uri.EscapeDataString(SupportDiagnosticService.VersionText)}";
         try
         {
             using var response = await Http.GetAsync(url);

@@ -829,8 +829,11 @@ namespace RenlaTo.ViewModels
             try
             {
                 // The lookup is capped at 1500 ms; a timeout, an exception or an empty address
-                // list all show "n. v." and add a 0 sample.
-                IPAddress[] addresses = await Dns.GetHostAddressesAsync(NetworkDiagnosticService.LiveDnsName).WaitAsync(TimeSpan.FromMilliseconds(1500)).ConfigureAwait(true);
+                // list all show "n. v." and add a 0 sample, and so does a test target that is an
+                // IP address, which leaves no name to look up.
+                IPAddress[] addresses = NetworkDiagnosticService.LiveDnsName is { } name
+                    ? await Dns.GetHostAddressesAsync(name).WaitAsync(TimeSpan.FromMilliseconds(1500)).ConfigureAwait(true)
+                    : [];
                 stopwatch.Stop();
                 if (addresses.Length != 0)
                 {

@@ -346,6 +346,7 @@ public partial class GpuDiagnosticWindow : Window
         {
             _scene = Scene.None;
             Volatile.Write(ref _performanceRate, 0);
+            _bestPerformanceRate = 0;
         }
 
         var frames = _frameCount - startFrames;
@@ -386,7 +387,7 @@ public partial class GpuDiagnosticWindow : Window
             if (_device is null)
             {
                 _device = SelectDevice(_lastTelemetry.GpuName);
-                AddLog(type, $"Rechengerät für die {type}-Prüfung: {_device.Name}.", GpuDiagnosticStatus.Info);
+                AddLog("Gerät", $"Rechengerät der GPU-Prüfungen: {_device.Name}.", GpuDiagnosticStatus.Info);
             }
 
             var device = _device;

@@ -34,13 +34,20 @@ public partial class SurfaceScanWindow : Window
 
     public void ApplyProgress(SurfaceScanProgress progress)
     {
-        if (progress.IsInitialized && _blocks.Count != progress.BlockCount)
+        if (progress.IsInitialized)
         {
+            // A new scan, also in a reused window, starts with fresh cells in the running state.
             _blocks.Clear();
             for (var index = 0; index < progress.BlockCount; index++)
             {
                 _blocks.Add(new BlockCell(index));
             }
+
+            _isCompleted = false;
+            CancelButton.Content = "Abbrechen";
+            CancelButton.IsEnabled = true;
+            MessageText.Text = "Oberflächenprüfung wird vorbereitet.";
+            MessageText.Foreground = (Brush)new BrushConverter().ConvertFromString("#A8B9D8")!;
         }
 
         if (progress.BlockIndex >= 0 && progress.BlockIndex < _blocks.Count)

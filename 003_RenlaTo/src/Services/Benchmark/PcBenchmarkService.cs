@@ -26,8 +26,8 @@ namespace RenlaTo.Services.Benchmark;
 /// </summary>
 public sealed class PcBenchmarkService
 {
-    private static string SubmitUrl => (Environment.GetEnvironmentVariable("RENLATO_RANKING_SERVER") ?? "https://ranking-server.example").TrimEnd('/') + "/api/zalberio/submit.php";
-    private static string PublicNameUrl => (Environment.GetEnvironmentVariable("RENLATO_RANKING_SERVER") ?? "https://ranking-server.example").TrimEnd('/') + "/api/zalberio/public-name.php";
+    private static string SubmitUrl => ServerSettings.BaseUrl("RENLATO_RANKING_SERVER", "https://ranking-server.example") + "/api/zalberio/submit.php";
+    private static string PublicNameUrl => ServerSettings.BaseUrl("RENLATO_RANKING_SERVER", "https://ranking-server.example") + "/api/zalberio/public-name.php";
 
     private readonly IHardwareDetectionService _hardware;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };

@@ -184,12 +184,14 @@ public sealed class WindowsHardwareDetectionService : IHardwareDetectionService
         {
             var name = Text(gpu, "Name");
             // AdapterRAM is 32 bits wide and stops at 4 GB; the driver's registry entry has the full size.
-            var vramBytes = ReadDedicatedVideoMemory(name) is > 0 and var registryBytes ? registryBytes : Number(gpu, "AdapterRAM");
+            var (registryBytes, bios) = ReadAdapterRegistryInfo(name);
+            var vramBytes = registryBytes > 0 ? registryBytes : Number(gpu, "AdapterRAM");
             var device = CreateDevice($"gpu-{devices.Count}", HardwareDeviceType.Gpu, name, HardwareIdentityNormalizer.NormalizeManufacturer(Text(gpu, "AdapterCompatibility")), name,
                 ("Videoprozessor", Text(gpu, "VideoProcessor")),
                 ("VRAM", FormatBytes(vramBytes)),
                 ("Treiber", Text(gpu, "DriverVersion")),
                 ("Treiberdatum", FormatWmiDate(Text(gpu, "DriverDate"))),
+                ("BIOS", bios),
                 ("Farbtiefe", WithUnit(Number(gpu, "CurrentBitsPerPixel"), "Bit")),
                 ("Bildwiederholrate", WithUnit(Number(gpu, "CurrentRefreshRate"), "Hz")),
                 ("Status", Text(gpu, "Status")),
@@ -205,7 +207,10 @@ public sealed class WindowsHardwareDetectionService : IHardwareDetectionService
         return devices;
     }
 
-    private static long ReadDedicatedVideoMemory(string adapterName)
+    /// <summary>
+    /// The full VRAM size and the video BIOS from the adapter's driver key; 0 and empty when unknown.
+    /// </summary>
+    private static (long MemoryBytes, string Bios) ReadAdapterRegistryInfo(string adapterName)
     {
         try
         {
@@ -219,7 +224,14 @@ public sealed class WindowsHardwareDetectionService : IHardwareDetectionService
                         && description.Equals(adapterName, StringComparison.OrdinalIgnoreCase)
                         && adapterKey.GetValue("HardwareInformation.qwMemorySize") is long bytes)
                     {
-                        return bytes;
+                        // Drivers write BiosString as text or as UTF-16 bytes.
+                        var bios = adapterKey.GetValue("HardwareInformation.BiosString") switch
+                        {
+                            string text => text,
+                            byte[] data => System.Text.Encoding.Unicode.GetString(data),
+                            _ => string.Empty
+                        };
+                        return (bytes, bios.TrimEnd('\0').Trim());
                     }
                 }
                 catch (Exception)
@@ -232,7 +244,7 @@ public sealed class WindowsHardwareDetectionService : IHardwareDetectionService
         {
         }
 
-        return 0;
+        return (0, string.Empty);
     }
 
     private static List<HardwareDevice> DetectStorage()

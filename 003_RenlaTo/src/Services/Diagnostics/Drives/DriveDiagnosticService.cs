@@ -250,20 +250,31 @@ public sealed class DriveDiagnosticService
             {
                 DriveTestMode.Schnelltest => 256L << 20,
                 DriveTestMode.Standardtest => 1L << 30,
-                _ => 4L << 30
+                // One chunk under 4 GiB: FAT32's largest file is 4 GiB less one byte.
+                _ => (4L << 30) - ChunkSize
             };
             var randomDuration = TimeSpan.FromSeconds(mode switch { DriveTestMode.Schnelltest => 2, DriveTestMode.Standardtest => 5, _ => 15 });
-            // The test file takes at most a quarter of the free space, in whole chunks.
-            size = Math.Min(size, new DriveInfo(directory).AvailableFreeSpace / 4) / ChunkSize * ChunkSize;
-            if (size < 4L * ChunkSize)
+            var folder = Path.Combine(directory, "RenlaToDriveTest");
+            try
             {
-                Warn("Dateitest", "Zu wenig freier Speicher für die Testdatei: Dateitests entfallen.", DriveDiagnosticStatus.NichtBewertbar);
+                // The test file takes at most a quarter of the free space, in whole chunks.
+                size = Math.Min(size, new DriveInfo(directory).AvailableFreeSpace / 4) / ChunkSize * ChunkSize;
+                if (size < 4L * ChunkSize)
+                {
+                    Warn("Dateitest", "Zu wenig freier Speicher für die Testdatei: Dateitests entfallen.", DriveDiagnosticStatus.NichtBewertbar);
+                    _incomplete = true;
+                    return;
+                }
+
+                Directory.CreateDirectory(folder);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                Warn("Dateitest", $"Der Testordner konnte nicht angelegt werden: {exception.Message}", DriveDiagnosticStatus.NichtBewertbar);
                 _incomplete = true;
                 return;
             }
 
-            var folder = Path.Combine(directory, "RenlaToDriveTest");
-            Directory.CreateDirectory(folder);
             var path = Path.Combine(folder, $"drive-test-{Guid.NewGuid():N}.bin");
             using var buffer = new AlignedBuffer(ChunkSize);
             var expected = new byte[ChunkSize];

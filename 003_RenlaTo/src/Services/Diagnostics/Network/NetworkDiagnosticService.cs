@@ -45,6 +45,7 @@ public enum NetworkTestMode
 /// route check and the Wi-Fi data Windows reports. It changes no settings and scans no ports.
 /// The outside targets come from RENLATO_NETWORK_TEST_SERVER (base URL of the test server; its host
 /// is then also the ping and DNS target); unset, the vendor's test server and public targets are used.
+/// Pings, DNS and HTTP take the primary route, so only the primary adapter gets internet figures.
 /// </summary>
 public sealed class NetworkDiagnosticService
 {
@@ -62,7 +63,7 @@ public sealed class NetworkDiagnosticService
 
     /// <summary>The first ping and DNS targets, which the live monitor probes as well.</summary>
     internal static string LivePingTarget => TestTargets.Resolve().LatencyTargets[0];
-    internal static string LiveDnsName => TestTargets.Resolve().DnsNames[0];
+    internal static string? LiveDnsName => TestTargets.Resolve().DnsNames.FirstOrDefault();
 
     /// <summary>
     /// Lists every adapter except loopback and tunnel pseudo-interfaces. Never throws: an unreadable
@@ -209,31 +210,38 @@ public sealed class NetworkDiagnosticService
             run.AddLog("Gateway", "Kein IPv4-Gateway: Gateway-Ping entfällt.", NetworkDiagnosticStatus.NichtBewertbar);
         }
 
-        await MeasureDnsAsync(run, targets.DnsNames, plan.DnsLookups, token).ConfigureAwait(false);
-
-        for (int index = 0; index < targets.LatencyTargets.Count; index++)
+        if (adapter.IsPrimary)
         {
-            string target = targets.LatencyTargets[index];
-            double start = 30 + 15d * index / targets.LatencyTargets.Count;
-            List<double?> samples = new();
-            await PingSeriesAsync(run, samples, target, plan.InternetPings, "Internet-Latenz", start, start + 15d / targets.LatencyTargets.Count, token).ConfigureAwait(false);
-            run.InternetSamples.AddRange(samples);
-            run.AddLog("Internet", $"{target}: Ø {FormatMs(Average(samples))} ({samples.Count(sample => sample.HasValue)}/{samples.Count} Antworten).", SampleStatus(samples));
-        }
+            await MeasureDnsAsync(run, targets.DnsNames, plan.DnsLookups, token).ConfigureAwait(false);
 
-        // The latency under load is sampled while the download runs.
-        using (CancellationTokenSource loadCancellation = CancellationTokenSource.CreateLinkedTokenSource(token))
+            for (int index = 0; index < targets.LatencyTargets.Count; index++)
+            {
+                string target = targets.LatencyTargets[index];
+                double start = 30 + 15d * index / targets.LatencyTargets.Count;
+                List<double?> samples = new();
+                await PingSeriesAsync(run, samples, target, plan.InternetPings, "Internet-Latenz", start, start + 15d / targets.LatencyTargets.Count, token).ConfigureAwait(false);
+                run.InternetSamples.AddRange(samples);
+                run.AddLog("Internet", $"{target}: Ø {FormatMs(Average(samples))} ({samples.Count(sample => sample.HasValue)}/{samples.Count} Antworten).", SampleStatus(samples));
+            }
+
+            // The latency under load is sampled while the download runs.
+            using (CancellationTokenSource loadCancellation = CancellationTokenSource.CreateLinkedTokenSource(token))
+            {
+                Task<List<double>> loadedLatency = PingWhileLoadedAsync(targets.LatencyTargets[0], loadCancellation.Token);
+                await DownloadAsync(run, targets.DownloadUrl(plan.DownloadBytes), plan.DownloadBytes, plan.TransferLimit, token).ConfigureAwait(false);
+                loadCancellation.Cancel();
+                List<double> loadedSamples = await loadedLatency.ConfigureAwait(false);
+                token.ThrowIfCancellationRequested();
+                EvaluateBufferbloat(run, loadedSamples);
+            }
+
+            await UploadAsync(run, targets.UploadUrl, plan.UploadBytes, plan.TransferLimit, token).ConfigureAwait(false);
+            await TraceRouteAsync(run, targets.LatencyTargets[0], plan.MaxHops, token).ConfigureAwait(false);
+        }
+        else
         {
-            Task<List<double>> loadedLatency = PingWhileLoadedAsync(targets.LatencyTargets[0], loadCancellation.Token);
-            await DownloadAsync(run, targets.DownloadUrl(plan.DownloadBytes), plan.DownloadBytes, plan.TransferLimit, token).ConfigureAwait(false);
-            loadCancellation.Cancel();
-            List<double> loadedSamples = await loadedLatency.ConfigureAwait(false);
-            token.ThrowIfCancellationRequested();
-            EvaluateBufferbloat(run, loadedSamples);
+            run.AddLog("Internet", $"{adapter.Name} trägt nicht die primäre Route: DNS, Internet-Latenz, Download, Upload und Routing wären die der primären Route und sind nicht bewertbar.", NetworkDiagnosticStatus.NichtBewertbar);
         }
-
-        await UploadAsync(run, targets.UploadUrl, plan.UploadBytes, plan.TransferLimit, token).ConfigureAwait(false);
-        await TraceRouteAsync(run, targets.LatencyTargets[0], plan.MaxHops, token).ConfigureAwait(false);
 
         run.Report("WLAN-Qualität", adapter.IsWireless ? "Funkdaten werden von Windows abgefragt." : "Kein WLAN-Adapter.", 94);
         if (adapter.IsWireless)
@@ -277,6 +285,12 @@ public sealed class NetworkDiagnosticService
 
     private static async Task MeasureDnsAsync(TestRun run, IReadOnlyList<string> names, int lookups, CancellationToken token)
     {
+        if (names.Count == 0)
+        {
+            run.AddLog("DNS", "Das Testziel ist eine IP-Adresse: keine DNS-Messung, nicht bewertbar.", NetworkDiagnosticStatus.NichtBewertbar);
+            return;
+        }
+
         int total = names.Count * lookups;
         int done = 0;
         foreach (string name in names)
@@ -394,7 +408,10 @@ public sealed class NetworkDiagnosticService
             rating == "Hoch" ? NetworkDiagnosticStatus.Warnung : NetworkDiagnosticStatus.Bestanden);
     }
 
-    /// <summary>Sends generated bytes; the server's reply names how many arrived, and only those count.</summary>
+    /// <summary>
+    /// Sends generated bytes; the server's reply names how many arrived, and only those count. When
+    /// the time limit ends the transfer, the bytes sent so far count, as in the download.
+    /// </summary>
     private static async Task UploadAsync(TestRun run, Uri url, long bytes, TimeSpan limit, CancellationToken token)
     {
         run.Report("Upload", $"{bytes / BytesPerMegabyte:0} MB an {url.Host}", 65);
@@ -402,28 +419,30 @@ public sealed class NetworkDiagnosticService
         Random.Shared.NextBytes(payload);
         using CancellationTokenSource timeLimit = CancellationTokenSource.CreateLinkedTokenSource(token);
         timeLimit.CancelAfter(limit);
+        PayloadStream sent = new(payload);
+        using StreamContent content = new(sent);
+        content.Headers.ContentType = new("application/octet-stream");
         Stopwatch stopwatch = Stopwatch.StartNew();
+        long received;
         try
         {
-            using ByteArrayContent content = new(payload);
-            content.Headers.ContentType = new("application/octet-stream");
             using HttpResponseMessage response = await Http.PostAsync(url, content, timeLimit.Token).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             string reply = await response.Content.ReadAsStringAsync(timeLimit.Token).ConfigureAwait(false);
             stopwatch.Stop();
             using JsonDocument document = JsonDocument.Parse(reply);
-            long received = document.RootElement.GetProperty("received_bytes").GetInt64();
+            received = document.RootElement.GetProperty("received_bytes").GetInt64();
             if (received != bytes)
             {
                 run.UploadStatusText = $"Upload unvollständig: {received} von {bytes} Bytes angekommen";
                 run.AddLog("Upload", run.UploadStatusText + ".", NetworkDiagnosticStatus.Warnung);
                 return;
             }
-
-            run.UploadMbPerSecond = received / BytesPerMegabyte / Math.Max(0.001, stopwatch.Elapsed.TotalSeconds);
-            run.UploadStatusText = $"{run.UploadMbPerSecond:0.#} MB/s";
-            run.Report("Upload", $"{received / BytesPerMegabyte:0.#} MB in {stopwatch.Elapsed.TotalSeconds:0.##} s", 80, upload: run.UploadMbPerSecond);
-            run.AddLog("Upload", $"{received / BytesPerMegabyte:0.#} MB in {stopwatch.Elapsed.TotalSeconds:0.##} s: {run.UploadMbPerSecond:0.#} MB/s.", NetworkDiagnosticStatus.Bestanden);
+        }
+        catch (OperationCanceledException) when (!token.IsCancellationRequested && sent.Position > 0)
+        {
+            received = sent.Position;
+            run.AddLog("Upload", $"Zeitlimit von {limit.TotalSeconds:0} s erreicht; gemessen wird die bis dahin gesendete Menge.", NetworkDiagnosticStatus.Info);
         }
         catch (Exception exception) when (!token.IsCancellationRequested)
         {
@@ -431,8 +450,20 @@ public sealed class NetworkDiagnosticService
                 ? $"Upload-Test nach {limit.TotalSeconds:0} s abgebrochen (Zeitlimit)"
                 : $"Upload-Test fehlgeschlagen: {exception.Message}";
             run.AddLog("Upload", run.UploadStatusText + ".", NetworkDiagnosticStatus.Warnung);
+            return;
         }
+
+        run.UploadMbPerSecond = received / BytesPerMegabyte / Math.Max(0.001, stopwatch.Elapsed.TotalSeconds);
+        run.UploadStatusText = $"{run.UploadMbPerSecond:0.#} MB/s";
+        run.Report("Upload", $"{received / BytesPerMegabyte:0.#} MB in {stopwatch.Elapsed.TotalSeconds:0.##} s", 80, upload: run.UploadMbPerSecond);
+        run.AddLog("Upload", $"{received / BytesPerMegabyte:0.#} MB in {stopwatch.Elapsed.TotalSeconds:0.##} s: {run.UploadMbPerSecond:0.#} MB/s.", NetworkDiagnosticStatus.Bestanden);
     }
+
+    /// <summary>
+    /// The upload payload. A MemoryStream subclass is copied in chunks through Read (a plain
+    /// MemoryStream hands its whole buffer over at once), so Position is what has been sent.
+    /// </summary>
+    private sealed class PayloadStream(byte[] payload) : MemoryStream(payload, writable: false);
 
     /// <summary>Pings with rising TTL; each hop that lets the TTL expire names itself. No ports are touched.</summary>
     private static async Task TraceRouteAsync(TestRun run, string target, int maxHops, CancellationToken token)
@@ -546,16 +577,14 @@ public sealed class NetworkDiagnosticService
 
         if (run.GatewaySamples.Count > 0 && gateway is null)
             Add($"Das Gateway {run.Adapter.PrimaryGateway} antwortet nicht.", true);
-        if (internet is null && run.DownloadMbPerSecond <= 0)
+        if (run.Adapter.IsPrimary && internet is null && run.DownloadMbPerSecond <= 0)
             Add("Kein Internetziel erreichbar.", true);
         if (loss >= 10)
             Add($"Hoher Paketverlust: {loss:0.#} %.", true);
         else if (loss > 0)
             Add($"Paketverlust: {loss:0.#} %.");
-        if (dns is null)
-            Add("Die DNS-Auflösung ist fehlgeschlagen.", true);
-        else if (run.DnsFailures > 0)
-            Add($"{run.DnsFailures} DNS-Anfrage(n) ohne Antwort.");
+        if (run.DnsFailures > 0)
+            Add(dns is null ? "Die DNS-Auflösung ist fehlgeschlagen." : $"{run.DnsFailures} DNS-Anfrage(n) ohne Antwort.", dns is null);
         if (gateway > 50)
             Add($"Hohe Gateway-Latenz: {gateway:0.#} ms.");
         if (internet > 150)
@@ -566,14 +595,15 @@ public sealed class NetworkDiagnosticService
             Add($"Langsame DNS-Auflösung: {dns:0.#} ms.");
         if (run.DownloadError is not null)
             Add($"Download-Test fehlgeschlagen: {run.DownloadError}.");
-        if (run.UploadMbPerSecond <= 0)
+        if (run.UploadMbPerSecond <= 0 && run.UploadAttempted)
             Add($"{run.UploadStatusText}.");
         if (run.BufferbloatText.StartsWith("Hoch", StringComparison.Ordinal))
             Add($"Starker Latenzanstieg unter Last: {run.BufferbloatText}.");
         if (run.WifiSignalPercent < 40)
             Add($"Schwaches WLAN-Signal: {run.WifiSignalPercent} %.");
 
-        return critical ? NetworkDiagnosticStatus.Kritisch : reasons.Count > 0 ? NetworkDiagnosticStatus.Warnung : NetworkDiagnosticStatus.Bestanden;
+        return critical ? NetworkDiagnosticStatus.Kritisch : reasons.Count > 0 ? NetworkDiagnosticStatus.Warnung
+            : run.Adapter.IsPrimary ? NetworkDiagnosticStatus.Bestanden : NetworkDiagnosticStatus.NichtBewertbar;
     }
 
     private static string BuildSummary(TestRun run, List<string> reasons)
@@ -737,9 +767,9 @@ public sealed class NetworkDiagnosticService
 
         public static TestTargets Resolve()
         {
-            string? configured = Environment.GetEnvironmentVariable(TestServerVariable)?.Trim();
-            return Uri.TryCreate(configured, UriKind.Absolute, out Uri? server) && server.Scheme is "http" or "https"
-                ? new([server.DnsSafeHost], [server.DnsSafeHost], server.GetLeftPart(UriPartial.Authority))
+            // A literal address is no name to look up: it leaves no DNS target.
+            return Uri.TryCreate(ServerSettings.BaseUrl(TestServerVariable, string.Empty), UriKind.Absolute, out Uri? server) && server.Scheme is "http" or "https"
+                ? new([server.DnsSafeHost], server.HostNameType == UriHostNameType.Dns ? [server.DnsSafeHost] : [], server.GetLeftPart(UriPartial.Authority))
                 : new(DefaultLatencyTargets, DefaultDnsNames, DefaultTestServer);
         }
     }

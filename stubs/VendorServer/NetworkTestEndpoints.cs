@@ -8,18 +8,16 @@ namespace VendorServer;
 
 internal static class NetworkTestEndpoints
 {
-    private const long MaximumDownloadBytes = 1L << 30;
-
     public static void Map(VendorServerHost host)
     {
         host.Map("/api/zalberio/network-test/download.php", DownloadAsync);
         host.Map("/api/zalberio/network-test/upload.php", UploadAsync);
     }
 
-    /// <summary>GET ?bytes=N: N random bytes (at most 1 GiB).</summary>
+    /// <summary>GET ?bytes=N: N random bytes.</summary>
     private static async Task DownloadAsync(HttpListenerContext context)
     {
-        if (!long.TryParse(context.Request.QueryString["bytes"], out long bytes) || bytes <= 0 || bytes > MaximumDownloadBytes)
+        if (!long.TryParse(context.Request.QueryString["bytes"], out long bytes) || bytes <= 0)
         {
             context.Response.StatusCode = 400;
             return;
@@ -40,12 +38,6 @@ internal static class NetworkTestEndpoints
     /// <summary>POST: consumes the body and answers {"received_bytes": N}.</summary>
     private static async Task UploadAsync(HttpListenerContext context)
     {
-        if (context.Request.HttpMethod != "POST")
-        {
-            context.Response.StatusCode = 405;
-            return;
-        }
-
         long received = 0;
         byte[] buffer = new byte[64 * 1024];
         int read;

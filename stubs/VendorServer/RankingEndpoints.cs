@@ -78,7 +78,6 @@ internal static class RankingEndpoints
                 ["success"] = true,
                 ["is_complete"] = true,
                 ["overall_score"] = overall,
-                ["rank"] = rank,
                 ["benchmark_id"] = entry.BenchmarkId,
                 ["ranking_url"] = $"{host.BaseUrl}/zalberio-ranking/?benchmark={entry.BenchmarkId}&rank={rank}"
             });

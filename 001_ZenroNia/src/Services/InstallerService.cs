@@ -6,7 +6,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
 using System.Text.Json;
 using Microsoft.Win32;
 using ZenroNia.Localization;
@@ -151,14 +150,10 @@ public sealed class InstallerService
         progress.Report(new InstallProgress(80, T("ProgressWriteInfo")));
         var shortcuts = OperatingSystem.IsWindows() ? GetShortcutPaths(options) : [];
         var manifest = new InstallManifest(
-            ProductName,
-            MainWindow.DisplayVersion,
             language,
             DateTimeOffset.UtcNow.ToString("O"),
             options.LegalVersion,
             options.MachineWide,
-            ExecutableName,
-            UninstallerName,
             files,
             shortcuts);
         File.WriteAllText(Path.Combine(root, InfoFileName), JsonSerializer.Serialize(manifest, ManifestJsonOptions));
@@ -368,7 +363,6 @@ public sealed class InstallerService
         return shortcuts;
     }
 
-    [SupportedOSPlatform("windows")]
     private static void CreateShortcut(string shortcutPath, string executablePath, string language)
     {
         var shellType = Type.GetTypeFromProgID("WScript.Shell")
@@ -396,14 +390,12 @@ public sealed class InstallerService
         }
     }
 
-    [SupportedOSPlatform("windows")]
     private static RegistryKey OpenHive(bool machineWide) => machineWide ? Registry.LocalMachine : Registry.CurrentUser;
 
     /// <summary>
     /// The "Apps &amp; features" entry: its uninstall command opens the uninstall window, the quiet
     /// one runs the silent uninstall.
     /// </summary>
-    [SupportedOSPlatform("windows")]
     private static void WriteUninstallEntry(string root, string executablePath, string uninstallerPath, string language, bool machineWide)
     {
         using var key = OpenHive(machineWide).CreateSubKey(UninstallKeyPath);
@@ -422,7 +414,6 @@ public sealed class InstallerService
     /// <summary>
     /// With the folder already gone, an entry still pointing at it is removed from either hive.
     /// </summary>
-    [SupportedOSPlatform("windows")]
     private static void RemoveLeftoverUninstallEntry(string root)
     {
         foreach (var hive in new[] { Registry.CurrentUser, Registry.LocalMachine })
@@ -440,14 +431,10 @@ public sealed class InstallerService
     /// Serialized in snake case: "language" and "installed_at" are the fields RenlaTo reads.
     /// </summary>
     private sealed record InstallManifest(
-        string Product,
-        string Version,
         string Language,
         string InstalledAt,
         string LegalVersion,
         bool MachineWide,
-        string Executable,
-        string Uninstaller,
         List<string> Files,
         List<string> Shortcuts);
 }

@@ -21,13 +21,6 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
 {
     private void RaiseCommandStates()
     {
-        _openCpuTestsCommand.RaiseCanExecuteChanged();
-        _openRamTestCommand.RaiseCanExecuteChanged();
-        _openMainboardDiagnosticCommand.RaiseCanExecuteChanged();
-        _openGpuDiagnosticCommand.RaiseCanExecuteChanged();
-        _openDriveDiagnosticCommand.RaiseCanExecuteChanged();
-        _openNetworkDiagnosticCommand.RaiseCanExecuteChanged();
-        _openAdditionalDiagnosticCommand.RaiseCanExecuteChanged();
         _backToOverviewCommand.RaiseCanExecuteChanged();
         _startCpuTestCommand.RaiseCanExecuteChanged();
         _startAllCpuTestsCommand.RaiseCanExecuteChanged();
@@ -356,10 +349,6 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
         OnPropertyChanged(nameof(StressStatusText));
         OnPropertyChanged(nameof(MainboardDurationDisplayText));
         OnPropertyChanged(nameof(MainboardRemainingTimeDisplayText));
-        if (!IsStressTestRunning && !_isCpuSuiteRunning)
-        {
-            RebuildCpuStressTests();
-        }
     }
 
     private void OnDriveDiagnosticsPropertyChanged(object? sender, PropertyChangedEventArgs e)

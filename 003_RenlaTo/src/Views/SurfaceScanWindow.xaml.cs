@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using RenlaTo.Helpers;
 using RenlaTo.Services.Diagnostics.Drives;
+using RenlaTo.Services.Diagnostics.Memory;
 
 namespace RenlaTo.Views;
 
@@ -102,7 +103,7 @@ public partial class SurfaceScanWindow : Window
         MessageText.Text = "Abbruch angefordert …";
     }
 
-    private static string FormatBytes(long bytes) => DriveDiagnosticService.FormatBytes(bytes);
+    private static string FormatBytes(long bytes) => RamStabilityTestService.FormatBytes(bytes);
 
     /// <summary>
     /// One cell of the block map, coloured by its status in the palette of the RAM test blocks.

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
 using RenlaTo.Services.Benchmark;
+using RenlaTo.Services.Diagnostics.Memory;
 
 namespace RenlaTo.Services.Diagnostics.Drives;
 
@@ -131,19 +132,7 @@ public sealed class DriveDiagnosticService
         return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
     }
 
-    internal static string FormatBytes(long bytes)
-    {
-        string[] units = ["B", "KB", "MB", "GB", "TB", "PB"];
-        double value = Math.Max(0, bytes);
-        var unit = 0;
-        while (value >= 1024 && unit < units.Length - 1)
-        {
-            value /= 1024;
-            unit++;
-        }
-
-        return $"{value:0.#} {units[unit]}";
-    }
+    private static string FormatBytes(long bytes) => RamStabilityTestService.FormatBytes(bytes);
 
     /// <summary>
     /// Sector-aligned native memory, as unbuffered I/O requires.

@@ -25,15 +25,7 @@ public sealed class NetworkDiagnosticLogEntry
     public string Message { get; }
     public NetworkDiagnosticStatus Status { get; }
     public string TimeText => Timestamp.ToString("HH:mm:ss");
-    public string AccentBrush => Status switch
-    {
-        NetworkDiagnosticStatus.Bestanden => "#25E0A5",
-        NetworkDiagnosticStatus.Warnung => "#FFBD45",
-        NetworkDiagnosticStatus.Kritisch => "#FF4D78",
-        NetworkDiagnosticStatus.Abgebrochen => "#FFBD45",
-        NetworkDiagnosticStatus.NichtBewertbar => "#A8B9D8",
-        _ => "#17D8FF"
-    };
+    public string AccentBrush => new NetworkDiagnosticResult { Status = Status }.StatusBrush;
 }
 
 /// <summary>

@@ -15,52 +15,42 @@ namespace RenlaTo.Services.Diagnostics.Additional;
 /// </summary>
 public sealed partial class AdditionalDiagnosticService
 {
-    private AreaFindings CollectAudio(AdditionalTestMode mode, AdditionalDiagnosticDevice? device, IProgress<AdditionalDiagnosticProgress>? progress, bool isScan, CancellationToken token)
+    private AreaFindings CollectAudio(AdditionalTestMode mode, IProgress<AdditionalDiagnosticProgress>? progress, CancellationToken token)
     {
         var snapshot = _audioDiagnosticService.GetSnapshot();
         var findings = new AreaFindings { Notice = snapshot.ErrorMessage };
         var endpoints = snapshot.Devices;
-        // Only an audio endpoint narrows the run; anything else (no selection, a device of another
-        // area) tests all endpoints.
-        var selected = endpoints.Where(endpoint => device is not null && (endpoint.Id == device.TechnicalId || endpoint.Name == device.Name)).ToList();
-        var tested = selected.Count > 0 ? selected : endpoints.ToList();
         var duration = TimeSpan.FromSeconds(mode switch { AdditionalTestMode.Schnelltest => 1, AdditionalTestMode.Intensivtest => 4, _ => 2 });
-        for (var index = 0; index < tested.Count; index++)
+        for (var index = 0; index < endpoints.Count; index++)
         {
-            var endpoint = tested[index];
-            var status = endpoint.IsActive ? DiagnosticResultStatus.Bestanden : DiagnosticResultStatus.Warnung;
+            var endpoint = endpoints[index];
             var levelText = endpoint.LevelText;
-            if (!isScan)
+            token.ThrowIfCancellationRequested();
+            Report(progress, 5 + 90d * index / endpoints.Count, endpoint.FlowText, $"{endpoint.Name} wird geprüft.");
+            var problems = new List<string>();
+            if (!endpoint.IsActive) problems.Add($"meldet den Status „{endpoint.DeviceStateText}“");
+            else
             {
-                token.ThrowIfCancellationRequested();
-                Report(progress, 5 + 90d * index / tested.Count, endpoint.FlowText, $"{endpoint.Name} wird geprüft.");
-                var problems = new List<string>();
-                if (!endpoint.IsActive) problems.Add($"meldet den Status „{endpoint.DeviceStateText}“");
-                else
+                if (endpoint.SampleRate <= 0) problems.Add("liefert kein lesbares Mixformat (Treiber prüfen)");
+                try
                 {
-                    if (endpoint.SampleRate <= 0) problems.Add("liefert kein lesbares Mixformat (Treiber prüfen)");
-                    try
-                    {
-                        var (peak, isMuted, volume) = _audioDiagnosticService.MeasureEndpoint(endpoint.Id, duration, token);
-                        levelText = peak <= 0.000001 ? "kein Signal" : $"{20 * Math.Log10(peak):0.0} dB";
-                        if (isMuted) problems.Add("ist stummgeschaltet");
-                        else if (volume < 0.05) problems.Add($"steht auf {volume:P0} Lautstärke");
-                        else if (peak < 0.0005) problems.Add(endpoint.Flow == AudioDeviceFlow.Playback ? "gibt den Testton nicht messbar aus" : "liefert kein Eingangssignal (Mikrofon getrennt, stumm oder durch den Datenschutz blockiert)");
-                        else if (endpoint.Flow != AudioDeviceFlow.Playback && peak >= 0.99) problems.Add("ist übersteuert");
-                    }
-                    catch (Exception ex) when (ex is not OperationCanceledException)
-                    {
-                        problems.Add($"konnte nicht geöffnet werden ({ex.Message})");
-                    }
+                    var (peak, isMuted, volume) = _audioDiagnosticService.MeasureEndpoint(endpoint.Id, duration, token);
+                    levelText = peak <= 0.000001 ? "kein Signal" : $"{20 * Math.Log10(peak):0.0} dB";
+                    if (isMuted) problems.Add("ist stummgeschaltet");
+                    else if (volume < 0.05) problems.Add($"steht auf {volume:P0} Lautstärke");
+                    else if (peak < 0.0005) problems.Add(endpoint.Flow == AudioDeviceFlow.Playback ? "gibt den Testton nicht messbar aus" : "liefert kein Eingangssignal (Mikrofon getrennt, stumm oder durch den Datenschutz blockiert)");
+                    else if (endpoint.Flow != AudioDeviceFlow.Playback && peak >= 0.99) problems.Add("ist übersteuert");
                 }
-
-                status = problems.Count == 0 ? DiagnosticResultStatus.Bestanden : DiagnosticResultStatus.Warnung;
-                findings.Warnings.AddRange(problems.Select(problem => $"{endpoint.Name} {problem}."));
-                if (problems.Count == 0) findings.Log.Add(Log(endpoint.FlowText, $"{endpoint.Name}: Signal gemessen ({levelText}).", status));
-                findings.Metrics.Add(Metric(endpoint.Name, $"{endpoint.FlowText} | {endpoint.MixFormatText} | Periode {endpoint.LatencyText} | Pegel {levelText}", status));
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    problems.Add($"konnte nicht geöffnet werden ({ex.Message})");
+                }
             }
 
-            findings.Devices.Add(Device(endpoint.Name, endpoint.RowSubtitle, $"{endpoint.MixFormatText} | Periode {endpoint.LatencyText}", status, endpoint.StatusText, endpoint.Id, endpoint.IconPathData));
+            var status = problems.Count == 0 ? DiagnosticResultStatus.Bestanden : DiagnosticResultStatus.Warnung;
+            findings.Warnings.AddRange(problems.Select(problem => $"{endpoint.Name} {problem}."));
+            if (problems.Count == 0) findings.Log.Add(Log(endpoint.FlowText, $"{endpoint.Name}: Signal gemessen ({levelText}).", status));
+            findings.Metrics.Add(Metric(endpoint.Name, $"{endpoint.FlowText} | {endpoint.MixFormatText} | Periode {endpoint.LatencyText} | Pegel {levelText}", status));
         }
 
         if (endpoints.Count == 0) findings.Incomplete = true;
@@ -69,7 +59,7 @@ public sealed partial class AdditionalDiagnosticService
         findings.Metrics.Insert(0, Metric("Wiedergabegeräte", endpoints.Count(endpoint => endpoint.Flow == AudioDeviceFlow.Playback).ToString(CultureInfo.CurrentCulture)));
         findings.Metrics.Insert(1, Metric("Aufnahmegeräte", endpoints.Count(endpoint => endpoint.Flow != AudioDeviceFlow.Playback).ToString(CultureInfo.CurrentCulture)));
         findings.Metrics.Insert(2, Metric("Standardgerät", snapshot.DefaultPlaybackDevice?.Name ?? "n. v."));
-        findings.Summary = isScan ? $"{endpoints.Count} Audiogeräte erkannt." : $"{tested.Count} Audiogeräte mit Testton und Aufnahmepegel geprüft.";
+        findings.Summary = $"{endpoints.Count} Audiogeräte mit Testton und Aufnahmepegel geprüft.";
         return findings;
     }
 
@@ -135,24 +125,6 @@ public sealed partial class AdditionalDiagnosticService
             if (maximumHz > Math.Round(monitor.Hz) + 1)
                 findings.Warnings.Add($"{monitor.Name} ist auf {monitor.RefreshText} eingestellt, unterstützt bei dieser Auflösung aber {maximumHz} Hz.");
             findings.Log.Add(Log("Anzeige", $"{monitor.Name}: {modes.Count} Anzeigemodi, höchste Auflösung {native.Width} × {native.Height}, bis {maximumHz} Hz.", DiagnosticResultStatus.Bestanden));
-        }
-
-        if (mode == AdditionalTestMode.Intensivtest)
-        {
-            // Five more reads one second apart: a monitor that vanishes or changes its mode points
-            // to an unstable signal or cable.
-            for (var pass = 0; pass < 5; pass++)
-            {
-                Thread.Sleep(1000);
-                token.ThrowIfCancellationRequested();
-                Report(progress, 80 + pass * 3, "Signalstabilität", $"Kontrollmessung {pass + 1} von 5.");
-                var current = ReadMonitors();
-                foreach (var monitor in tested.Where(monitor => !current.Any(item => item.GdiName == monitor.GdiName && item.Width == monitor.Width && item.Height == monitor.Height && Math.Abs(item.Hz - monitor.Hz) < 1)))
-                {
-                    var warning = $"{monitor.Name} hat während des Tests Signal oder Anzeigemodus verloren (Kabel und Anschluss prüfen).";
-                    if (!findings.Warnings.Contains(warning)) findings.Warnings.Add(warning);
-                }
-            }
         }
 
         if (findings.Warnings.Any(warning => warning.Contains("unterstützt bei", StringComparison.Ordinal) || warning.Contains("Auflösung", StringComparison.Ordinal)))
@@ -268,27 +240,10 @@ public sealed partial class AdditionalDiagnosticService
 
     private sealed record PnpDevice(string Name, string DeviceId, string Category, string Manufacturer, int ErrorCode);
 
-    private async Task<AreaFindings> CollectUsbAsync(AdditionalTestMode mode, IProgress<AdditionalDiagnosticProgress>? progress, bool isScan, CancellationToken token)
+    private async Task<AreaFindings> CollectUsbAsync(IProgress<AdditionalDiagnosticProgress>? progress, CancellationToken token)
     {
-        // Repeated reads a few seconds apart catch devices that drop off and reconnect.
-        var passes = isScan ? 1 : mode switch { AdditionalTestMode.Schnelltest => 1, AdditionalTestMode.Intensivtest => 4, _ => 2 };
-        var devices = new List<PnpDevice>();
-        var unstable = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        for (var pass = 0; pass < passes; pass++)
-        {
-            if (pass > 0) await Task.Delay(TimeSpan.FromSeconds(4), token).ConfigureAwait(false);
-            Report(progress, 10 + 80d * pass / passes, "Geräte", $"Geräteliste {pass + 1} von {passes} wird gelesen.");
-            var current = await Task.Run(ReadPnpDevices, token).ConfigureAwait(false);
-            if (pass > 0)
-            {
-                var before = devices.Select(item => item.DeviceId).ToHashSet(StringComparer.OrdinalIgnoreCase);
-                var after = current.Select(item => item.DeviceId).ToHashSet(StringComparer.OrdinalIgnoreCase);
-                foreach (var item in devices.Concat(current).Where(item => !before.Contains(item.DeviceId) || !after.Contains(item.DeviceId))) unstable.Add(item.Name);
-            }
-
-            devices = current;
-        }
-
+        Report(progress, 10, "Geräte", "Geräteliste wird gelesen.");
+        var devices = await Task.Run(ReadPnpDevices, token).ConfigureAwait(false);
         var findings = new AreaFindings();
         foreach (var item in devices.OrderBy(item => item.Category).ThenBy(item => item.Name))
         {
@@ -299,18 +254,15 @@ public sealed partial class AdditionalDiagnosticService
                 _ => (DiagnosticResultStatus.Warnung, $"Code {item.ErrorCode}")
             };
             findings.Devices.Add(Device(item.Name, string.IsNullOrWhiteSpace(item.Manufacturer) ? item.Category : $"{item.Category} · {item.Manufacturer}", item.DeviceId, status, statusText, item.DeviceId));
-            if (status == DiagnosticResultStatus.Warnung) findings.Warnings.Add($"{item.Name}: {PnpErrorText(item.ErrorCode)} (Code {item.ErrorCode}).");
+            if (status == DiagnosticResultStatus.Warnung) findings.Warnings.Add($"{item.Name}: Gerätefehler (Code {item.ErrorCode}).");
             if (item.ErrorCode == 22) findings.Log.Add(Log(item.Category, $"{item.Name} ist im Geräte-Manager deaktiviert.", DiagnosticResultStatus.NichtVollstaendigBewertbar));
         }
 
-        findings.Warnings.AddRange(unstable.Select(name => $"{name} wurde während des Tests getrennt oder neu verbunden."));
         foreach (var category in new[] { "USB-Controller", "USB-Hub", "USB-Gerät", "Eingabegerät", "Bluetooth" })
             findings.Metrics.Add(Metric(category, devices.Count(item => item.Category == category).ToString(CultureInfo.CurrentCulture)));
         var faulty = devices.Count(item => item.ErrorCode is not 0 and not 22);
         findings.Metrics.Add(Metric("Geräte mit Fehlern", faulty.ToString(CultureInfo.CurrentCulture), faulty > 0 ? DiagnosticResultStatus.Warnung : DiagnosticResultStatus.Bestanden));
-        if (!isScan) findings.Metrics.Add(Metric("Instabile Verbindungen", passes > 1 ? unstable.Count.ToString(CultureInfo.CurrentCulture) : "n. v.", passes > 1 ? unstable.Count > 0 ? DiagnosticResultStatus.Warnung : DiagnosticResultStatus.Bestanden : null));
         if (faulty > 0) findings.Recommendations.Add("Treiber der betroffenen Geräte im Geräte-Manager aktualisieren oder neu installieren.");
-        if (unstable.Count > 0) findings.Recommendations.Add("Instabile Geräte an einem anderen USB-Anschluss oder mit einem anderen Kabel testen.");
         if (devices.Count == 0)
         {
             findings.Incomplete = true;
@@ -350,23 +302,6 @@ public sealed partial class AdditionalDiagnosticService
 
         return devices;
     }
-
-    private static string PnpErrorText(int code) => code switch
-    {
-        1 => "Gerät ist nicht richtig konfiguriert",
-        3 => "Treiber ist beschädigt oder der Speicher reicht nicht",
-        10 => "Gerät kann nicht gestartet werden",
-        12 => "Keine freien Ressourcen für das Gerät",
-        14 => "Neustart erforderlich",
-        18 => "Treiber muss neu installiert werden",
-        24 => "Gerät ist nicht vorhanden oder fehlerhaft",
-        28 => "Kein Treiber installiert",
-        31 => "Treiber konnte nicht geladen werden",
-        39 => "Treiber ist beschädigt oder fehlt",
-        43 => "Gerät hat Probleme gemeldet und wurde angehalten",
-        52 => "Treibersignatur ist ungültig",
-        _ => "Gerätefehler"
-    };
 
     private async Task<AreaFindings> CollectEnergyAsync(AdditionalTestMode mode, IProgress<AdditionalDiagnosticProgress>? progress, CancellationToken token)
     {
@@ -520,31 +455,20 @@ public sealed partial class AdditionalDiagnosticService
             if (status == DiagnosticResultStatus.Warnung) findings.Warnings.Add($"Die Visual C++ Laufzeit 2015–2022 ({label}) ist nicht installiert; viele Programme und Spiele benötigen sie.");
         }
 
-        Report(progress, 80, "Systemzustand", "Ausstehende Neustarts und Berechtigungen werden geprüft.");
-        using var cbsReboot = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending");
-        using var updateReboot = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired");
-        var rebootPending = cbsReboot is not null || updateReboot is not null;
-        findings.Metrics.Add(Metric("Neustart ausstehend", rebootPending ? "Ja" : "Nein", rebootPending ? DiagnosticResultStatus.Warnung : DiagnosticResultStatus.Bestanden));
-        if (rebootPending) findings.Warnings.Add("Windows wartet auf einen Neustart, um Updates oder Reparaturen abzuschließen.");
-        var isAdministrator = IsAdministrator();
-        findings.Metrics.Add(Metric("Administratorrechte", isAdministrator ? "Ja" : "Nein"));
-        if (!isAdministrator) findings.Recommendations.Add("Für die SFC- und DISM-Prüfung RenlaTo als Administrator starten.");
         findings.Recommendations.Add("Für eine Prüfung der Systemdateien SFC und DISM ausführen.");
         findings.Summary = $"{productName} {version} (Build {buildText}) geprüft.";
         return findings;
     }
 
     // Event categories of the error center: name, log, XPath condition inside System[...], and the
-    // status a hit gives (NichtVollstaendigBewertbar = information only).
+    // status a hit gives.
     private static readonly (string Name, string LogName, string Filter, DiagnosticResultStatus Severity, string Recommendation)[] ErrorCenterCategories =
     [
         ("Bluescreens", "System", "Provider[@Name='Microsoft-Windows-WER-SystemErrorReporting'] and EventID=1001", DiagnosticResultStatus.Kritisch, "Minidumps auswerten, Treiber aktualisieren und den Arbeitsspeicher testen."),
         ("WHEA-Hardwarefehler", "System", "Provider[@Name='Microsoft-Windows-WHEA-Logger'] and (Level=1 or Level=2)", DiagnosticResultStatus.Kritisch, "CPU, RAM und PCIe-Geräte prüfen und Übertaktung zurücknehmen."),
         ("WHEA-korrigierte Fehler", "System", "Provider[@Name='Microsoft-Windows-WHEA-Logger'] and Level=3", DiagnosticResultStatus.Warnung, "Korrigierte Hardwarefehler beobachten; bei Häufung Übertaktung und Spannungen prüfen."),
         ("Treiberabstürze", "System", "((Provider[@Name='Display'] and EventID=4101) or (Provider[@Name='Service Control Manager'] and EventID=7026) or (Provider[@Name='Microsoft-Windows-Kernel-PnP'] and EventID=219))", DiagnosticResultStatus.Warnung, "Grafik-, Chipsatz- und Gerätetreiber aktualisieren."),
-        ("Datenträgerwarnungen", "System", "((Provider[@Name='disk'] and (EventID=7 or EventID=11 or EventID=51 or EventID=153)) or ((Provider[@Name='Ntfs'] or Provider[@Name='Microsoft-Windows-Ntfs']) and EventID=55))", DiagnosticResultStatus.Warnung, "Laufwerke mit der Laufwerksdiagnose prüfen und Daten sichern."),
-        ("Unerwartete Neustarts", "System", "Provider[@Name='Microsoft-Windows-Kernel-Power'] and EventID=41", DiagnosticResultStatus.Warnung, "Stromversorgung, Temperaturen und Stabilität prüfen."),
-        ("Anwendungsabstürze", "Application", "Provider[@Name='Application Error'] and EventID=1000", DiagnosticResultStatus.NichtVollstaendigBewertbar, "Häufig abstürzende Programme aktualisieren oder neu installieren.")
+        ("Datenträgerwarnungen", "System", "((Provider[@Name='disk'] and (EventID=7 or EventID=11 or EventID=51 or EventID=153)) or ((Provider[@Name='Ntfs'] or Provider[@Name='Microsoft-Windows-Ntfs']) and EventID=55))", DiagnosticResultStatus.Warnung, "Laufwerke mit der Laufwerksdiagnose prüfen und Daten sichern.")
     ];
 
     private AreaFindings CollectErrorCenter(AdditionalTestMode mode, IProgress<AdditionalDiagnosticProgress>? progress, CancellationToken token)
@@ -569,7 +493,7 @@ public sealed partial class AdditionalDiagnosticService
             total += count;
             var status = count > 0 ? severity : DiagnosticResultStatus.Bestanden;
             findings.Devices.Add(Device(name, $"Ereignisprotokoll {logName}", latest.Count > 0 ? $"Zuletzt {latest[0].Time:dd.MM.yyyy HH:mm}: {latest[0].Message}" : "Keine Ereignisse im Zeitraum.", status, $"{count} Ereignisse"));
-            findings.Metrics.Add(Metric(name, count.ToString(CultureInfo.CurrentCulture), count > 0 && severity == DiagnosticResultStatus.NichtVollstaendigBewertbar ? null : status));
+            findings.Metrics.Add(Metric(name, count.ToString(CultureInfo.CurrentCulture), status));
             findings.Log.AddRange(latest.Select(item => new DiagnosticLogEntry { Timestamp = item.Time, Category = name, Message = item.Message, Status = status }));
             if (count == 0) continue;
             var message = $"{name}: {count} Ereignisse in den letzten {days} Tagen.";

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Runtime.Versioning;
-using System.Security.Principal;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -115,7 +114,7 @@ public sealed partial class AdditionalDiagnosticService
 
     /// <summary>
     /// Runs sfc.exe or DISM.exe hidden, reads its output and rates it by the phrases both tools
-    /// print (English and German). Without elevation nothing is started.
+    /// print (English and German); a missing elevation shows in their answer.
     /// </summary>
     public async Task<DiagnosticAreaResult> RunSystemCommandAsync(string title, string fileName, string arguments, CancellationToken cancellationToken)
     {
@@ -123,21 +122,6 @@ public sealed partial class AdditionalDiagnosticService
         var command = $"{fileName} {arguments}";
         try
         {
-            if (!IsAdministrator())
-            {
-                return new DiagnosticAreaResult
-                {
-                    Title = title,
-                    StartTime = startTime,
-                    EndTime = DateTime.Now,
-                    Status = DiagnosticResultStatus.Warnung,
-                    Summary = $"{command} wurde nicht gestartet: Administratorrechte erforderlich.",
-                    Metrics = [Metric("Befehl", command), Metric("Administratorrechte", "Nein", DiagnosticResultStatus.Warnung)],
-                    Warnings = ["Administratorrechte erforderlich."],
-                    Recommendations = ["RenlaTo als Administrator starten und die Prüfung wiederholen."]
-                };
-            }
-
             // sfc writes UTF-16 into a redirected stream, DISM the console's OEM code page.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var encoding = fileName.StartsWith("sfc", StringComparison.OrdinalIgnoreCase)
@@ -193,9 +177,9 @@ public sealed partial class AdditionalDiagnosticService
         // The Windows readers block (WMI, event log, Core Audio), so they run off the UI thread.
         return area switch
         {
-            AdditionalDiagnosticArea.Audio => Task.Run(() => CollectAudio(mode, device, progress, isScan, token), token),
+            AdditionalDiagnosticArea.Audio => Task.Run(() => CollectAudio(mode, progress, token), token),
             AdditionalDiagnosticArea.Display => Task.Run(() => CollectDisplay(mode, device, progress, isScan, token), token),
-            AdditionalDiagnosticArea.Usb => CollectUsbAsync(mode, progress, isScan, token),
+            AdditionalDiagnosticArea.Usb => CollectUsbAsync(progress, token),
             AdditionalDiagnosticArea.Cooling => CollectCoolingAsync(mode, progress, isScan, token),
             AdditionalDiagnosticArea.Energy => CollectEnergyAsync(mode, progress, token),
             AdditionalDiagnosticArea.WindowsIntegrity => Task.Run(() => CollectIntegrity(progress), token),
@@ -291,7 +275,7 @@ public sealed partial class AdditionalDiagnosticService
             var worst = group.MaxBy(item => item.Peak.Value);
             findings.Devices.Add(Device(group.Key, group.First().Peak.HardwareCategory, $"{group.Count()} Temperatursensoren, höchster Wert {worst.Peak.DisplayValue}",
                 worst.Status, worst.Peak.DisplayValue,
-                badges: group.Take(6).Select(item => new AdditionalDiagnosticBadge { Title = item.Peak.SensorName, Detail = item.Peak.DisplayValue, AccentBrush = StatusBrush(item.Status) }).ToArray()));
+                badges: group.Take(6).Select(item => new AdditionalDiagnosticBadge { Title = item.Peak.SensorName, Detail = item.Peak.DisplayValue, AccentBrush = new DiagnosticLogEntry { Status = item.Status }.AccentBrush }).ToArray()));
         }
 
         if (temperatures.Count == 0)
@@ -494,12 +478,6 @@ public sealed partial class AdditionalDiagnosticService
         };
     }
 
-    private static bool IsAdministrator()
-    {
-        using var identity = WindowsIdentity.GetCurrent();
-        return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
-    }
-
     private static DiagnosticAreaResult Cancelled(string title, DateTime startTime) => new()
     {
         Title = title,
@@ -513,32 +491,16 @@ public sealed partial class AdditionalDiagnosticService
     private static void Report(IProgress<AdditionalDiagnosticProgress>? progress, double percent, string phase, string detail) =>
         progress?.Report(new AdditionalDiagnosticProgress { Percent = percent, Phase = phase, Detail = detail });
 
-    private static string StatusLabel(DiagnosticResultStatus status) => status switch
-    {
-        DiagnosticResultStatus.Bestanden => "OK",
-        DiagnosticResultStatus.Warnung => "Warnung",
-        DiagnosticResultStatus.Kritisch => "Kritisch",
-        DiagnosticResultStatus.Abgebrochen => "Abgebrochen",
-        _ => "Info"
-    };
-
-    private static string StatusBrush(DiagnosticResultStatus status) => status switch
-    {
-        DiagnosticResultStatus.Bestanden => "#38E89E",
-        DiagnosticResultStatus.Warnung or DiagnosticResultStatus.Abgebrochen => "#FFBD45",
-        DiagnosticResultStatus.Kritisch => "#FF4D78",
-        _ => "#A8B9D8"
-    };
-
     /// <summary>
-    /// A metric without a status is information only (grey, "Info").
+    /// A metric without a status is information only (grey, "Info"); status texts and colours are
+    /// the log entry's.
     /// </summary>
     private static DiagnosticMetric Metric(string name, string value, DiagnosticResultStatus? status = null) => new()
     {
         Name = name,
         Value = string.IsNullOrWhiteSpace(value) ? "n. v." : value,
         Status = status ?? DiagnosticResultStatus.NichtVollstaendigBewertbar,
-        StatusText = StatusLabel(status ?? DiagnosticResultStatus.NichtVollstaendigBewertbar)
+        StatusText = new DiagnosticLogEntry { Status = status ?? DiagnosticResultStatus.NichtVollstaendigBewertbar }.StatusText
     };
 
     private static DiagnosticLogEntry Log(string category, string message, DiagnosticResultStatus status) =>
@@ -554,6 +516,7 @@ public sealed partial class AdditionalDiagnosticService
         string? iconPathData = null,
         IReadOnlyList<AdditionalDiagnosticBadge>? badges = null)
     {
+        var entry = new DiagnosticLogEntry { Status = status };
         return new AdditionalDiagnosticDevice
         {
             Name = name,
@@ -561,8 +524,8 @@ public sealed partial class AdditionalDiagnosticService
             DetailText = detail,
             TechnicalId = technicalId,
             StatusText = statusText,
-            HealthText = StatusLabel(status),
-            AccentBrush = StatusBrush(status),
+            HealthText = entry.StatusText,
+            AccentBrush = entry.AccentBrush,
             IconPathData = iconPathData ?? DefaultDeviceIcon,
             Badges = badges ?? []
         };

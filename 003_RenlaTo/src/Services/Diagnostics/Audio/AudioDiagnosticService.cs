@@ -281,13 +281,8 @@ public sealed class AudioDiagnosticService
       Flow = flow,
       IsDefault = string.Equals(id, flow == AudioDeviceFlow.Playback ? defaultPlaybackId : defaultRecordingId, StringComparison.OrdinalIgnoreCase),
       IsActive = isActive,
-      DeviceStateText = endpoint.State switch
-      {
-        DeviceState.Active => "Aktiv",
-        DeviceState.Disabled => "Deaktiviert",
-        DeviceState.Unplugged => "Nicht angeschlossen",
-        _ => "Nicht vorhanden"
-      },
+      // Only active and disabled endpoints are enumerated.
+      DeviceStateText = isActive ? "Aktiv" : "Deaktiviert",
       ChannelCount = facts.ChannelCount,
       SampleRate = facts.SampleRate,
       BitsPerSample = facts.BitsPerSample,

@@ -45,9 +45,9 @@ public sealed class GeneratedComputeShaderDescriptorAttribute : Attribute
 [AttributeUsage(AttributeTargets.Struct)]
 public sealed class ThreadGroupSizeAttribute : Attribute
 {
-    public ThreadGroupSizeAttribute(int x) => X = x;
-
-    public int X { get; }
+    public ThreadGroupSizeAttribute(int x)
+    {
+    }
 }
 
 /// <summary>A device that runs shaders on the CPU.</summary>

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
@@ -97,8 +96,6 @@ public partial class GpuDiagnosticWindow : Window
     private bool _responsive = true;
     private bool _tdrDetected;
     private bool _fanBelowCurve;
-    private bool _criticalWithoutStopLogged;
-    private bool _sensorErrorLogged;
     private bool _telemetryBusy;
     private bool _userAborted;
     private bool _completed;
@@ -167,15 +164,6 @@ public partial class GpuDiagnosticWindow : Window
         Complete();
     }
 
-    private void OnKeyDown(object sender, KeyEventArgs e)
-    {
-        if (e.Key != Key.Escape)
-            return;
-
-        e.Handled = true;
-        CancelButton_Click(sender, e);
-    }
-
     private void CancelButton_Click(object sender, RoutedEventArgs e)
     {
         if (_completed)
@@ -207,8 +195,6 @@ public partial class GpuDiagnosticWindow : Window
         AddLog("Sicherheit",
             $"Abbruch ab {GpuFanSafetyPolicy.CriticalStopTemperatureCelsius} °C: {(_settings.AutoAbortOnCriticalTemperature ? "an" : "aus")}, adaptive Laststeuerung: {(_settings.AdaptiveSafetyControlEnabled ? "an" : "aus")}.",
             GpuDiagnosticStatus.Info);
-        if (_renderTier == 0)
-            AddLog("Grafik", "WPF zeichnet ohne Hardwarebeschleunigung (Render-Tier 0); die Bildraten zeigen dann die CPU-Leistung.", GpuDiagnosticStatus.Warning);
 
         CompositionTarget.Rendering += OnRendering;
         RenderCapability.TierChanged += OnRenderTierChanged;
@@ -315,13 +301,11 @@ public partial class GpuDiagnosticWindow : Window
                 if (outcome is not { } pcie)
                     break;
 
-                // Data that comes back from the card altered is a memory error on the way.
-                _vramErrors += pcie.Mismatches;
                 _uploadMbPerSecond = pcie.UploadMbPerSecond;
                 _downloadMbPerSecond = pcie.DownloadMbPerSecond;
                 _executedModules++;
-                AddLog("PCIe", $"PCIe-Kommunikationstest ({_lastTelemetry.PcieMode}): Upload {pcie.UploadMbPerSecond:N0} MB/s, Download {pcie.DownloadMbPerSecond:N0} MB/s, {pcie.Passes:N0} Übertragungen, {pcie.Mismatches:N0} abweichende Werte.",
-                    pcie.Mismatches == 0 ? GpuDiagnosticStatus.Ok : GpuDiagnosticStatus.Critical);
+                AddLog("PCIe", $"PCIe-Kommunikationstest ({_lastTelemetry.PcieMode}): Upload {pcie.UploadMbPerSecond:N0} MB/s, Download {pcie.DownloadMbPerSecond:N0} MB/s, {pcie.Passes:N0} Übertragungen.",
+                    GpuDiagnosticStatus.Ok);
                 break;
             }
         }
@@ -386,7 +370,8 @@ public partial class GpuDiagnosticWindow : Window
         {
             if (_device is null)
             {
-                _device = SelectDevice(_lastTelemetry.GpuName);
+                _device = GraphicsDevice.EnumerateDevices().FirstOrDefault()
+                          ?? throw new InvalidOperationException("Kein Compute-fähiges Grafikgerät gefunden.");
                 AddLog("Gerät", $"Rechengerät der GPU-Prüfungen: {_device.Name}.", GpuDiagnosticStatus.Info);
             }
 
@@ -462,33 +447,26 @@ public partial class GpuDiagnosticWindow : Window
         return (errors, passes);
     }
 
-    private (double UploadMbPerSecond, double DownloadMbPerSecond, long Mismatches, int Passes) RunPcieTest(GraphicsDevice device, TimeSpan deadline, CancellationToken token)
+    private (double UploadMbPerSecond, double DownloadMbPerSecond, int Passes) RunPcieTest(GraphicsDevice device, TimeSpan deadline, CancellationToken token)
     {
         using var buffer = device.AllocateReadWriteBuffer<uint>(PcieTransferLength);
         var upload = new uint[PcieTransferLength];
         var download = new uint[PcieTransferLength];
         var uploadTime = TimeSpan.Zero;
         var downloadTime = TimeSpan.Zero;
-        long mismatches = 0;
         var passes = 0;
         do
         {
-            // New content each pass, so a stale copy cannot pass the comparison.
-            var seed = (uint)passes * 2654435761u;
-            for (var i = 0; i < upload.Length; i++)
-                upload[i] = (uint)i ^ seed;
-
-            var (up, down, wrong) = MeasureTransfer(buffer, upload, download);
+            var (up, down) = MeasureTransfer(buffer, upload, download);
             uploadTime += up;
             downloadTime += down;
-            mismatches += wrong;
             passes++;
             PauseForLoad(up + down, token);
         }
         while (_runClock.Elapsed < deadline);
 
         var totalMb = PcieTransferLength * (double)sizeof(uint) * passes / BytesPerMb;
-        return (totalMb / Math.Max(uploadTime.TotalSeconds, 1e-6), totalMb / Math.Max(downloadTime.TotalSeconds, 1e-6), mismatches, passes);
+        return (totalMb / Math.Max(uploadTime.TotalSeconds, 1e-6), totalMb / Math.Max(downloadTime.TotalSeconds, 1e-6), passes);
     }
 
     /// <summary>
@@ -502,18 +480,6 @@ public partial class GpuDiagnosticWindow : Window
             token.WaitHandle.WaitOne(busy * ((1 - load) / load));
 
         token.ThrowIfCancellationRequested();
-    }
-
-    /// <summary>
-    /// Prefers the device whose name the telemetry reports, otherwise the first one.
-    /// </summary>
-    private static GraphicsDevice SelectDevice(string gpuName)
-    {
-        var devices = GraphicsDevice.EnumerateDevices().ToList();
-        return devices.FirstOrDefault(device => gpuName.Contains(device.Name, StringComparison.OrdinalIgnoreCase)
-                                                || device.Name.Contains(gpuName, StringComparison.OrdinalIgnoreCase))
-               ?? devices.FirstOrDefault()
-               ?? throw new InvalidOperationException("Kein Compute-fähiges Grafikgerät gefunden.");
     }
 
     /// <summary>
@@ -572,10 +538,9 @@ public partial class GpuDiagnosticWindow : Window
     }
 
     /// <summary>
-    /// Times one upload to the device and one download back, and counts the values that came back
-    /// different.
+    /// Times one upload to the device and one download back.
     /// </summary>
-    private static (TimeSpan Upload, TimeSpan Download, long Mismatches) MeasureTransfer(ReadWriteBuffer<uint> buffer, uint[] upload, uint[] download)
+    private static (TimeSpan Upload, TimeSpan Download) MeasureTransfer(ReadWriteBuffer<uint> buffer, uint[] upload, uint[] download)
     {
         var started = Stopwatch.GetTimestamp();
         buffer.CopyFrom(upload, 0, 0, upload.Length);
@@ -585,7 +550,7 @@ public partial class GpuDiagnosticWindow : Window
         buffer.CopyTo(download, 0, 0, upload.Length);
         var downloadTime = Stopwatch.GetElapsedTime(started);
 
-        return (uploadTime, downloadTime, CountMismatches(download, upload));
+        return (uploadTime, downloadTime);
     }
 
     private static long CountMismatches(uint[] actual, uint[] expected)
@@ -661,11 +626,7 @@ public partial class GpuDiagnosticWindow : Window
         }
         catch (Exception ex)
         {
-            if (!_sensorErrorLogged)
-            {
-                _sensorErrorLogged = true;
-                AddLog("Sensorik", "Sensorwerte konnten nicht gelesen werden: " + ex.Message, GpuDiagnosticStatus.Warning);
-            }
+            AddLog("Sensorik", "Sensorwerte konnten nicht gelesen werden: " + ex.Message, GpuDiagnosticStatus.Warning);
         }
         finally
         {
@@ -684,26 +645,17 @@ public partial class GpuDiagnosticWindow : Window
         GpuNameText.Text = $"{telemetry.GpuName} · Treiber {telemetry.DriverVersion}";
 
         var temperature = EffectiveTemperature(telemetry);
-        if (GpuFanSafetyPolicy.RequiresImmediateStop(telemetry))
+        if (_settings.AutoAbortOnCriticalTemperature && GpuFanSafetyPolicy.RequiresImmediateStop(telemetry))
         {
-            if (_settings.AutoAbortOnCriticalTemperature)
+            if (!_cancellation.IsCancellationRequested)
             {
-                if (!_cancellation.IsCancellationRequested)
-                {
-                    _safetyShutdowns++;
-                    _abortReason = $"Kritische Temperatur von {temperature:N0} °C erreicht (Grenze {GpuFanSafetyPolicy.CriticalStopTemperatureCelsius} °C).";
-                    AddLog("Sicherheit", "Schutzabschaltung: " + _abortReason, GpuDiagnosticStatus.Critical);
-                    _cancellation.Cancel();
-                }
-
-                return;
+                _safetyShutdowns++;
+                _abortReason = $"Kritische Temperatur von {temperature:N0} °C erreicht (Grenze {GpuFanSafetyPolicy.CriticalStopTemperatureCelsius} °C).";
+                AddLog("Sicherheit", "Schutzabschaltung: " + _abortReason, GpuDiagnosticStatus.Critical);
+                _cancellation.Cancel();
             }
 
-            if (!_criticalWithoutStopLogged)
-            {
-                _criticalWithoutStopLogged = true;
-                AddLog("Sicherheit", $"Kritische Temperatur von {temperature:N0} °C; der automatische Abbruch ist ausgeschaltet.", GpuDiagnosticStatus.Critical);
-            }
+            return;
         }
 
         var minimumFanPercent = GpuFanSafetyPolicy.GetMinimumFanPercent(telemetry);

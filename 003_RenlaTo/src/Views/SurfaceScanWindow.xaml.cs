@@ -35,7 +35,7 @@ public partial class SurfaceScanWindow : Window
 
     public void ApplyProgress(SurfaceScanProgress progress)
     {
-        if (progress.IsInitialized)
+        if (progress.IsInitialized && (_isCompleted || _blocks.Count != progress.BlockCount))
         {
             // A new scan, also in a reused window, starts with fresh cells in the running state.
             _blocks.Clear();

@@ -16,8 +16,8 @@ internal sealed class AmdAdlFanController : IDisposable
     private const int UserDefinedSpeedFlag = 1;
     private const int MaxAdapterProbeCount = 16;
 
-    private const int OdnControlTypeAuto = 0;
-    private const int OdnControlTypeManual = 1;
+    private const int OdnControlTypeAuto = 2;
+    private const int OdnControlTypeManual = 3;
     private const int OdnFanSpeedTypePercent = 1;
 
     private const int Od6FanSpeedTypePercent = 1;
@@ -27,16 +27,16 @@ internal sealed class AmdAdlFanController : IDisposable
     private const int Od8Count = 77;
     private const int Od8FanMinSpeed = 10;
     private const int Od8FanZeroRpmControl = 15;
-    private const int Od8FanCurveTemperature1 = 18;
-    private const int Od8FanCurveSpeed1 = 19;
-    private const int Od8FanCurveTemperature2 = 20;
-    private const int Od8FanCurveSpeed2 = 21;
-    private const int Od8FanCurveTemperature3 = 22;
-    private const int Od8FanCurveSpeed3 = 23;
-    private const int Od8FanCurveTemperature4 = 24;
-    private const int Od8FanCurveSpeed4 = 25;
-    private const int Od8FanCurveTemperature5 = 26;
-    private const int Od8FanCurveSpeed5 = 27;
+    private const int Od8FanCurveTemperature1 = 19;
+    private const int Od8FanCurveSpeed1 = 20;
+    private const int Od8FanCurveTemperature2 = 21;
+    private const int Od8FanCurveSpeed2 = 22;
+    private const int Od8FanCurveTemperature3 = 23;
+    private const int Od8FanCurveSpeed3 = 24;
+    private const int Od8FanCurveTemperature4 = 25;
+    private const int Od8FanCurveSpeed4 = 26;
+    private const int Od8FanCurveTemperature5 = 27;
+    private const int Od8FanCurveSpeed5 = 28;
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate IntPtr AdlMemoryAllocCallback(int size);

@@ -157,6 +157,9 @@ public sealed class GpuFanControlService : IDisposable
                 // tolerance.
                 if (!_controller.VerifyWrite(appliedPercent) && !IsWithinTolerance(actualPercent, appliedPercent))
                 {
+                    // Further sets are rejected from here on, so the fan is not left at an
+                    // unverified manual value.
+                    RestoreAutomatic();
                     _controlState = GpuFanControlState.DriverBlocked;
                     _probeWriteSucceeded = false;
                     _lastActualPercent = actualPercent;

@@ -548,7 +548,18 @@ internal static class MsiAfterburnerFanController
             // The named mutex is shared with Afterburner. A 2 s wait timeout or an abandoned
             // mutex, which throws, returns failureValue.
             using var mutex = new Mutex(false, AccessMutexName);
-            var owns = mutex.WaitOne(TimeSpan.FromSeconds(2));
+            bool owns;
+            try
+            {
+                owns = mutex.WaitOne(TimeSpan.FromSeconds(2));
+            }
+            catch (AbandonedMutexException)
+            {
+                // The throwing wait still grants ownership, so it is released before failing.
+                mutex.ReleaseMutex();
+                return failureValue;
+            }
+
             if (!owns)
             {
                 return failureValue;

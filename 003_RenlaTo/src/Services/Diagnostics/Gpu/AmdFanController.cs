@@ -184,6 +184,8 @@ internal sealed class AmdFanController : IGpuFanController
         {
             var restoredAfterburner = RestoreCompatibilityOriginalState();
             wasFullyRestored &= restoredAfterburner;
+            // Once the original is back, the next write session captures the state anew.
+            _afterburnerOriginalCaptured &= !restoredAfterburner;
             if (!restoredAfterburner)
             {
                 errors.Add(SanitizeCompatibilityError(MsiAfterburnerFanController.GetLastError()));
@@ -243,8 +245,8 @@ internal sealed class AmdFanController : IGpuFanController
 
     private void CaptureCompatibilityOriginalState()
     {
-        // Only the first capture counts, so later writes cannot overwrite the original state with
-        // a value this class set itself.
+        // Only the first capture since the last restore counts, so later writes cannot overwrite
+        // the original state with a value this class set itself.
         if (_afterburnerOriginalCaptured)
         {
             return;

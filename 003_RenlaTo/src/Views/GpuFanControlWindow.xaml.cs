@@ -221,12 +221,13 @@ namespace RenlaTo.Views
             {
                 await _fanControlService.RestoreAutomaticAsync().ConfigureAwait(true);
                 ControlModeText.Text = "Automatik";
-                OperationStatusText.Text = "Automatische Lüftersteuerung wiederhergestellt.";
                 _lastHardwarePercent = -1;
                 _userRequestedPercent = -1;
                 _safetyOverrideActive = false;
                 _manualModeActive = false;
                 await RefreshFanInfoAsync().ConfigureAwait(true);
+                // Set after the refresh, which would otherwise replace it with its generic text.
+                OperationStatusText.Text = "Automatische Lüftersteuerung wiederhergestellt.";
             }
             catch (Exception ex)
             {
@@ -347,6 +348,7 @@ namespace RenlaTo.Views
                 if (success)
                 {
                     _lastHardwarePercent = desiredPercent;
+                    ControlModeText.Text = BuildControlModeText();
                     OperationStatusText.Text = BuildManualApplyText(_userRequestedPercent, desiredPercent);
                 }
                 else

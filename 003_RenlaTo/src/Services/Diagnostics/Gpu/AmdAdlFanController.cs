@@ -112,7 +112,6 @@ internal sealed class AmdAdlFanController : IDisposable
         public int MinValue;
         public int MaxValue;
         public int DefaultValue;
-        public int Step;
     }
 
     [StructLayout(LayoutKind.Sequential)]

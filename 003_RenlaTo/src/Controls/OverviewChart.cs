@@ -92,11 +92,12 @@ public sealed class OverviewChart : FrameworkElement
     protected override void OnVisualParentChanged(DependencyObject oldParent)
     {
         base.OnVisualParentChanged(oldParent);
-        // Leaving the visual tree drops the history subscriptions. They are attached again only
-        // when Metrics or its collection changes.
-        if (VisualParent is null)
+        // Leaving the visual tree drops the history subscriptions; entering it attaches them again.
+        DetachHistoryHandlers();
+        if (VisualParent is not null)
         {
-            DetachHistoryHandlers();
+            AttachHistoryHandlers();
+            InvalidateVisual();
         }
     }
 

@@ -168,13 +168,13 @@ public sealed class SparklineChart : FrameworkElement
         var chart = (SparklineChart)dependencyObject;
         if (chart._observableItems is not null)
         {
-            chart._observableItems.CollectionChanged -= chart.OnItemsCollectionChanged;
+            CollectionChangedEventManager.RemoveHandler(chart._observableItems, chart.OnItemsCollectionChanged);
         }
 
         chart._observableItems = args.NewValue as INotifyCollectionChanged;
         if (chart._observableItems is not null)
         {
-            chart._observableItems.CollectionChanged += chart.OnItemsCollectionChanged;
+            CollectionChangedEventManager.AddHandler(chart._observableItems, chart.OnItemsCollectionChanged);
         }
 
         chart.InvalidateVisual();

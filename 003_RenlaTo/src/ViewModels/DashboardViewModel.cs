@@ -96,8 +96,8 @@ public sealed class DashboardViewModel : BaseViewModel
         _devices = await _hardwareDetectionService.DetectDevicesAsync();
       }
 
-      // This count must be taken before EvaluateReadingsAsync changes the alert list.
-      var previousAlertCount = _alertService.ActiveAlerts.Count;
+      // This copy must be taken before EvaluateReadingsAsync changes the alert list.
+      var previousAlerts = _alertService.ActiveAlerts.ToList();
       var readings = await _sensorMonitoringService.GetLatestReadingsAsync(_devices);
       SensorReadings.Clear();
       foreach (var reading in readings)
@@ -105,16 +105,14 @@ public sealed class DashboardViewModel : BaseViewModel
         SensorReadings.Add(reading);
       }
 
+      // The alerts are evaluated first, so the alert metric built below shows the new count.
+      await _alertService.EvaluateReadingsAsync(readings, _settings);
       UpdateDashboardTemperatureReadings(readings);
       UpdateMetrics(readings);
 
-      await _alertService.EvaluateReadingsAsync(readings, _settings);
-      UpdateAlertMetric();
-      // The number of new alerts is the growth in ActiveAlerts.Count since before evaluation, and
-      // that many entries are taken from the front of the list. If the count shrank, Math.Max
-      // keeps it at zero so nothing is notified. Example: 2 alerts before and 5 after gives
-      // Take(3).
-      var newAlerts = _alertService.ActiveAlerts.Take(Math.Max(0, _alertService.ActiveAlerts.Count - previousAlertCount));
+      // The new alerts are the active ones that were not active before evaluation, wherever they
+      // stand in the list; alerts cleared meanwhile do not hide them.
+      var newAlerts = _alertService.ActiveAlerts.Except(previousAlerts).ToList();
       foreach (var alert in newAlerts)
       {
         await _notificationService.NotifyAsync(alert);
@@ -489,8 +487,7 @@ public sealed class DashboardViewModel : BaseViewModel
       return 1;
     }
 
-    if (IsHardwareCategory(reading, "Motherboard")
-      || IsHardwareCategory(reading, "Mainboard"))
+    if (IsMainboardReading(reading))
     {
       return 2;
     }

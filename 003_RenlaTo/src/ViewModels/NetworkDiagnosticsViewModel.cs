@@ -694,8 +694,9 @@ namespace RenlaTo.ViewModels
         {
             // DispatcherTimer keeps ticking while an earlier async tick is still awaiting a ping
             // or DNS lookup; this flag drops overlapping ticks so samples are not enqueued twice
-            // and the byte counters are not read concurrently.
-            if (_isLiveProbeRunning)
+            // and the byte counters are not read concurrently. While a network test runs, the
+            // texts and series belong to the test, so the live probe pauses until it ends.
+            if (_isLiveProbeRunning || IsNetworkTestRunning)
             {
                 return;
             }

@@ -112,6 +112,22 @@ public class SensorReadingTests
     }
 }
 
+public class DashboardMetricTests
+{
+    [Fact]
+    public void TextValueRaisesTheUnitItHidesOrShows()
+    {
+        var metric = new DashboardMetric { Unit = "%", IsAvailable = true };
+        var raised = new List<string?>();
+        metric.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+
+        metric.TextValue = "Aus";
+
+        Assert.Equal(string.Empty, metric.DisplayUnit);
+        Assert.Contains(nameof(DashboardMetric.DisplayUnit), raised);
+    }
+}
+
 public class DiagnosticReportHubTests
 {
     [Fact]

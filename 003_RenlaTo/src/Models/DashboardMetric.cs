@@ -23,7 +23,7 @@ public sealed class DashboardMetric : ObservableObject
     /// DisplayValue and DisplayUnit depend on Unit, Value, TextValue and IsAvailable, so those
     /// setters raise them too.
     /// </summary>
-    public string Unit { get => _unit; set { if (SetProperty(ref _unit, value)) OnPropertyChanged(nameof(DisplayValue)); } }
+    public string Unit { get => _unit; set { if (SetProperty(ref _unit, value)) { OnPropertyChanged(nameof(DisplayValue)); OnPropertyChanged(nameof(DisplayUnit)); } } }
     public double Value
     {
         get => _value;
@@ -39,7 +39,10 @@ public sealed class DashboardMetric : ObservableObject
         set
         {
             if (SetProperty(ref _textValue, value))
+            {
                 OnPropertyChanged(nameof(DisplayValue));
+                OnPropertyChanged(nameof(DisplayUnit));
+            }
         }
     }
     public string StatusText { get => _statusText; set => SetProperty(ref _statusText, value); }

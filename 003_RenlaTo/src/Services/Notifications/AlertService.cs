@@ -57,12 +57,13 @@ public sealed class AlertService : IAlertService
                 continue;
             }
 
-            // This suppresses a repeat only while an unacknowledged alert with the same sensor and
-            // severity exists; once a reading moves from warning to critical, a new alert is
-            // raised.
+            // This suppresses a repeat only while an unacknowledged alert with the same device,
+            // sensor and severity exists (the message starts with the device name); once a reading
+            // moves from warning to critical, a new alert is raised.
             var alreadyActive = ActiveAlerts.Any(alert =>
                 !alert.IsAcknowledged &&
                 alert.Source == reading.SensorName &&
+                alert.Message.StartsWith(reading.DeviceName + ":", StringComparison.Ordinal) &&
                 alert.Severity == severity);
 
             if (alreadyActive)

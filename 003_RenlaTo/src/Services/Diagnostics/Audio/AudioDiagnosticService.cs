@@ -74,7 +74,11 @@ public sealed class AudioDeviceInfo : ObservableObject
   public double PeakValue
   {
     get => _peakValue;
-    private set => SetProperty(ref _peakValue, Math.Clamp(value, 0, 1));
+    private set
+    {
+      if (SetProperty(ref _peakValue, Math.Clamp(value, 0, 1)))
+        OnPropertyChanged(nameof(LevelText));
+    }
   }
 
   public double LevelDb
@@ -82,8 +86,8 @@ public sealed class AudioDeviceInfo : ObservableObject
     get => _levelDb;
     private set
     {
-      // LevelText depends on LevelDb, so its change is raised only when the dB value actually
-      // changed.
+      // LevelText depends on LevelDb and PeakValue, so its change is raised whenever either of
+      // them actually changed.
       if (SetProperty(ref _levelDb, value))
         OnPropertyChanged(nameof(LevelText));
     }

@@ -120,9 +120,11 @@ public partial class DriveDiagnosticSummaryWindow : Window
             "SMART-/NVMe-Auswertung",
             "Temperaturüberwachung",
             result.FullSurfaceScanRequested
-                ? result.RegenerationAttempts > 0
-                    ? "Vollständige Oberflächenprüfung mit direkter Regeneration und Verifizierung"
-                    : "Vollständige Oberflächenprüfung per Rohscan, nur lesend"
+                ? !result.FullSurfaceScanUsed
+                    ? "Vollständige Oberflächenprüfung angefordert, ohne Rohzugriff nicht ausgeführt"
+                    : result.RegenerationAttempts > 0
+                        ? "Vollständige Oberflächenprüfung mit direkter Regeneration und Verifizierung"
+                        : "Vollständige Oberflächenprüfung per Rohscan, nur lesend"
                 : result.Mode == DriveTestMode.Schnelltest
                     ? "Dateibasierte Schreib-, Lese- und Musterprüfung"
                     : "Lesende Rohprüfung"

@@ -222,10 +222,10 @@ public partial class DriveDiagnosticSummaryWindow : Window
     }
 
     /// <summary>
-    /// The "hh" format shows only the hours part of the TimeSpan and drops whole days. A 26-hour
-    /// run displays as "02:00:00". Zero or negative durations show "n. v.".
+    /// The hours count whole days in, so a 26-hour run displays as "26:00:00". Zero or negative
+    /// durations show "n. v.".
     /// </summary>
-    private static string FormatDuration(TimeSpan duration) => duration.TotalSeconds <= 0 ? "n. v." : duration.ToString("hh\\:mm\\:ss", GermanCulture);
+    private static string FormatDuration(TimeSpan duration) => duration.TotalSeconds <= 0 ? "n. v." : $"{(int)duration.TotalHours:00}:{duration:mm\\:ss}";
 
     private static string FormatSpeed(double value)
     {

@@ -75,7 +75,7 @@ public partial class SavedDriveReportsWindow : Window
                 ? "Keine Fehler"
                 : Snapshot.Result.StatusText;
 
-        public string DurationText => Snapshot.Result.Duration.ToString(@"hh\:mm\:ss");
+        public string DurationText => $"{(int)Snapshot.Result.Duration.TotalHours:00}:{Snapshot.Result.Duration:mm\\:ss}";
         public string TestedText => FormatBytes(Snapshot.Result.TestedBytes);
 
         /// <summary>

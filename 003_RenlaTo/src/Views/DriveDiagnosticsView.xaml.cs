@@ -82,8 +82,9 @@ namespace RenlaTo.Views
             }
 
             // A positive Delta means the wheel turned up, so the offset shrinks. One notch of 120
-            // moves an offset of 300 to 180.
-            target.ScrollToVerticalOffset(target.VerticalOffset - e.Delta);
+            // moves an offset of 300 to 180; a list that scrolls by items moves the system's wheel
+            // lines in items (3 by default) per notch.
+            target.ScrollToVerticalOffset(target.VerticalOffset - (target.CanContentScroll ? e.Delta / 120.0 * SystemParameters.WheelScrollLines : e.Delta));
             // Marking the event handled stops the viewer under the pointer from scrolling a second
             // time.
             e.Handled = true;
@@ -174,11 +175,12 @@ namespace RenlaTo.Views
 
         private void ShowSurfaceScanWindow(SurfaceScanSessionInfo sessionInfo)
         {
-            // A scan window that is still open is brought forward and reused, not duplicated.
+            // A scan window still open from the previous scan is closed, so the new one shows this
+            // scan's drive and options. Its Closed handler clears the field before the new window
+            // is assigned.
             if (_surfaceScanWindow is { IsVisible: true } window)
             {
-                window.Activate();
-                return;
+                window.Close();
             }
 
             _surfaceScanWindow = new SurfaceScanWindow(

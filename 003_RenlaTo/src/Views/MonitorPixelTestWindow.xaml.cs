@@ -93,10 +93,14 @@ public partial class MonitorPixelTestWindow : Window
         // A maximized window ignores Left/Top/Width/Height, so the state is reset to Normal first.
         // Otherwise it would stay maximized on whatever monitor it opened on.
         WindowState = WindowState.Normal;
-        Left = target.Left;
-        Top = target.Top;
-        Width = target.Width;
-        Height = target.Height;
+        // The monitor bounds are physical pixels; the window is placed in device-independent units.
+        Matrix fromDevice = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
+        Point topLeft = fromDevice.Transform(new Point(target.Left, target.Top));
+        Vector size = fromDevice.Transform(new Vector(target.Width, target.Height));
+        Left = topLeft.X;
+        Top = topLeft.Y;
+        Width = size.X;
+        Height = size.Y;
         Activate();
     }
 

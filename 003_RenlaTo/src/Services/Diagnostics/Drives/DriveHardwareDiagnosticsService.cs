@@ -139,7 +139,8 @@ public sealed class DriveDeviceInfo : ObservableObject
     /// <summary>
     /// Measured figures come first: RemainingLifePercent, then the inverse of PercentageUsed (for
     /// example 7 used gives 93). Only when neither exists is a fixed value per state used.
-    /// Unavailable gives 0, which HealthPercentText shows as not available.
+    /// Unavailable gives 0, which HealthPercentText shows as not available; a measured 0 shows as
+    /// 0%.
     /// </summary>
     public double HealthPercent
     {
@@ -166,7 +167,7 @@ public sealed class DriveDeviceInfo : ObservableObject
             };
         }
     }
-    public string HealthPercentText => HealthPercent > 0 ? $"{HealthPercent:0}%" : T("Common.NotAvailableShort");
+    public string HealthPercentText => HealthPercent > 0 || RemainingLifePercent.HasValue || PercentageUsed.HasValue ? $"{HealthPercent:0}%" : T("Common.NotAvailableShort");
     public string ActivityText { get => _activityText; set => SetProperty(ref _activityText, value); }
     public string TemperatureText { get => _temperatureText; set => SetProperty(ref _temperatureText, value); }
     public string HealthStatusText { get => _healthStatusText; set => SetProperty(ref _healthStatusText, value); }

@@ -12,6 +12,7 @@ public sealed class RamStabilityTestService
     private const uint RandomSeed = 85622509u;
     private const uint ExtremeRandomSeedStep = 0x9E3779B9;
     private readonly object _stateLock = new();
+    private readonly SemaphoreSlim _runGate = new(1, 1);
     private CancellationTokenSource? _activeCancellation;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -45,8 +46,8 @@ public sealed class RamStabilityTestService
 
         lock (_stateLock)
         {
-            // Starting a new run cancels any run still active, so at most one test holds its
-            // reserved memory at a time.
+            // Starting a new run cancels any run still active; the new run waits below until that
+            // run has released its reserved memory, so at most one test holds it at a time.
             _activeCancellation?.Cancel();
             _activeCancellation?.Dispose();
             _activeCancellation = linkedCancellation;
@@ -57,6 +58,7 @@ public sealed class RamStabilityTestService
         // cancelled Task.
         return Task.Run(() =>
         {
+            _runGate.Wait();
             try
             {
                 return RunCore(mode, linkedCancellation.Token, progress);
@@ -74,6 +76,7 @@ public sealed class RamStabilityTestService
                 }
 
                 linkedCancellation.Dispose();
+                _runGate.Release();
             }
         }, CancellationToken.None);
     }

@@ -222,7 +222,7 @@ public partial class MainWindow : Window
         InstallButton.Visibility = _currentStep == SetupStep.Options || _installationCompleted
             ? Visibility.Visible
             : Visibility.Collapsed;
-        NextButton.IsEnabled = !_isInstalling && (_currentStep != SetupStep.Legal || AcceptLegalCheckBox.IsChecked == true);
+        NextButton.IsEnabled = !_isInstalling;
         // After completion the Install button acts as Close, so it stays enabled then regardless
         // of the current page.
         InstallButton.IsEnabled = !_isInstalling && (_installationCompleted || (_currentStep == SetupStep.Options && AcceptLegalCheckBox.IsChecked == true));

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using RenlaTo.Models;
 using RenlaTo.Services.Diagnostics.Common;
@@ -157,6 +158,55 @@ public class DiagnosticReportHubTests
         });
         Assert.Equal(DiagnosticResultStatus.Kritisch, merged.Status);
     }
+
+    [Fact]
+    public void AllSixCpuSubtestsWithOneWarningGiveWarning()
+    {
+        ResetCpuEntry();
+        DiagnosticAreaResult merged = new();
+        foreach (var name in new[] { "Floating Point", "Integer", "Matrix", "Memory Cache", "Mandelbrot", "Mixed" })
+            merged = AddCpuSubtest(name, name == "Matrix" ? DiagnosticResultStatus.Warnung : DiagnosticResultStatus.Bestanden);
+        ResetCpuEntry();
+
+        Assert.Equal(DiagnosticResultStatus.Warnung, merged.Status);
+    }
+
+    [Fact]
+    public void AnUnknownCpuSubtestFillsNoGap()
+    {
+        ResetCpuEntry();
+        DiagnosticAreaResult merged = new();
+        foreach (var name in new[] { "Floating Point", "Integer", "Matrix", "Memory Cache", "Mandelbrot", "Prime" })
+            merged = AddCpuSubtest(name, DiagnosticResultStatus.Bestanden);
+        ResetCpuEntry();
+
+        Assert.NotEqual(DiagnosticResultStatus.Bestanden, merged.Status);
+        Assert.Contains(merged.Warnings, warning => warning.Contains("Mixed"));
+    }
+
+    [Fact]
+    public void ALockedReportFileIsNotOverwritten()
+    {
+        var title = "Test " + Guid.NewGuid();
+        DiagnosticReportHub.Add(new DiagnosticAreaResult { Title = title, Status = DiagnosticResultStatus.Warnung });
+        var path = DiagnosticReportHub.CreateSnapshot().StoragePath;
+        typeof(DiagnosticReportHub).GetField("_isLoaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+
+        using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+            DiagnosticReportHub.Add(new DiagnosticAreaResult { Title = "Test " + Guid.NewGuid(), Status = DiagnosticResultStatus.Warnung });
+
+        Assert.Contains(DiagnosticReportHub.CreateSnapshot().Results, result => result.Title == title);
+    }
+
+    private static void ResetCpuEntry() =>
+        DiagnosticReportHub.Add(new DiagnosticAreaResult { Title = "CPU Tests", Status = DiagnosticResultStatus.Warnung });
+
+    private static DiagnosticAreaResult AddCpuSubtest(string name, DiagnosticResultStatus status) => DiagnosticReportHub.Add(new DiagnosticAreaResult
+    {
+        Title = "CPU Tests",
+        Status = DiagnosticResultStatus.NichtVollstaendigBewertbar,
+        Metrics = [new DiagnosticMetric { Name = "Test", Value = name, Status = status }]
+    });
 }
 
 public class HardwareIdentityNormalizerTests

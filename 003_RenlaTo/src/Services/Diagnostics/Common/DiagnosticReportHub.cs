@@ -101,9 +101,8 @@ public static class DiagnosticReportHub
                 .Select(pair => pair.Value))
             .ToArray();
         var overallStatus = DetermineCpuAggregateStatus(orderedSubtests);
-        // Only the six known names can be missing. Extra unknown subtests raise the executed count
-        // but never fill a gap, so 5 known plus 1 unknown still shows "6 / 6" with one test
-        // missing.
+        // Only the six known names can be missing, and only they count as executed, so 5 known
+        // plus 1 unknown shows "5 / 6" with one test missing.
         var missing = CpuTestNames.Where(name => !subtests.ContainsKey(name)).ToArray();
         var metrics = new List<DiagnosticMetric>
         {
@@ -117,7 +116,7 @@ public static class DiagnosticReportHub
             new()
             {
                 Name = "Ausgeführte Tests",
-                Value = $"{orderedSubtests.Length:N0} / {ExpectedCpuTests:N0}",
+                Value = $"{ExpectedCpuTests - missing.Length:N0} / {ExpectedCpuTests:N0}",
                 Status = overallStatus,
                 StatusText = StatusToText(overallStatus)
             }
@@ -151,7 +150,7 @@ public static class DiagnosticReportHub
         var subtestNames = orderedSubtests.Select(metric => metric.Name).ToArray();
         var summary = missing.Length == 0
             ? $"Alle {ExpectedCpuTests:N0} CPU-Tests wurden ausgeführt: {string.Join(", ", subtestNames)}."
-            : $"{orderedSubtests.Length:N0} von {ExpectedCpuTests:N0} CPU-Tests wurden ausgeführt: {string.Join(", ", subtestNames)}. Es fehlen: {string.Join(", ", missing)}.";
+            : $"{ExpectedCpuTests - missing.Length:N0} von {ExpectedCpuTests:N0} CPU-Tests wurden ausgeführt: {string.Join(", ", subtestNames)}. Es fehlen: {string.Join(", ", missing)}.";
 
         return new DiagnosticAreaResult
         {
@@ -239,12 +238,17 @@ public static class DiagnosticReportHub
             return DiagnosticResultStatus.Abgebrochen;
         }
 
-        // Passing needs at least six subtests and every one of them "Bestanden". A "Warnung"
-        // subtest with no critical or aborted one therefore gives NichtVollstaendigBewertbar, not
-        // Warnung.
-        if (subtests.Count >= ExpectedCpuTests && subtests.All(metric => metric.Status == DiagnosticResultStatus.Bestanden))
+        // Passing needs all six known subtests and every one of them "Bestanden". With all six
+        // present, a "Warnung" subtest among passed ones gives Warnung; an unknown name fills no gap.
+        var complete = CpuTestNames.All(name => subtests.Any(metric => string.Equals(metric.Name, name, StringComparison.OrdinalIgnoreCase)));
+        if (complete && subtests.All(metric => metric.Status == DiagnosticResultStatus.Bestanden))
         {
             return DiagnosticResultStatus.Bestanden;
+        }
+
+        if (complete && subtests.All(metric => metric.Status is DiagnosticResultStatus.Bestanden or DiagnosticResultStatus.Warnung))
+        {
+            return DiagnosticResultStatus.Warnung;
         }
 
         return DiagnosticResultStatus.NichtVollstaendigBewertbar;
@@ -258,7 +262,7 @@ public static class DiagnosticReportHub
     {
         var segments = new List<string>
         {
-            $"Ausgeführte CPU-Tests: {subtests.Count:N0} / {ExpectedCpuTests:N0}",
+            $"Ausgeführte CPU-Tests: {ExpectedCpuTests - missing.Count:N0} / {ExpectedCpuTests:N0}",
             "Vorhandene Tests: " + string.Join(", ", subtests.Select(metric => metric.Name))
         };
 
@@ -603,19 +607,24 @@ public static class DiagnosticReportHub
             Results.Clear();
             Results.AddRange(store.Results.Where(result => !string.IsNullOrWhiteSpace(result.Title)));
         }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            // A locked or unreadable file is read again on the next call, and SaveLocked leaves it
+            // alone until then, so its earlier reports are not overwritten.
+            return;
+        }
         catch
         {
             Results.Clear();
         }
 
-        // Loading is marked done even after a failure, so a broken file is not reread on every
-        // call.
+        // Loading is marked done even after a broken file, so it is not reread on every call.
         _isLoaded = true;
     }
 
     private static void SaveLocked()
     {
-        if (string.IsNullOrWhiteSpace(_storagePath))
+        if (string.IsNullOrWhiteSpace(_storagePath) || !_isLoaded)
         {
             return;
         }

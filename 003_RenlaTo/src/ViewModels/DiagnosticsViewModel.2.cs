@@ -29,11 +29,11 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// Zero means no time limit and shows "Unbegrenzt". The mm\:ss format has no hour field, so
-    /// from one hour upward the minutes wrap: 3,600 seconds shows as "00:00" and 5,400 as "30:00".
+    /// Zero means no time limit and shows "Unbegrenzt". Whole hours lead, so 5,400 seconds shows
+    /// as "01:30:00" and the 24-hour limit as "24:00:00".
     /// </summary>
     public string DurationText => DurationSeconds > 0
-        ? TimeSpan.FromSeconds(DurationSeconds).ToString(@"mm\:ss")
+        ? $"{DurationSeconds / 3600:00}:{TimeSpan.FromSeconds(DurationSeconds):mm\\:ss}"
         : "Unbegrenzt";
 
     public RamTestMode SelectedRamTestMode
@@ -164,10 +164,9 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// Elapsed time uses mm\:ss with no hour field, so a run past one hour wraps; 61 minutes shows
-    /// as "01:00".
+    /// Elapsed time leads with whole hours, so 61 minutes shows as "01:01:00".
     /// </summary>
-    public string ElapsedTimeText => ElapsedTime.ToString(@"mm\:ss");
+    public string ElapsedTimeText => $"{(int)ElapsedTime.TotalHours:00}:{ElapsedTime:mm\\:ss}";
 
     public TimeSpan RemainingTime
     {
@@ -183,11 +182,11 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
 
     /// <summary>
     /// This follows DurationSeconds rather than RemainingTime, so a limitless run shows
-    /// "Unbegrenzt" even while RemainingTime holds a value. Like DurationText, mm\:ss drops whole
+    /// "Unbegrenzt" even while RemainingTime holds a value. Like DurationText, it leads with whole
     /// hours.
     /// </summary>
     public string RemainingTimeText => DurationSeconds > 0
-        ? RemainingTime.ToString(@"mm\:ss")
+        ? $"{(int)RemainingTime.TotalHours:00}:{RemainingTime:mm\\:ss}"
         : "Unbegrenzt";
 
     public string SelectedCpuTestName

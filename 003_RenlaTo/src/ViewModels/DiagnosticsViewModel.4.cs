@@ -375,7 +375,7 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
         StopMandelbrotPreview();
         _mandelbrotPreviewCancellation = new CancellationTokenSource();
         // This run's token source is kept in a local, so the finally block disposes it even after
-        // Stop or a later Start has replaced the field.
+        // Stop or a later Start has replaced the field; it does so only once Stop has cancelled it.
         var cancellation = _mandelbrotPreviewCancellation;
         IsMandelbrotPreviewVisible = true;
         MandelbrotFps = 0;
@@ -394,7 +394,8 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
             }
             finally
             {
-                cancellation.Dispose();
+                // A loop that ended on its own leaves the source to Stop, which still cancels it.
+                if (token.IsCancellationRequested) cancellation.Dispose();
             }
         });
     }
@@ -402,7 +403,7 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
     private void StopMandelbrotPreview()
     {
         // Stop only signals cancellation and does not wait for the render task. The task disposes
-        // its own token source when it finishes.
+        // its own token source once it finishes after this cancel.
         _mandelbrotPreviewCancellation?.Cancel();
         _mandelbrotPreviewCancellation = null;
         _mandelbrotPreviewTask = null;

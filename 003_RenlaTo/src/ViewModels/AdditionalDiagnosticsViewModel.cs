@@ -435,8 +435,12 @@ public sealed class AdditionalDiagnosticsViewModel : BaseViewModel
             CurrentDetailText = "Windows-Audioendpunkte werden gelesen.";
             ProgressPercent = 8;
             RefreshAudioSnapshot(rebuildDevices: true);
-            CurrentPhaseText = "Bereit";
-            CurrentDetailText = "Wähle einen Test und starte die Diagnose deiner Audiogeräte.";
+            // A failed read keeps the error phase and detail that RefreshAudioSnapshot set.
+            if (CurrentPhaseText != "Fehler")
+            {
+                CurrentPhaseText = "Bereit";
+                CurrentDetailText = "Wähle einen Test und starte die Diagnose deiner Audiogeräte.";
+            }
             ProgressPercent = 0;
             return;
         }
@@ -514,6 +518,9 @@ public sealed class AdditionalDiagnosticsViewModel : BaseViewModel
         try
         {
             var result = await _diagnosticService.RunAsync(area, mode, selectedDevice, progress, _cancellation.Token);
+            // A run cancelled by a change of area ends here, so its result reaches neither the
+            // area now open nor the report hub.
+            if (area != _descriptor.Area) return;
             ApplyResult(result);
             // A report-area run reads the hub and is not added to it, so the report does not list
             // itself.
@@ -740,13 +747,16 @@ public sealed class AdditionalDiagnosticsViewModel : BaseViewModel
         CurrentPhaseText = title;
         CurrentDetailText = "Windows-Prüfung läuft. Das kann mehrere Minuten dauern.";
         ProgressPercent = 12;
+        var area = _descriptor.Area;
 
         try
         {
             var result = await _diagnosticService.RunSystemCommandAsync(title, fileName, arguments, _cancellation.Token);
+            // As in RunDiagnosticAsync, a check cancelled by a change of area leaves its result out.
+            if (area != _descriptor.Area) return;
             ApplyResult(result);
             DiagnosticReportHub.Add(result);
-            ProgressPercent = 100;
+            if (result.Status != DiagnosticResultStatus.Abgebrochen) ProgressPercent = 100;
 
             if (result.Status != DiagnosticResultStatus.Abgebrochen)
             {

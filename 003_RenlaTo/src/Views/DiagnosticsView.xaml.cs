@@ -25,6 +25,7 @@ public partial class DiagnosticsView : UserControl
         // one at their ends.
         PreviewMouseWheel += OnPreviewMouseWheel;
         DataContextChanged += OnDataContextChanged;
+        Loaded += OnLoaded;
         Unloaded += OnUnloaded;
     }
 
@@ -51,6 +52,16 @@ public partial class DiagnosticsView : UserControl
         _viewModel = e.NewValue as DiagnosticsViewModel;
         if (_viewModel is not null)
             _viewModel.PropertyChanged += OnViewModelPropertyChanged;
+    }
+
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        // A view loaded again with the same DataContext gets no DataContextChanged, so the
+        // subscription that OnUnloaded removed is made again here; removing first keeps the first
+        // load from subscribing twice.
+        if (_viewModel is null) return;
+        _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+        _viewModel.PropertyChanged += OnViewModelPropertyChanged;
     }
 
     private void OnUnloaded(object sender, RoutedEventArgs e)

@@ -452,7 +452,10 @@ public sealed class AdditionalDiagnosticsViewModel : BaseViewModel
             CurrentPhaseText = "Einlesen";
             CurrentDetailText = "Systemdaten werden gelesen.";
             ProgressPercent = 8;
-            var scan = await _diagnosticService.ScanAsync(_descriptor.Area, cancellation.Token);
+            var area = _descriptor.Area;
+            var scan = await _diagnosticService.ScanAsync(area, cancellation.Token);
+            // A scan that outlasts a change of area leaves the area now open to its own scan.
+            if (area != _descriptor.Area) return;
             ApplyScan(scan);
             CurrentPhaseText = "Bereit";
             CurrentDetailText = "Daten wurden aktualisiert.";

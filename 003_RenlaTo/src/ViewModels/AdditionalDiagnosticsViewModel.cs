@@ -435,8 +435,12 @@ public sealed class AdditionalDiagnosticsViewModel : BaseViewModel
             CurrentDetailText = "Windows-Audioendpunkte werden gelesen.";
             ProgressPercent = 8;
             RefreshAudioSnapshot(rebuildDevices: true);
-            CurrentPhaseText = "Bereit";
-            CurrentDetailText = "Wähle einen Test und starte die Diagnose deiner Audiogeräte.";
+            // A failed read keeps the error phase and detail that RefreshAudioSnapshot set.
+            if (CurrentPhaseText != "Fehler")
+            {
+                CurrentPhaseText = "Bereit";
+                CurrentDetailText = "Wähle einen Test und starte die Diagnose deiner Audiogeräte.";
+            }
             ProgressPercent = 0;
             return;
         }
@@ -448,7 +452,10 @@ public sealed class AdditionalDiagnosticsViewModel : BaseViewModel
             CurrentPhaseText = "Einlesen";
             CurrentDetailText = "Systemdaten werden gelesen.";
             ProgressPercent = 8;
-            var scan = await _diagnosticService.ScanAsync(_descriptor.Area, cancellation.Token);
+            var area = _descriptor.Area;
+            var scan = await _diagnosticService.ScanAsync(area, cancellation.Token);
+            // A scan that outlasts a change of area leaves the area now open to its own scan.
+            if (area != _descriptor.Area) return;
             ApplyScan(scan);
             CurrentPhaseText = "Bereit";
             CurrentDetailText = "Daten wurden aktualisiert.";
@@ -514,6 +521,9 @@ public sealed class AdditionalDiagnosticsViewModel : BaseViewModel
         try
         {
             var result = await _diagnosticService.RunAsync(area, mode, selectedDevice, progress, _cancellation.Token);
+            // A run cancelled by a change of area ends here, so its result reaches neither the
+            // area now open nor the report hub.
+            if (area != _descriptor.Area) return;
             ApplyResult(result);
             // A report-area run reads the hub and is not added to it, so the report does not list
             // itself.
@@ -740,13 +750,16 @@ public sealed class AdditionalDiagnosticsViewModel : BaseViewModel
         CurrentPhaseText = title;
         CurrentDetailText = "Windows-Prüfung läuft. Das kann mehrere Minuten dauern.";
         ProgressPercent = 12;
+        var area = _descriptor.Area;
 
         try
         {
             var result = await _diagnosticService.RunSystemCommandAsync(title, fileName, arguments, _cancellation.Token);
+            // As in RunDiagnosticAsync, a check cancelled by a change of area leaves its result out.
+            if (area != _descriptor.Area) return;
             ApplyResult(result);
             DiagnosticReportHub.Add(result);
-            ProgressPercent = 100;
+            if (result.Status != DiagnosticResultStatus.Abgebrochen) ProgressPercent = 100;
 
             if (result.Status != DiagnosticResultStatus.Abgebrochen)
             {

@@ -368,7 +368,7 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
                 RamVisualStatusText = result.ErrorCount > 0 ? "Fehler in markierten Abschnitten." : "Test wurde ohne positives Ergebnis beendet.";
             }
 
-            RamResultSummary = $"{result.Summary} Dauer {result.Duration:mm\\:ss}, Fehler {result.ErrorCount:N0}.";
+            RamResultSummary = $"{result.Summary} Dauer {(int)result.Duration.TotalHours:00}:{result.Duration:mm\\:ss}, Fehler {result.ErrorCount:N0}.";
             RamStatusText = RamResultSummary;
             AddRamLog(result.Passed ? "OK" : "Resultat", RamResultSummary, result.Passed ? "#25E0A5" : RamResultForeground);
             // RAM reports are published with false. In StartCpuTest that value goes with results

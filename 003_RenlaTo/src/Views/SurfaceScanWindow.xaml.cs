@@ -62,7 +62,7 @@ public partial class SurfaceScanWindow : Window
         ProgressText.Text = progress.ProgressPercent.ToString("N1", GermanCulture) + " %";
         SpeedText.Text = progress.CurrentSpeedMbPerSecond > 0 ? progress.CurrentSpeedMbPerSecond.ToString("N1", GermanCulture) + " MB/s" : "n. v.";
         BytesText.Text = $"{FormatBytes(progress.ScannedBytes)} / {FormatBytes(progress.TotalBytes)}";
-        TimeText.Text = $"{progress.Elapsed:hh\\:mm\\:ss} / {(progress.EstimatedRemaining is TimeSpan remaining ? remaining.ToString(@"hh\:mm\:ss") : "n. v.")}";
+        TimeText.Text = $"{(int)progress.Elapsed.TotalHours:00}:{progress.Elapsed:mm\\:ss} / {(progress.EstimatedRemaining is TimeSpan remaining ? $"{(int)remaining.TotalHours:00}:{remaining:mm\\:ss}" : "n. v.")}";
         CountersText.Text = $"Position {FormatBytes(progress.CurrentPositionBytes)} | Geprüft {progress.CheckedBlocks:N0} / {progress.BlockCount:N0} Blöcke | Langsam {progress.SlowBlocks:N0} | Lesefehler {progress.ReadErrors:N0} | Übersprungen {progress.SkippedBlocks:N0}"
             + (_showRegeneration ? $" | Regeneration: Versuche {progress.RegenerationAttempts:N0}, erfolgreich {progress.RegeneratedBlocks:N0}, fehlgeschlagen {progress.RegenerationFailures:N0}" : string.Empty);
         if (!string.IsNullOrWhiteSpace(progress.Message))

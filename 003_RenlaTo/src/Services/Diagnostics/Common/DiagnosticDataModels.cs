@@ -97,9 +97,9 @@ public sealed class DiagnosticAreaResult
     public TimeSpan Duration => EndTime >= StartTime ? EndTime - StartTime : TimeSpan.Zero;
 
     /// <summary>
-    /// The hh part holds only 0–23 hours, so days drop out: 25 hours shows as 01:00:00.
+    /// The hours count whole days in: 25 hours shows as 25:00:00.
     /// </summary>
-    public string DurationText => Duration.ToString("hh\\:mm\\:ss");
+    public string DurationText => $"{(int)Duration.TotalHours:00}:{Duration:mm\\:ss}";
 
     public string StatusText => Status switch
     {

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds the RenlaTo setup (001_ZenroNia) with its payload:
+# Builds the RenlaTo setup (ZenroNia) with its payload:
 #   1. publishes RenlaTo (003_RenlaTo) for win-x64; it references the SensorHelper (002_part), so
 #      RenlaTo.SensorHelper.exe is published beside RenlaTo.exe,
 #   2. zips that folder into the payload,
@@ -37,14 +37,14 @@ PY
 echo "Payload: $payload_zip ($(du -h "$payload_zip" | cut -f1))"
 
 echo "Publishing the setup ..."
-if ! dotnet publish "$root/001_ZenroNia/ZenroNia.csproj" "${publish[@]}" \
+if ! dotnet publish "$root/ZenroNia/ZenroNia.csproj" "${publish[@]}" \
     -p:PayloadZip="$payload_zip" -p:EnableCompressionInSingleFile=true -o "$out/bin" >"$out/Setup.log" 2>&1; then
     echo "error: the setup did not publish; see $out/Setup.log" >&2
     exit 1
 fi
 
 # The embedded resource is checked in the compiled assembly (the bundle itself is compressed).
-assembly="$root/001_ZenroNia/obj/$configuration/net10.0-windows/win-x64/ZenroNia.dll"
+assembly="$root/ZenroNia/obj/$configuration/net10.0-windows/win-x64/ZenroNia.dll"
 if ! grep -q "ZenroNia.Payload.zip" "$assembly"; then
     echo "error: the payload is not embedded in $assembly" >&2
     exit 1

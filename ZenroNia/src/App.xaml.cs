@@ -46,7 +46,7 @@ public partial class App : Application
         }
 
         // Reached only without --uninstall, so --silent here always means a silent install.
-        if (e.Args.Any(arg => string.Equals(arg, "--silent", StringComparison.OrdinalIgnoreCase)))
+        if (HasFlag(e.Args, "--silent"))
         {
             RunSilentInstall(e.Args);
             return;
@@ -71,7 +71,7 @@ public partial class App : Application
                 LanguageCode: language,
                 AcceptedLegalTerms: true,
                 LegalVersion: "SWX-QSYS-LEGAL-2026-05-11",
-                true);
+                MachineWide: true);
 
             var service = new InstallerService();
             service.Install(options, new Progress<InstallProgress>());

@@ -394,7 +394,7 @@ public partial class MainWindow : Window
         // Progress captures the current synchronization context when it is constructed. It must be
         // created on the UI thread before Task.Run, or the callbacks would touch controls from the
         // worker thread.
-        var progress = new System.Progress<InstallProgress>(ReportProgress);
+        var progress = new Progress<InstallProgress>(ReportProgress);
         try
         {
             // The install runs on a worker thread so the window stays responsive. ReportProgress

@@ -40,8 +40,8 @@ namespace ZenroNia
             InstallPathLabelTextBlock.Text = T("UninstallPathLabel");
             StatusTextBlock.Text = T("UninstallReady");
 
-            UninstallInfoTitleTextBlock.Text = T("UninstallInfo1");
-            UninstallInfoDescriptionTextBlock.Text = T("UninstallInfo2");
+            UninstallInfoTitleTextBlock.Text = T("UninstallInfoTitle");
+            UninstallInfoDescriptionTextBlock.Text = T("UninstallInfoText");
 
             CancelButton.Content = T("Cancel");
             UninstallButton.Content = T("Uninstall");
@@ -94,7 +94,7 @@ namespace ZenroNia
 
             try
             {
-                await System.Threading.Tasks.Task.Run(() =>
+                await Task.Run(() =>
                 {
                     _installerService.Uninstall(_installPath, progress, _languageCode);
                 });

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds the RenlaTo setup (ZenroNia) with its payload:
-#   1. publishes RenlaTo (003_RenlaTo) for win-x64; it references the SensorHelper (002_part), so
+#   1. publishes RenlaTo (003_RenlaTo) for win-x64; it references the SensorHelper (RenlaTo.SensorHelper), so
 #      RenlaTo.SensorHelper.exe is published beside RenlaTo.exe,
 #   2. zips that folder into the payload,
 #   3. publishes the setup as one self-contained exe with the payload embedded.

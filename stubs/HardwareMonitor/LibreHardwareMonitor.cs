@@ -1,5 +1,5 @@
 // Stand-in for LibreHardwareMonitorLib (namespace LibreHardwareMonitor.Hardware), which NuGet does not
-// serve here: the members RenlaTo.SensorHelper (002_part) and RenlaTo (003_RenlaTo) call. The hardware
+// serve here: the members RenlaTo.SensorHelper and RenlaTo call. The hardware
 // tree comes from what this OS exposes (SystemTree.cs).
 namespace LibreHardwareMonitor.Hardware;
 

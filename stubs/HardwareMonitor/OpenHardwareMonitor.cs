@@ -1,5 +1,5 @@
 // Stand-in for the OpenHardwareMonitor library (namespace OpenHardwareMonitor.Hardware), which NuGet
-// does not serve here: the members RenlaTo.SensorHelper (002_part) calls. Same tree as the
+// does not serve here: the members RenlaTo.SensorHelper calls. Same tree as the
 // LibreHardwareMonitor stand-in (SystemTree.cs).
 namespace OpenHardwareMonitor.Hardware;
 

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds the RenlaTo setup (ZenroNia) with its payload:
-#   1. publishes RenlaTo (003_RenlaTo) for win-x64; it references the SensorHelper (RenlaTo.SensorHelper), so
+#   1. publishes RenlaTo for win-x64; it references the SensorHelper (RenlaTo.SensorHelper), so
 #      RenlaTo.SensorHelper.exe is published beside RenlaTo.exe,
 #   2. zips that folder into the payload,
 #   3. publishes the setup as one self-contained exe with the payload embedded.
@@ -18,7 +18,7 @@ rm -rf "$out"
 mkdir -p "$payload"
 
 echo "Publishing RenlaTo ..."
-if ! dotnet publish "$root/003_RenlaTo/RenlaTo.csproj" "${publish[@]}" -o "$payload" >"$out/RenlaTo.log" 2>&1 \
+if ! dotnet publish "$root/RenlaTo/RenlaTo.csproj" "${publish[@]}" -o "$payload" >"$out/RenlaTo.log" 2>&1 \
     || [[ ! -f "$payload/RenlaTo.exe" || ! -f "$payload/RenlaTo.SensorHelper.exe" ]]; then
     echo "error: RenlaTo did not publish; see $out/RenlaTo.log" >&2
     exit 1

@@ -11,12 +11,12 @@ public class ShellTests
     private static string FindSource()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir!.FullName, "003_RenlaTo", "src")))
+        while (!Directory.Exists(Path.Combine(dir!.FullName, "RenlaTo", "src")))
         {
             dir = dir.Parent;
         }
 
-        return Path.Combine(dir.FullName, "003_RenlaTo", "src");
+        return Path.Combine(dir.FullName, "RenlaTo", "src");
     }
 
     private static Dictionary<string, string> Texts(string language)

@@ -2,7 +2,7 @@ using RenlaTo.Models;
 using RenlaTo.Services.Hardware;
 using RenlaTo.Services.Monitoring;
 
-namespace RenlaTo.Services.Diagnostics.Gpu; /// Ermittelt GPU-Temperatur, Last, VRAM und Lüfterwerte aus bereits vorhandenen Sensorreadings.
+namespace RenlaTo.Services.Diagnostics.Gpu;
 
 /// <summary>
 /// Builds a telemetry snapshot from sensor readings the monitoring service already holds; it never

@@ -1,6 +1,3 @@
-using System;
-using System.Security.Cryptography;
-
 namespace RenlaTo.Services.Diagnostics.Gpu;
 
 public enum GpuDiagnosticStatus

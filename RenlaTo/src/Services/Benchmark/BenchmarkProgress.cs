@@ -1,1 +1,3 @@
-namespace RenlaTo.Services.Benchmark;public sealed record BenchmarkProgress(string Stage,string Detail,double Fraction,double? LiveValue=null,string Unit="");
+namespace RenlaTo.Services.Benchmark;
+
+public sealed record BenchmarkProgress(string Stage, string Detail, double Fraction, double? LiveValue = null, string Unit = "");

@@ -1,16 +1,10 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using Microsoft.Win32;
 using RenlaTo.Models;
 using RenlaTo.Services.Hardware;
@@ -461,9 +455,8 @@ public sealed class PcBenchmarkService
                 integerState ^= integerState << 13;
                 integerState ^= integerState >> 7;
                 integerState ^= integerState << 17;
-                var d = (double)workload;
                 var divisor = Math.Log(a + 2.71828) + 1.0;
-                a = d % divisor;
+                a = workload % divisor;
                 // Counts a fixed 10 operations per loop iteration regardless of what the body
                 // does.
                 localOps += 10;
@@ -488,21 +481,21 @@ public sealed class PcBenchmarkService
         // Reads one long out of every eight, touching one word per 64 bytes, while readBytes
         // counts the number of words read times 8.
         var words = MemoryMarshal.Cast<byte, long>(target.AsSpan());
-        var random = Stopwatch.StartNew();
+        var readTimer = Stopwatch.StartNew();
         long readBytes = 0;
-        while (random.Elapsed.TotalSeconds < 0.8)
+        while (readTimer.Elapsed.TotalSeconds < 0.8)
         {
             token.ThrowIfCancellationRequested();
             for (var word = 0; word < words.Length; word += 8)
                 checksum ^= words[word];
             readBytes += words.Length / 8 * 8;
         }
-        var read = readBytes / 1024.0 / 1024.0 / Math.Max(random.Elapsed.TotalSeconds, 0.001);
+        var read = readBytes / 1024.0 / 1024.0 / Math.Max(readTimer.Elapsed.TotalSeconds, 0.001);
 
-        var pointer = Stopwatch.StartNew();
+        var randomAccessTimer = Stopwatch.StartNew();
         long ops = 0;
         var pointerState = 17 + pass;
-        while (pointer.Elapsed.TotalSeconds < 0.8)
+        while (randomAccessTimer.Elapsed.TotalSeconds < 0.8)
         {
             token.ThrowIfCancellationRequested();
             // Checks the time and the token only every 250000 accesses to keep the loop overhead
@@ -516,7 +509,7 @@ public sealed class PcBenchmarkService
             }
             ops += 250_000;
         }
-        var randomMops = ops / Math.Max(pointer.Elapsed.TotalSeconds, 0.001) / 1_000_000.0;
+        var randomMops = ops / Math.Max(randomAccessTimer.Elapsed.TotalSeconds, 0.001) / 1_000_000.0;
 
         var verified = true;
         // Samples about 4096 evenly spaced bytes instead of the whole buffer; for a 128 MiB buffer
@@ -641,8 +634,8 @@ public sealed class PcBenchmarkService
         var mobilePlatform = memory.SelectMany(x => x.Details).Any(x => x.Value.Contains("SODIMM", StringComparison.OrdinalIgnoreCase));
         // Any single piece of evidence is enough to classify the system as a notebook.
         var mobileChassis = chassisType is "2" or "8" or "9" or "10" or "14";
-        var specificAsusModel = (model + " " + sku).Contains("AN517-41", StringComparison.OrdinalIgnoreCase);
-        var notebookEvidence = mobileGraphics || mobilePlatform || mobileChassis || specificAsusModel;
+        var knownNotebookModel = (model + " " + sku).Contains("AN517-41", StringComparison.OrdinalIgnoreCase);
+        var notebookEvidence = mobileGraphics || mobilePlatform || mobileChassis || knownNotebookModel;
 
         // Placeholder checks run after the evidence above, so placeholder texts can still take
         // part in the model match.

@@ -1,6 +1,5 @@
 using RenlaTo.Helpers;
 using RenlaTo.Services.Diagnostics.Gpu;
-using System;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Windows;
@@ -215,7 +214,7 @@ namespace RenlaTo.Views
         /// Manual state is cleared only after the restore succeeds. If it throws, the state stays,
         /// so the safety floor keeps being enforced.
         /// </summary>
-        public async System.Threading.Tasks.Task RestoreAutomaticAsync()
+        public async Task RestoreAutomaticAsync()
         {
             try
             {
@@ -239,7 +238,7 @@ namespace RenlaTo.Views
         /// Runs at load, every second, and after each write. If a read fails, the earlier
         /// capability and floor are kept.
         /// </summary>
-        private async System.Threading.Tasks.Task RefreshFanInfoAsync()
+        private async Task RefreshFanInfoAsync()
         {
             GpuFanControlInfo info;
             try
@@ -322,7 +321,7 @@ namespace RenlaTo.Views
         /// Re-sends when the floor moves. Example: a request of 30 % with the floor rising to 60 %
         /// sends 60 %. When the floor later drops to 20 %, 30 % is sent again.
         /// </summary>
-        private async System.Threading.Tasks.Task ApplySafetyOverrideIfNeededAsync()
+        private async Task ApplySafetyOverrideIfNeededAsync()
         {
             if (_isApplying || _userRequestedPercent < 0)
                 return;

@@ -94,8 +94,8 @@ public partial class BenchmarkPublishWindow : Window
     /// </summary>
     private async Task CheckNameAsync()
     {
-        var name = PublicName;
-        if (name.Length < 5)
+        var requestedName = PublicName;
+        if (requestedName.Length < 5)
         {
             SetStatus("Mindestens 5 Zeichen erforderlich.", "#FFB347");
             return;
@@ -105,7 +105,6 @@ public partial class BenchmarkPublishWindow : Window
         _checkCancellation?.Cancel();
         _checkCancellation?.Dispose();
         _checkCancellation = new CancellationTokenSource();
-        var requestedName = name;
 
         try
         {

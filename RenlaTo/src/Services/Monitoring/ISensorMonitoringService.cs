@@ -1,12 +1,4 @@
-using System.Collections.Generic;
-using System.Threading;
-using System.Threading.Tasks;
 using RenlaTo.Models;
-using SysComputer = LibreHardwareMonitor.Hardware.Computer;
-using HardwareType = LibreHardwareMonitor.Hardware.HardwareType;
-using IHardware = LibreHardwareMonitor.Hardware.IHardware;
-using ISensor = LibreHardwareMonitor.Hardware.ISensor;
-using SensorType = LibreHardwareMonitor.Hardware.SensorType;
 
 namespace RenlaTo.Services.Monitoring;
 

@@ -23,8 +23,8 @@ public static class LocalizationManager
             ? CultureInfo.GetCultureInfo("en-US")
             : CultureInfo.GetCultureInfo("de-DE");
 
-        System.Threading.Thread.CurrentThread.CurrentCulture = CurrentCulture;
-        System.Threading.Thread.CurrentThread.CurrentUICulture = CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = CurrentCulture;
+        Thread.CurrentThread.CurrentUICulture = CurrentCulture;
 
         var appResources = Application.Current.Resources.MergedDictionaries;
         var oldLanguageDictionaries = appResources

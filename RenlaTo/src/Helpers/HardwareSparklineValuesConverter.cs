@@ -29,13 +29,12 @@ public sealed class HardwareSparklineValuesConverter : IValueConverter
                 78
             )
             : 20d;
-        var baseline = current;
         double[] pattern = [-5, 2, 4, -3, 1, 0, 5, -2, 3, -1, 2, 6, -4, -2, 1, 0, 4, -1];
         // 48 samples cycle through the 18-value pattern. The curve changes only when the binding
         // re-evaluates.
         return Enumerable.Range(0, 48)
             .Select(index => Math.Clamp(
-                baseline + pattern[(index + seed) % pattern.Length],
+                current + pattern[(index + seed) % pattern.Length],
                 0,
                 100
             ))

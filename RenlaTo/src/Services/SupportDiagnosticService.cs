@@ -1,4 +1,3 @@
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using RenlaTo.Models;
@@ -125,7 +124,7 @@ public sealed class SupportDiagnosticService
         builder.AppendLine($"Generated: {generatedAt:yyyy-MM-dd HH:mm:ss}");
         builder.AppendLine($"Support ID: {SafeValue(supportId)}");
         builder.AppendLine($"Contact email: {SafeValue(contactEmail)}");
-        builder.AppendLine($"Issue:");
+        builder.AppendLine("Issue:");
         builder.AppendLine(SafeValue(reason));
         builder.AppendLine();
 

@@ -5,7 +5,7 @@ using System.Windows.Threading;
 
 namespace RenlaTo.Controls;
 
-/// <summary>28 段离散的麦克风电平表，带平滑动画和峰值保持。</summary>
+/// <summary>A 28-segment microphone level meter with smoothed animation and peak hold.</summary>
 public sealed class AudioLevelMeter : FrameworkElement
 {
     /// <summary>

@@ -4,7 +4,7 @@ using System.Windows.Media;
 
 namespace RenlaTo.Controls;
 
-/// <summary>302 度科技弧度环，按 0–100 的数值绘制进度弧。</summary>
+/// <summary>A 302° arc gauge that draws a progress arc for a value from 0 to 100.</summary>
 public sealed class CircularGauge : FrameworkElement
 {
     /// <summary>

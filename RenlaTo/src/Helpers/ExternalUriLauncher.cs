@@ -3,7 +3,7 @@ using System.Diagnostics;
 
 namespace RenlaTo.Helpers;
 
-/// <summary>只接受绝对 HTTP/HTTPS 地址，并委托 Explorer 打开网页。</summary>
+/// <summary>Accepts only absolute HTTP/HTTPS addresses and hands them to Explorer to open.</summary>
 public static class ExternalUriLauncher
 {
     public static void Open(string uri)

@@ -6,7 +6,7 @@ using RenlaTo.Models;
 
 namespace RenlaTo.Helpers;
 
-/// <summary>按硬件类型返回冻结画刷；参数 Soft 使用低透明度背景色。</summary>
+/// <summary>Returns a frozen brush per hardware type; the parameter Soft gives the low-opacity background colour.</summary>
 public sealed class HardwareAccentBrushConverter : IValueConverter
 {
     public object Convert(

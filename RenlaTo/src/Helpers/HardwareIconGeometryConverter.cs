@@ -8,7 +8,7 @@ using RenlaTo.Models;
 
 namespace RenlaTo.Helpers;
 
-/// <summary>把六类硬件映射到深色科技仪表盘使用的极简 32px 几何图标。</summary>
+/// <summary>Maps the six hardware types to the minimal 32 px geometry icons of the dark dashboard.</summary>
 public sealed class HardwareIconGeometryConverter : IValueConverter
 {
     /// <summary>

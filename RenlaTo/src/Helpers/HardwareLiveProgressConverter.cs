@@ -6,7 +6,7 @@ using RenlaTo.Models;
 
 namespace RenlaTo.Helpers;
 
-/// <summary>把负载或内存占用映射为硬件色胶囊的填充比例。</summary>
+/// <summary>Maps load or memory usage to the fill fraction of the hardware-coloured capsule.</summary>
 public sealed class HardwareLiveProgressConverter : IValueConverter
 {
     public object Convert(

@@ -6,7 +6,7 @@ using RenlaTo.Models;
 
 namespace RenlaTo.Helpers;
 
-/// <summary>返回硬件卡片主数值；存在最新传感器时显示实时读数。</summary>
+/// <summary>Returns the main value of a hardware card; the live reading when a current sensor exists.</summary>
 public sealed class HardwareLiveValueConverter : IValueConverter
 {
     public object Convert(

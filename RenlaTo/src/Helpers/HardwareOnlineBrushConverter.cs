@@ -5,7 +5,7 @@ using System.Windows.Media;
 
 namespace RenlaTo.Helpers;
 
-/// <summary>在青绿色和红色之间选择在线/离线状态徽章颜色。</summary>
+/// <summary>Picks the online/offline badge colour, teal or red.</summary>
 public sealed class HardwareOnlineBrushConverter : IValueConverter
 {
     public object Convert(

@@ -6,7 +6,7 @@ using RenlaTo.Models;
 
 namespace RenlaTo.Helpers;
 
-/// <summary>生成平滑的实时观察曲线；样本由当前读数决定。</summary>
+/// <summary>Builds a smooth live curve whose samples are set by the current reading.</summary>
 public sealed class HardwareSparklineValuesConverter : IValueConverter
 {
     public object Convert(

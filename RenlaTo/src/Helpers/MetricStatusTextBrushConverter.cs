@@ -6,7 +6,7 @@ using RenlaTo.Models;
 
 namespace RenlaTo.Helpers;
 
-/// <summary>运行健康文本遵循指标状态，机器标识保留原有青色。</summary>
+/// <summary>The status text colour follows the metric's status; a value that is not a metric keeps the cyan accent.</summary>
 public sealed class MetricStatusTextBrushConverter : IValueConverter
 {
     public object Convert(object? value, Type targetType, object parameter, CultureInfo culture)

@@ -5,7 +5,7 @@ using System.Windows.Media;
 
 namespace RenlaTo.Helpers;
 
-/// <summary>按传感器所属硬件名返回对应硬件色的冻结画刷。</summary>
+/// <summary>Returns a frozen brush in the colour of the hardware the sensor belongs to, found by its name.</summary>
 public sealed class SensorHardwareBrushConverter : IValueConverter
 {
     public object Convert(

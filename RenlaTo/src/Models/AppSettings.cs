@@ -4,7 +4,7 @@ using RenlaTo.Helpers;
 namespace RenlaTo.Models;
 
 /// <summary>
-/// Настройки приложения, привязаны к UI и сериализуются в JSON.
+/// Application settings, bound to the UI and saved by the storage service.
 /// </summary>
 public sealed class AppSettings : ObservableObject
 {

@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using RenlaTo.Services.Diagnostics.Common;
 
 namespace RenlaTo.Services.Diagnostics.Additional
 {
@@ -124,7 +124,7 @@ namespace RenlaTo.Services.Diagnostics.Additional
         /// Default geometry for the device icon, used when no area-specific path is given.
         /// </summary>
         public string IconPathData { get; init; } = "M7,9 L25,9 L25,23 L7,23 Z M10,19 L13,19 M16,19 L19,19 M22,19 L23,19";
-        public IReadOnlyList<AdditionalDiagnosticBadge> Badges { get; init; } = System.Array.Empty<AdditionalDiagnosticBadge>();
+        public IReadOnlyList<AdditionalDiagnosticBadge> Badges { get; init; } = Array.Empty<AdditionalDiagnosticBadge>();
 
         /// <summary>
         /// Lets the view bind visibility directly; Badges defaults to an empty array, so Count
@@ -172,8 +172,8 @@ namespace RenlaTo.Services.Diagnostics.Additional
         /// All lists default to empty arrays, so an empty or failed scan still yields iterable
         /// results and a summary of "n. v.".
         /// </summary>
-        public IReadOnlyList<AdditionalDiagnosticDevice> Devices { get; init; } = System.Array.Empty<AdditionalDiagnosticDevice>();
-        public IReadOnlyList<RenlaTo.Services.Diagnostics.Common.DiagnosticMetric> Metrics { get; init; } = System.Array.Empty<RenlaTo.Services.Diagnostics.Common.DiagnosticMetric>();
-        public IReadOnlyList<RenlaTo.Services.Diagnostics.Common.DiagnosticLogEntry> LogEntries { get; init; } = System.Array.Empty<RenlaTo.Services.Diagnostics.Common.DiagnosticLogEntry>();
+        public IReadOnlyList<AdditionalDiagnosticDevice> Devices { get; init; } = Array.Empty<AdditionalDiagnosticDevice>();
+        public IReadOnlyList<DiagnosticMetric> Metrics { get; init; } = Array.Empty<DiagnosticMetric>();
+        public IReadOnlyList<DiagnosticLogEntry> LogEntries { get; init; } = Array.Empty<DiagnosticLogEntry>();
     }
 }

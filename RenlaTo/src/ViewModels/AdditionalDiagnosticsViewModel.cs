@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using RenlaTo.Helpers;
 using RenlaTo.Services.Diagnostics.Additional;
@@ -706,7 +705,7 @@ public sealed class AdditionalDiagnosticsViewModel : BaseViewModel
 
         try
         {
-            var window = new Views.AudioDeviceDetailsWindow(device);
+            var window = new AudioDeviceDetailsWindow(device);
             if (Application.Current?.MainWindow != null)
             {
                 window.Owner = Application.Current.MainWindow;
@@ -1074,7 +1073,7 @@ public sealed class AdditionalDiagnosticsViewModel : BaseViewModel
         var contrast = NormalizeUnavailable(MetricValue("Kontrast"));
         var colorSpace = NormalizeUnavailable(BadgeValue(monitor, "Farbraum", MetricValue("Farbraum")), "SDR");
         var gamma = NormalizeUnavailable(MetricValue("Gamma"), "2.2");
-        var deadOnlyPixels = NormalizeUnavailable(MetricValue("Pixelfehler"), "0");
+        var pixelErrors = NormalizeUnavailable(MetricValue("Pixelfehler"), "0");
         var panel = NormalizeUnavailable(MetricValue("Paneltyp"));
 
         DisplayLiveMetrics.Add(new DisplayHudMetricItem("Bildwiederholrate", refreshRate, resolution, "#17D8FF", "M5,20 L9,20 L12,10 L16,24 L20,15 L24,22 L28,11", "M0,20 L18,20 L24,10 L31,27 L40,15 L48,23 L58,12 L66,20 L78,13 L88,21 L96,11"));
@@ -1093,7 +1092,7 @@ public sealed class AdditionalDiagnosticsViewModel : BaseViewModel
         DisplayMeasurementCards.Add(new DisplayHudMetricItem("Farbtiefe", colorDepth, monitorName, "#8C5CFF", "M8,24 C8,14 13,7 16,7 C19,7 24,14 24,24 Z M12,20 L20,20", "M0,20 L18,18 L36,12 L54,16 L72,8 L90,14"));
         DisplayMeasurementCards.Add(new DisplayHudMetricItem("HDR-Status", hdr, monitorName, "#25E0A5", "M6,10 L26,10 L26,22 L6,22 Z M10,16 L14,12 L18,20 L22,14", "M0,20 L18,18 L36,12 L54,16 L72,8 L90,14"));
         // The detail text is fixed and does not depend on the pixel error value.
-        DisplayMeasurementCards.Add(new DisplayHudMetricItem("Pixelfehler", deadOnlyPixels, "Keine Fehler erkannt", "#477CFF", "M8,8 L12,8 L12,12 L8,12 Z M15,8 L19,8 L19,12 L15,12 Z M22,8 L26,8 L26,12 L22,12 Z M8,15 L12,15 L12,19 L8,19 Z M15,15 L19,15 L19,19 L15,19 Z M22,15 L26,15 L26,19 L22,19 Z", "M0,20 L18,18 L36,12 L54,16 L72,8 L90,14"));
+        DisplayMeasurementCards.Add(new DisplayHudMetricItem("Pixelfehler", pixelErrors, "Keine Fehler erkannt", "#477CFF", "M8,8 L12,8 L12,12 L8,12 Z M15,8 L19,8 L19,12 L15,12 Z M22,8 L26,8 L26,12 L22,12 Z M8,15 L12,15 L12,19 L8,19 Z M15,15 L19,15 L19,19 L15,19 Z M22,15 L26,15 L26,19 L22,19 Z", "M0,20 L18,18 L36,12 L54,16 L72,8 L90,14"));
         DisplayMeasurementCards.Add(new DisplayHudMetricItem("Paneltyp", panel, monitorName, "#8C5CFF", "M5,8 L27,8 L27,21 L5,21 Z M9,25 L23,25 M12,13 L20,13 M12,17 L20,17", "M0,20 L18,18 L36,12 L54,16 L72,8 L90,14"));
 
         DisplayResultChecks.Add(new DisplayResultCheckItem("Pixelfehler", "Keine Fehler erkannt", "#25E0A5", "M10,16 L14,20 L23,10"));

@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Text.Json;
 
 namespace RenlaTo.Services.Diagnostics.Common;
@@ -428,7 +424,6 @@ public static class DiagnosticReportHub
     {
         return warning.Contains("einzelner CPU-Teiltest", StringComparison.OrdinalIgnoreCase)
             || warning.Contains("Noch nicht ausgeführte CPU-Tests", StringComparison.OrdinalIgnoreCase)
-            || warning.Contains("Noch nicht ausgeführte CPU-Tests", StringComparison.OrdinalIgnoreCase)
             || warning.Contains("Nicht alle CPU-Tests", StringComparison.OrdinalIgnoreCase)
             || warning.Contains("nicht der komplette CPU-Testumfang", StringComparison.OrdinalIgnoreCase);
     }
@@ -438,7 +433,6 @@ public static class DiagnosticReportHub
         return recommendation.Contains("Alle CPU-Tests starten", StringComparison.OrdinalIgnoreCase)
             || recommendation.Contains("fehlenden CPU-Teiltests", StringComparison.OrdinalIgnoreCase)
             || recommendation.Contains("fehlenden Teiltests", StringComparison.OrdinalIgnoreCase)
-            || recommendation.Contains("vollständig bewertet", StringComparison.OrdinalIgnoreCase)
             || recommendation.Contains("vollständig bewertet", StringComparison.OrdinalIgnoreCase);
     }
 

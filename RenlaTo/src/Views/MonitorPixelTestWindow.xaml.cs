@@ -1,8 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -32,7 +29,6 @@ public partial class MonitorPixelTestWindow : Window
     /// known monitor the window stays where the XAML puts it, maximized on the default display.
     /// </summary>
     public MonitorPixelTestWindow(string? targetDisplayName = null, MonitorTestPattern pattern = MonitorTestPattern.Pixel, double expectedRefreshHz = 0)
-        : base()
     {
         _targetDisplayName = targetDisplayName;
         _pattern = pattern;

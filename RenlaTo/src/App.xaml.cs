@@ -13,7 +13,7 @@ using RenlaTo.Views;
 
 namespace RenlaTo;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     /// <summary>
     /// Runs in one of two modes: a headless sensor helper when the arguments request it, or the
@@ -80,11 +80,11 @@ public partial class App : System.Windows.Application
         catch (Exception ex)
         {
             splashWindow.Close();
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 $"RenlaTo konnte nicht gestartet werden.{Environment.NewLine}{ex.Message}",
                 "Startfehler",
-                System.Windows.MessageBoxButton.OK,
-                System.Windows.MessageBoxImage.Error);
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
 
             // An explicit exit is needed because the mode is still OnExplicitShutdown here.
             Shutdown(-1);

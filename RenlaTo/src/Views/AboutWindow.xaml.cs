@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using RenlaTo.Models;
@@ -107,7 +106,7 @@ public partial class AboutWindow : Window
         // Only absolute URIs are opened; anything else shows a notice instead.
         if (string.IsNullOrWhiteSpace(_availableUpdate?.DownloadUrl) || !Uri.TryCreate(_availableUpdate.DownloadUrl, UriKind.Absolute, out var uri))
         {
-            System.Windows.MessageBox.Show(this, LocalizationManager.Text("Support.UpdateDownloadMissing"), LocalizationManager.Text("Nav.Support"), MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, LocalizationManager.Text("Support.UpdateDownloadMissing"), LocalizationManager.Text("Nav.Support"), MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
@@ -121,7 +120,7 @@ public partial class AboutWindow : Window
         // Cancelling the request dialog stops before any report is created.
         if (requestWindow.ShowDialog() != true) return;
 
-        var confirmResult = System.Windows.MessageBox.Show(this,
+        var confirmResult = MessageBox.Show(this,
             LocalizationManager.Text("Support.ConfirmMessage"),
             LocalizationManager.Text("Support.ConfirmTitle"),
             MessageBoxButton.YesNo,
@@ -148,7 +147,7 @@ public partial class AboutWindow : Window
 
             if (mailResult.WasSent)
             {
-                System.Windows.MessageBox.Show(this,
+                MessageBox.Show(this,
                     mailResult.Message,
                     LocalizationManager.Text("Nav.Support"),
                     MessageBoxButton.OK,
@@ -166,7 +165,7 @@ public partial class AboutWindow : Window
                 ? LocalizationManager.Text("Support.FallbackMessage")
                 : $"{mailResult.Message}{Environment.NewLine}{Environment.NewLine}{LocalizationManager.Text("Support.FallbackMessage")}";
 
-            System.Windows.MessageBox.Show(this,
+            MessageBox.Show(this,
                 fallbackMessage,
                 LocalizationManager.Text("Nav.Support"),
                 MessageBoxButton.OK,
@@ -174,7 +173,7 @@ public partial class AboutWindow : Window
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(this,
+            MessageBox.Show(this,
                 LocalizationManager.Text("Support.ReportCreationFailed") + Environment.NewLine + ex.Message,
                 LocalizationManager.Text("Nav.Support"),
                 MessageBoxButton.OK,

@@ -1,6 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading.Tasks;
 using RenlaTo.Helpers;
 using RenlaTo.Models;
 using RenlaTo.Services.Localization;
@@ -18,7 +16,7 @@ public sealed class SensorsViewModel : BaseViewModel
     /// Remembers per-category expand/collapse state by key across rebuilds, so a refresh does not
     /// collapse what the user opened.
     /// </summary>
-    private readonly System.Collections.Generic.Dictionary<string, bool> _categoryExpansionState = new(System.StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, bool> _categoryExpansionState = new(StringComparer.OrdinalIgnoreCase);
 
     public SensorsViewModel(DashboardViewModel dashboardViewModel)
     {
@@ -53,12 +51,12 @@ public sealed class SensorsViewModel : BaseViewModel
         await _dashboardViewModel.RefreshAsync();
     }
 
-    private void OnSensorReadingsUpdated(object? sender, System.EventArgs eventArgs)
+    private void OnSensorReadingsUpdated(object? sender, EventArgs eventArgs)
     {
         RebuildGroups();
     }
 
-    private void OnLanguageChanged(object? sender, System.EventArgs eventArgs)
+    private void OnLanguageChanged(object? sender, EventArgs eventArgs)
     {
         DisplayName = LocalizationManager.Text("Nav.Sensors");
         RebuildGroups();
@@ -89,12 +87,12 @@ public sealed class SensorsViewModel : BaseViewModel
             })
             .ToList();
 
-        var desiredGroups = new System.Collections.Generic.List<SensorDeviceGroupViewModel>();
+        var desiredGroups = new List<SensorDeviceGroupViewModel>();
         // Existing group objects are reused by key instead of recreated, which keeps their bound
         // UI state and avoids replacing every item on each poll.
         foreach (var group in groupedReadings)
         {
-            var existingGroup = SensorGroups.FirstOrDefault(item => item.GroupKey.Equals(group.GroupKey, System.StringComparison.OrdinalIgnoreCase));
+            var existingGroup = SensorGroups.FirstOrDefault(item => item.GroupKey.Equals(group.GroupKey, StringComparison.OrdinalIgnoreCase));
             if (existingGroup is null)
             {
                 existingGroup = new SensorDeviceGroupViewModel(group.GroupKey, group.DeviceName, group.DeviceType, group.DeviceCategory, group.SortOrder, group.Readings, _categoryExpansionState);
@@ -116,16 +114,16 @@ public sealed class SensorsViewModel : BaseViewModel
         OnPropertyChanged(nameof(SummaryText));
     }
 
-    private static System.Collections.Generic.IEnumerable<SensorReading> SelectPrimaryProviderReadings(System.Collections.Generic.IEnumerable<SensorReading> readings)
+    private static IEnumerable<SensorReading> SelectPrimaryProviderReadings(IEnumerable<SensorReading> readings)
     {
         // Readings are bucketed per device type and normalised name, then per provider; a device
         // reported by a single provider passes through unchanged.
         return readings
-            .GroupBy(GetProviderDeduplicationKey, System.StringComparer.OrdinalIgnoreCase)
+            .GroupBy(GetProviderDeduplicationKey, StringComparer.OrdinalIgnoreCase)
             .SelectMany(deviceGroup =>
             {
                 var providerGroups = deviceGroup
-                    .GroupBy(reading => NormalizeSource(reading.Source), System.StringComparer.OrdinalIgnoreCase)
+                    .GroupBy(reading => NormalizeSource(reading.Source), StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
                 if (providerGroups.Count <= 1)
@@ -153,7 +151,7 @@ public sealed class SensorsViewModel : BaseViewModel
         }
     }
 
-    private void SynchronizeSensorGroups(System.Collections.Generic.IReadOnlyList<SensorDeviceGroupViewModel> desiredGroups)
+    private void SynchronizeSensorGroups(IReadOnlyList<SensorDeviceGroupViewModel> desiredGroups)
     {
         // Walks the target order front to back, so after step N the first N+1 entries already
         // match desiredGroups.
@@ -188,22 +186,22 @@ public sealed class SensorsViewModel : BaseViewModel
         // Checks are ordered; a reading matching several rules takes the first, so "cpu" wins over
         // any later category text. The returned strings are also the keys used by
         // GetDeviceSortOrder.
-        if (reading.DeviceId.StartsWith("cpu", System.StringComparison.OrdinalIgnoreCase) || reading.HardwareCategory.Contains("Cpu", System.StringComparison.OrdinalIgnoreCase))
+        if (reading.DeviceId.StartsWith("cpu", StringComparison.OrdinalIgnoreCase) || reading.HardwareCategory.Contains("Cpu", StringComparison.OrdinalIgnoreCase))
             return "CPU";
 
-        if (reading.DeviceId.StartsWith("mem", System.StringComparison.OrdinalIgnoreCase) || reading.HardwareCategory.Contains("Memory", System.StringComparison.OrdinalIgnoreCase))
+        if (reading.DeviceId.StartsWith("mem", StringComparison.OrdinalIgnoreCase) || reading.HardwareCategory.Contains("Memory", StringComparison.OrdinalIgnoreCase))
             return "RAM";
 
-        if (reading.DeviceId.StartsWith("gpu", System.StringComparison.OrdinalIgnoreCase) || reading.HardwareCategory.Contains("Gpu", System.StringComparison.OrdinalIgnoreCase))
+        if (reading.DeviceId.StartsWith("gpu", StringComparison.OrdinalIgnoreCase) || reading.HardwareCategory.Contains("Gpu", StringComparison.OrdinalIgnoreCase))
             return "GPU";
 
-        if (reading.DeviceId.StartsWith("disk", System.StringComparison.OrdinalIgnoreCase) || reading.DeviceId.StartsWith("drive", System.StringComparison.OrdinalIgnoreCase) || reading.HardwareCategory.Contains("Storage", System.StringComparison.OrdinalIgnoreCase))
+        if (reading.DeviceId.StartsWith("disk", StringComparison.OrdinalIgnoreCase) || reading.DeviceId.StartsWith("drive", StringComparison.OrdinalIgnoreCase) || reading.HardwareCategory.Contains("Storage", StringComparison.OrdinalIgnoreCase))
             return "Drive";
 
-        if (reading.DeviceId.StartsWith("net", System.StringComparison.OrdinalIgnoreCase) || reading.DeviceId.StartsWith("network", System.StringComparison.OrdinalIgnoreCase) || reading.HardwareCategory.Contains("Network", System.StringComparison.OrdinalIgnoreCase))
+        if (reading.DeviceId.StartsWith("net", StringComparison.OrdinalIgnoreCase) || reading.DeviceId.StartsWith("network", StringComparison.OrdinalIgnoreCase) || reading.HardwareCategory.Contains("Network", StringComparison.OrdinalIgnoreCase))
             return "Netzwerk";
 
-        if (reading.HardwareCategory.Contains("Motherboard", System.StringComparison.OrdinalIgnoreCase))
+        if (reading.HardwareCategory.Contains("Motherboard", StringComparison.OrdinalIgnoreCase))
             return "Mainboard";
 
         return "Hardware";
@@ -221,14 +219,14 @@ public sealed class SensorsViewModel : BaseViewModel
         // The longer suffix is removed first; removing " PROCESSOR" first would leave " 16-CORE"
         // behind.
         var normalized = deviceName.Trim().ToUpperInvariant()
-            .Replace(" 16-CORE PROCESSOR", string.Empty, System.StringComparison.OrdinalIgnoreCase)
-            .Replace(" PROCESSOR", string.Empty, System.StringComparison.OrdinalIgnoreCase)
-            .Replace(" CPU", string.Empty, System.StringComparison.OrdinalIgnoreCase);
+            .Replace(" 16-CORE PROCESSOR", string.Empty, StringComparison.OrdinalIgnoreCase)
+            .Replace(" PROCESSOR", string.Empty, StringComparison.OrdinalIgnoreCase)
+            .Replace(" CPU", string.Empty, StringComparison.OrdinalIgnoreCase);
 
         // Collapses runs of spaces left by the removals so names differing only in spacing still
         // match.
-        while (normalized.Contains("  ", System.StringComparison.Ordinal))
-            normalized = normalized.Replace("  ", " ", System.StringComparison.Ordinal);
+        while (normalized.Contains("  ", StringComparison.Ordinal))
+            normalized = normalized.Replace("  ", " ", StringComparison.Ordinal);
 
         return normalized;
     }
@@ -240,7 +238,7 @@ public sealed class SensorsViewModel : BaseViewModel
         return string.IsNullOrWhiteSpace(source) ? "Unknown" : source.Trim();
     }
 
-    private static int ScoreProviderGroup(System.Linq.IGrouping<string, SensorReading> providerGroup)
+    private static int ScoreProviderGroup(IGrouping<string, SensorReading> providerGroup)
     {
         var temperatureCount = providerGroup.Count(reading => reading.Kind == SensorKind.Temperature && !double.IsNaN(reading.Value) && reading.Value > 0);
         var validCount = providerGroup.Count(reading => !double.IsNaN(reading.Value) && reading.Value > 0);

@@ -1,6 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading.Tasks;
 using RenlaTo.Helpers;
 using RenlaTo.Models;
 using RenlaTo.Services.Licensing;
@@ -18,13 +16,13 @@ public sealed class SettingsViewModel : BaseViewModel
     private readonly AppSettings _settings;
     private readonly IStorageService _storageService;
     private readonly ILicenseService _licenseService;
-    private readonly System.Action _settingsApplied;
+    private readonly Action _settingsApplied;
 
     public SettingsViewModel(
         AppSettings settings,
         IStorageService storageService,
         ILicenseService licenseService,
-        System.Action settingsApplied)
+        Action settingsApplied)
     {
         _settings = settings;
         _storageService = storageService;
@@ -247,7 +245,7 @@ public sealed class SettingsViewModel : BaseViewModel
     /// Every localised computed text is re-raised, since its value depends on the current language
     /// but its inputs did not change.
     /// </summary>
-    private void OnLanguageChanged(object? sender, System.EventArgs e)
+    private void OnLanguageChanged(object? sender, EventArgs e)
     {
         DisplayName = LocalizationManager.Text("Nav.Settings");
         OnPropertyChanged(nameof(SelectedLanguage));

@@ -31,14 +31,14 @@ public sealed class NavigationItemViewModel : ObservableObject
     /// Initialisiert einen neuen Navigationseintrag.
     /// </summary>
     public NavigationItemViewModel(
-	    string title,
+	    string titleKey,
 	    string iconPathData,
 	    BaseViewModel? viewModel,
 	    Action? navigationAction = null,
 	    bool isChild = false,
 	    bool isUltimate = false)
     {
-	    TitleKey = title;
+	    TitleKey = titleKey;
 	    // Geometry.Parse throws on invalid path data, so a bad icon string fails while the item is
 	    // being built.
 	    IconPathData = Geometry.Parse(iconPathData);

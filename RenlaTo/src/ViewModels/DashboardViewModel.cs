@@ -522,7 +522,7 @@ public sealed class DashboardViewModel : BaseViewModel
     IReadOnlyList<SensorReading> readings,
     string sensorId,
     string metricId,
-    Func<double, double> progressFactory)
+    Func<double, double> toProgress)
   {
     var reading = readings.FirstOrDefault(item => item.SensorId == sensorId);
     var metric = Metrics.FirstOrDefault(item => item.Id == metricId);
@@ -534,7 +534,7 @@ public sealed class DashboardViewModel : BaseViewModel
 
     metric.Value = reading.Value;
     metric.Unit = reading.Unit;
-    metric.Progress = progressFactory(reading.Value);
+    metric.Progress = toProgress(reading.Value);
     metric.Status = DetermineStatus(reading);
     metric.UpdatedAt = reading.Timestamp;
     metric.IsAvailable = true;

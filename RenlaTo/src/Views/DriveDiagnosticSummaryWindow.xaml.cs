@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using RenlaTo.Services.Diagnostics.Drives;
@@ -214,7 +211,7 @@ public partial class DriveDiagnosticSummaryWindow : Window
             .ToArray();
     }
 
-    private static System.Windows.Media.Brush TemperatureBrush(DriveDiagnosticResult result, System.Windows.Media.Brush warningBrush, System.Windows.Media.Brush okBrush)
+    private static Brush TemperatureBrush(DriveDiagnosticResult result, Brush warningBrush, Brush okBrush)
     {
         // The warning colour applies from 60 °C upward, e.g. 59.9 stays normal and 60.0 turns
         // warning. A missing maximum (null) always gets the normal brush.
@@ -264,7 +261,7 @@ public partial class DriveDiagnosticSummaryWindow : Window
     {
         // A colour string the converter cannot parse throws here. Because this runs during
         // construction, the window then fails to open.
-        var brush = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(color));
+        var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
         // A frozen brush is read-only and can be shared across bindings and threads without change
         // tracking.
         brush.Freeze();
@@ -275,7 +272,7 @@ public partial class DriveDiagnosticSummaryWindow : Window
     /// The accent is already a frozen brush here, while log entries keep a colour string that the
     /// XAML binding converts.
     /// </summary>
-    private sealed record SummaryMetric(string Title, string Value, System.Windows.Media.Brush AccentBrush);
+    private sealed record SummaryMetric(string Title, string Value, Brush AccentBrush);
     private sealed record SummaryLogEntry(string TimeText, string Type, string Message, string AccentBrush);
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();

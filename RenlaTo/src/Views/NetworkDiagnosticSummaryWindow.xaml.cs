@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using RenlaTo.Services.Diagnostics.Network;
@@ -134,7 +131,7 @@ public partial class NetworkDiagnosticSummaryWindow : Window
 
         var statusBrush = result.Status switch
         {
-            NetworkDiagnosticStatus.Bestanden => (Brush)success,
+            NetworkDiagnosticStatus.Bestanden => success,
             NetworkDiagnosticStatus.Kritisch => danger,
             NetworkDiagnosticStatus.Warnung or NetworkDiagnosticStatus.Abgebrochen => warning,
             _ => cyan

@@ -4,7 +4,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using RenlaTo.Services.Diagnostics.Network;
 using RenlaTo.ViewModels;
-using RenlaTo.Views;
 
 namespace RenlaTo.Views;
 

@@ -3,7 +3,6 @@ using RenlaTo.Services.Diagnostics.Network;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Windows.Input;
 using System.Windows.Threading;
@@ -343,11 +342,10 @@ namespace RenlaTo.ViewModels
                 // Selection keeps the previously chosen adapter by Id if it is still present,
                 // otherwise falls back to the primary adapter, then the first adapter that is up,
                 // then the first one; with an empty list it becomes null.
-                NetworkAdapterInfo? preferred = Adapters.FirstOrDefault(adapter => adapter.Id == previousId)
+                SelectedAdapter = Adapters.FirstOrDefault(adapter => adapter.Id == previousId)
                     ?? Adapters.FirstOrDefault(adapter => adapter.IsPrimary)
                     ?? Adapters.FirstOrDefault(adapter => adapter.IsUp)
                     ?? Adapters.FirstOrDefault();
-                SelectedAdapter = preferred;
 
                 int activeCount = visibleAdapters.Count(adapter => adapter.IsUp);
                 int wirelessCount = visibleAdapters.Count(adapter => adapter.IsWireless);

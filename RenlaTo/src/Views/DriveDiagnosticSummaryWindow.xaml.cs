@@ -99,7 +99,7 @@ public partial class DriveDiagnosticSummaryWindow : Window
             ? "Betroffene Bereiche wurden während des Tests neu geschrieben und anschließend verifiziert."
             : "Produktive Daten wurden nicht verändert.";
 
-        // The mode is interpolated by its enum name, so the note reads like "Quick-Prüfungen".
+        // The mode is interpolated by its enum name, so the note reads like "Schnelltest-Prüfungen".
         var smartNote = result.SmartEvaluationStatus == DriveDiagnosticStatus.NichtBewertbar
             ? $"{Environment.NewLine}{Environment.NewLine}Hinweis: SMART-/NVMe-Gesundheitswerte wurden vom Laufwerk oder Controller nicht bereitgestellt. Diese Zusatzinformation beeinflusst das Ergebnis der erfolgreich durchgeführten {result.Mode}-Prüfungen nicht."
             : string.Empty;

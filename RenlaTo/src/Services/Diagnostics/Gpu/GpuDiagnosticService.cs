@@ -121,7 +121,7 @@ public sealed class GpuDiagnosticService
 
     private static bool IsGpuReading(SensorReading reading, HardwareDevice? gpu)
     {
-        var zalberioSource = $"{reading.HardwareCategory} {reading.DeviceName} {reading.SensorName}";
+        var text = $"{reading.HardwareCategory} {reading.DeviceName} {reading.SensorName}";
         // These two IDs are accepted regardless of their names.
         if (reading.SensorId.Equals("sensor-gpu-temp", StringComparison.OrdinalIgnoreCase)
             || reading.SensorId.Equals("sensor-gpu-load", StringComparison.OrdinalIgnoreCase))
@@ -129,7 +129,6 @@ public sealed class GpuDiagnosticService
             return true;
         }
 
-        var text = zalberioSource;
         if (text.Contains("Gpu", StringComparison.OrdinalIgnoreCase)
             || text.Contains("GPU", StringComparison.OrdinalIgnoreCase)
             || text.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase)

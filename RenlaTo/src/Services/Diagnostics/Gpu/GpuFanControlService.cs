@@ -296,7 +296,6 @@ public sealed class GpuFanControlService : IDisposable
         var visualFanCount = EstimatePhysicalFanCount(snapshot.GpuName, snapshot.Fans.Count, _vendor);
         var visualFans = ExpandFanReadingsForVisuals(snapshot.Fans, visualFanCount);
         var canControl = _controlState == GpuFanControlState.Supported && _probeWriteSucceeded;
-        var minimumPercent = GpuFanSafetyPolicy.GetMinimumFanPercent(snapshot.Temperatures.Gpu, snapshot.Temperatures.Hotspot, snapshot.Temperatures.Vram);
 
         return new GpuFanControlInfo
         {

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Globalization;
-using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
@@ -697,8 +696,8 @@ internal static class MsiAfterburnerFanController
         SetIniValue(lines, profileSection, "PowerLimit", string.Empty);
         SetIniValue(lines, profileSection, "CoreClk", string.Empty);
         SetIniValue(lines, profileSection, "VFCurve", string.Empty);
-        // FanMode 1 selects a fixed manual speed, and 0 selects automatic control.
         SetIniValue(lines, profileSection, "MemClk", string.Empty);
+        // FanMode 1 selects a fixed manual speed, and 0 selects automatic control.
         SetIniValue(lines, profileSection, "FanMode", manual ? "1" : "0");
         SetIniValue(
             lines,

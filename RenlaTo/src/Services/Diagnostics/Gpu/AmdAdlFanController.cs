@@ -3,8 +3,8 @@ using System.Runtime.InteropServices;
 namespace RenlaTo.Services.Diagnostics.Gpu;
 
 /// <summary>
-/// Opcjonalny sterownik wentylatorów AMD ADL.
-/// Domyślnie przywraca auto-fan przy dispose, żeby app nie zostawił karty w sztucznym profilu.
+/// Optional AMD ADL fan controller.
+/// By default it restores automatic fan control on dispose, so the app does not leave the card in an artificial profile.
 /// </summary>
 internal sealed class AmdAdlFanController : IDisposable
 {
@@ -340,7 +340,7 @@ internal sealed class AmdAdlFanController : IDisposable
             }
             catch
             {
-                // Zamykanie sterownika nie powinno blokować aplikacji.
+                // Closing the driver must not block the application.
             }
         }
 
@@ -352,7 +352,7 @@ internal sealed class AmdAdlFanController : IDisposable
             }
             catch
             {
-                // ADL legacy mogło nie zostać zainicjalizowane przez aplikację hosta.
+                // Legacy ADL may not have been initialised by the host application.
             }
         }
 
@@ -452,7 +452,7 @@ internal sealed class AmdAdlFanController : IDisposable
         }
         catch
         {
-            // ADL legacy na kolejnej ścieżce.
+            // Legacy ADL is tried next.
         }
 
         try
@@ -467,7 +467,7 @@ internal sealed class AmdAdlFanController : IDisposable
         }
         catch
         {
-            // Fallback do probingu adapter index.
+            // Falls back to probing adapter indices.
         }
 
         return MaxAdapterProbeCount;

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace RenlaTo.Services.Diagnostics.Mainboard;
 
 /// <summary>
@@ -40,25 +38,25 @@ public sealed class MainboardDiagnosticSnapshot
     /// The collections default to empty arrays, never null, so bindings and loops need no null
     /// checks.
     /// </summary>
-    public IReadOnlyList<MainboardInfoItem> InformationItems { get; init; } = System.Array.Empty<MainboardInfoItem>();
+    public IReadOnlyList<MainboardInfoItem> InformationItems { get; init; } = Array.Empty<MainboardInfoItem>();
 
-    public IReadOnlyList<MainboardSensorDiagnosticItem> SensorItems { get; init; } = System.Array.Empty<MainboardSensorDiagnosticItem>();
+    public IReadOnlyList<MainboardSensorDiagnosticItem> SensorItems { get; init; } = Array.Empty<MainboardSensorDiagnosticItem>();
 
     /// <summary>
     /// This is kept apart from SensorItems. The code does not show how the two lists relate, so do
     /// not assume one is a subset of the other.
     /// </summary>
-    public IReadOnlyList<MainboardSensorDiagnosticItem> AllSensorItems { get; init; } = System.Array.Empty<MainboardSensorDiagnosticItem>();
+    public IReadOnlyList<MainboardSensorDiagnosticItem> AllSensorItems { get; init; } = Array.Empty<MainboardSensorDiagnosticItem>();
 
-    public IReadOnlyList<MainboardVoltageDiagnosticItem> VoltageItems { get; init; } = System.Array.Empty<MainboardVoltageDiagnosticItem>();
+    public IReadOnlyList<MainboardVoltageDiagnosticItem> VoltageItems { get; init; } = Array.Empty<MainboardVoltageDiagnosticItem>();
 
-    public IReadOnlyList<MainboardBusDiagnosticItem> BusItems { get; init; } = System.Array.Empty<MainboardBusDiagnosticItem>();
+    public IReadOnlyList<MainboardBusDiagnosticItem> BusItems { get; init; } = Array.Empty<MainboardBusDiagnosticItem>();
 
-    public IReadOnlyList<MainboardInfoItem> FirmwareItems { get; init; } = System.Array.Empty<MainboardInfoItem>();
+    public IReadOnlyList<MainboardInfoItem> FirmwareItems { get; init; } = Array.Empty<MainboardInfoItem>();
 
-    public IReadOnlyList<MainboardDiagnosticStepItem> DiagnosticSteps { get; init; } = System.Array.Empty<MainboardDiagnosticStepItem>();
+    public IReadOnlyList<MainboardDiagnosticStepItem> DiagnosticSteps { get; init; } = Array.Empty<MainboardDiagnosticStepItem>();
 
-    public IReadOnlyList<MainboardDiagnosticLogEntry> LogEntries { get; init; } = System.Array.Empty<MainboardDiagnosticLogEntry>();
+    public IReadOnlyList<MainboardDiagnosticLogEntry> LogEntries { get; init; } = Array.Empty<MainboardDiagnosticLogEntry>();
 }
 
 public sealed class MainboardDiagnosticStepItem

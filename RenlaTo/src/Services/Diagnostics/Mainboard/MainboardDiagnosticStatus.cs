@@ -1,6 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-
 namespace RenlaTo.Services.Diagnostics.Mainboard;
 
 /// <summary>

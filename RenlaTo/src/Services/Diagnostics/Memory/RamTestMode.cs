@@ -1,8 +1,3 @@
-using System;
-using System.IO.MemoryMappedFiles;
-using System.Runtime.Versioning;
-using System.Text.Json;
-
 namespace RenlaTo.Services.Diagnostics.Memory;
 
 /// <summary>

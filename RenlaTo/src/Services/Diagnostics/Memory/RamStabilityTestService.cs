@@ -197,7 +197,7 @@ public sealed class RamStabilityTestService
                 pass: 0,
                 totalPasses: plan.TotalPasses,
                 errorCount: 0L,
-                statusText: $"{FormatBytes(testedBytes)}"));
+                statusText: FormatBytes(testedBytes)));
 
             for (var pass = 1; pass <= plan.TotalPasses; pass++)
             {
@@ -314,7 +314,7 @@ public sealed class RamStabilityTestService
             {
                 token.ThrowIfCancellationRequested();
 
-                var chunkLength = (int)Math.Min((long)ChunkSize, remainingBytes);
+                var chunkLength = (int)Math.Min(ChunkSize, remainingBytes);
                 // Arrays are left uninitialized because every phase writes each byte before
                 // reading it. Each chunk is at most 64 MB, below the int array length limit.
                 chunks.Add(GC.AllocateUninitializedArray<byte>(chunkLength, pinned: false));

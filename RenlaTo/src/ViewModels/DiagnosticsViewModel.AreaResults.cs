@@ -138,7 +138,7 @@ namespace RenlaTo.ViewModels
             // mapped, so missing modules never hide a worse result. Fewer than six executed module
             // names turn a pass into "not fully assessable", and the "Ausgeführte Module" row
             // shows the same count against 6.
-            if (status == DiagnosticResultStatus.Bestanden && moduleNames.Count < 6)
+            if (status == DiagnosticResultStatus.Bestanden && moduleNames.Count < FullGpuModuleCount)
             {
                 status = DiagnosticResultStatus.NichtVollstaendigBewertbar;
                 warnings.Add("Es wurden nicht alle GPU-Testmodule ausgeführt.");
@@ -187,7 +187,7 @@ namespace RenlaTo.ViewModels
                 Metric("Auflösung", result.ResolutionText, DiagnosticResultStatus.Bestanden),
                 Metric("Modus", result.ModeText, DiagnosticResultStatus.Bestanden),
                 Metric("Module", string.Join(", ", moduleNames), DiagnosticResultStatus.Bestanden),
-                Metric("Ausgeführte Module", $"{moduleNames.Count:N0} / {6:N0}", status),
+                Metric("Ausgeführte Module", $"{moduleNames.Count:N0} / {FullGpuModuleCount:N0}", status),
                 Metric("FPS", $"Avg {result.AverageFps:0} | Min {result.MinimumFps:0} | Max {result.MaximumFps:0}", result.AverageFps > 0d ? DiagnosticResultStatus.Bestanden : DiagnosticResultStatus.Warnung),
                 Metric("Frametime", $"Avg {result.AverageFrameTimeMs:0.0} ms | Max {result.MaximumFrameTimeMs:0.0} ms", DiagnosticResultStatus.Bestanden),
                 Metric("Temperatur", $"GPU {FormatTemperature(result.MaximumGpuTemperature)} | Hotspot {FormatTemperature(result.MaximumHotspotTemperature)} | VRAM {FormatTemperature(result.MaximumVramTemperature)}", DiagnosticResultStatus.Bestanden),

@@ -429,9 +429,9 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
         _mainboardDiagnosticService.ResetSession();
         MainboardStatusText = "Live-Diagnose wird gestartet.";
         MainboardElapsedTime = TimeSpan.Zero;
-        MainboardRemainingTime = TimeSpan.FromSeconds(60);
+        MainboardRemainingTime = TimeSpan.FromSeconds(MainboardDiagnosticDurationSeconds);
         MainboardProgressPercent = 0;
-        MainboardDurationText = LocalizationManager.Format("Diagnostics.DurationSecondsFormat", 60);
+        MainboardDurationText = LocalizationManager.Format("Diagnostics.DurationSecondsFormat", MainboardDiagnosticDurationSeconds);
         _mainboardDurationReached = false;
         _mainboardRunStartedAt = DateTime.Now;
         _mainboardStopwatch.Restart();
@@ -442,7 +442,7 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
         try
         {
             var runTask = _mainboardDiagnosticService.RunAsync(_mainboardDiagnosticCancellation.Token, progress);
-            var durationTask = Task.Delay(TimeSpan.FromSeconds(60), _mainboardDiagnosticCancellation.Token);
+            var durationTask = Task.Delay(TimeSpan.FromSeconds(MainboardDiagnosticDurationSeconds), _mainboardDiagnosticCancellation.Token);
             // Whichever finishes first decides the outcome. If the 60 s delay wins and nobody
             // cancelled yet, the run counts as complete and the service is cancelled on purpose.
             if (await Task.WhenAny(runTask, durationTask).ConfigureAwait(true) == durationTask
@@ -625,7 +625,7 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
     private void UpdateMainboardTiming()
     {
         MainboardElapsedTime = _mainboardStopwatch.Elapsed;
-        var target = TimeSpan.FromSeconds(60);
+        var target = TimeSpan.FromSeconds(MainboardDiagnosticDurationSeconds);
         // Remaining time is clamped at zero and progress at 100 %, because the stopwatch can pass
         // 60 s before cancellation is handled. For example, at 75 s elapsed this gives 0 s
         // remaining and 100 %.

@@ -117,7 +117,7 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
     /// before the first run.
     /// </summary>
     private TimeSpan _remainingTime = TimeSpan.FromSeconds(DefaultDurationSeconds);
-    private TimeSpan _mainboardRemainingTime = TimeSpan.FromSeconds(DefaultDurationSeconds);
+    private TimeSpan _mainboardRemainingTime = TimeSpan.FromSeconds(MainboardDiagnosticDurationSeconds);
     private TimeSpan _elapsedTime;
     private TimeSpan _ramElapsedTime;
     private TimeSpan _mainboardElapsedTime;

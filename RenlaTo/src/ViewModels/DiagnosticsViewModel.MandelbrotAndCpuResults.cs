@@ -35,7 +35,7 @@ namespace RenlaTo.ViewModels
 
                 RenderMandelbrotFrame(pixels, 480, 270, 480 * 4, 128, frameCounter);
 
-                var bitmap = System.Windows.Media.Imaging.BitmapSource.Create(
+                var bitmap = BitmapSource.Create(
                     480,
                     270,
                     96,

@@ -297,7 +297,7 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
     /// this property whenever it changes.
     /// </summary>
     public string StressStatusText => IsStressTestRunning
-        ? RenlaTo.Services.Localization.LocalizationManager.Format("DiagCpu.RunningFormat", SelectedCpuTestName)
+        ? LocalizationManager.Format("DiagCpu.RunningFormat", SelectedCpuTestName)
         : SelectedCpuTestName;
     public double RamProgressPercent
     {
@@ -473,7 +473,7 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
     /// that text changes.
     /// </summary>
     public string MainboardDurationDisplayText =>
-        RenlaTo.Services.Localization.LocalizationManager.Format("Diagnostics.PlannedDurationFormat", MainboardDurationText);
+        LocalizationManager.Format("Diagnostics.PlannedDurationFormat", MainboardDurationText);
 
     public TimeSpan MainboardElapsedTime
     {
@@ -505,7 +505,7 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
     public string MainboardElapsedTimeText => MainboardElapsedTime.ToString(@"mm\:ss");
     public string MainboardRemainingTimeText => MainboardRemainingTime.ToString(@"mm\:ss");
     public string MainboardRemainingTimeDisplayText =>
-        RenlaTo.Services.Localization.LocalizationManager.Format("Diagnostics.RemainingTimeFormat", MainboardRemainingTimeText);
+        LocalizationManager.Format("Diagnostics.RemainingTimeFormat", MainboardRemainingTimeText);
 
     public double MainboardProgressPercent
     {
@@ -916,7 +916,7 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
         // Unsubscribing from settings, language and child view-model events keeps those
         // longer-lived sources from holding this instance and calling into it after disposal.
         _settings.PropertyChanged -= OnSettingsChanged;
-        RenlaTo.Services.Localization.LocalizationManager.LanguageChanged -= OnLanguageChanged;
+        LocalizationManager.LanguageChanged -= OnLanguageChanged;
         DriveDiagnostics.PropertyChanged -= OnDriveDiagnosticsPropertyChanged;
         DriveDiagnostics.DriveDiagnosticCompleted -= OnDriveDiagnosticCompleted;
         NetworkDiagnostics.PropertyChanged -= OnNetworkDiagnosticsPropertyChanged;

@@ -178,7 +178,7 @@ namespace RenlaTo.ViewModels
             // A single finished test is never reported as passed for the CPU area; a clean run is
             // downgraded to NichtVollstaendigBewertbar, while Kritisch and Abgebrochen pass
             // through unchanged.
-            var requestedStatus = status == DiagnosticResultStatus.Bestanden
+            var areaStatus = status == DiagnosticResultStatus.Bestanden
                 ? DiagnosticResultStatus.NichtVollstaendigBewertbar
                 : status;
             var warnings = new List<string>();
@@ -205,7 +205,7 @@ namespace RenlaTo.ViewModels
             var metrics = new List<DiagnosticMetric>
             {
                 Metric("Test", testName, status),
-                Metric("Ausgeführte Tests", $"1 / {CpuStressTests.Count}", requestedStatus),
+                Metric("Ausgeführte Tests", $"1 / {CpuStressTests.Count}", areaStatus),
                 Metric("Abschluss", completionReason, status),
                 Metric("Threads", ThreadCount.ToString("N0"), DiagnosticResultStatus.Bestanden),
                 Metric("Ziel-Last", $"{TargetLoadPercent}%", DiagnosticResultStatus.Bestanden),
@@ -239,7 +239,7 @@ namespace RenlaTo.ViewModels
                 Title = "CPU Tests",
                 StartTime = startTime == default ? DateTime.Now : startTime,
                 EndTime = DateTime.Now,
-                Status = requestedStatus,
+                Status = areaStatus,
                 Summary = status == DiagnosticResultStatus.Bestanden ? ResultSummary + " Der gesamte CPU-Bereich ist erst nach allen CPU-Tests vollständig bewertet." : ResultSummary,
                 TechnicalDetails = details,
                 Metrics = metrics,

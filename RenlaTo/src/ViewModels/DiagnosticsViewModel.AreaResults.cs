@@ -1,10 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel;
-using System.IO;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using RenlaTo.Services;
 using RenlaTo.Services.Diagnostics.Common;
 using RenlaTo.Services.Diagnostics.Drives;
 using RenlaTo.Services.Diagnostics.Gpu;

@@ -1,17 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.Buffers.Binary;
 using System.Diagnostics;
-using System.Linq;
-using System.Numerics;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using RenlaTo.Services;
 using RenlaTo.Services.Diagnostics.Common;
 
 namespace RenlaTo.ViewModels

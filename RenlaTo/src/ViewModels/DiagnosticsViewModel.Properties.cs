@@ -1,11 +1,8 @@
 using RenlaTo.Models;
-using RenlaTo.Services.Diagnostics.Drives;
 using RenlaTo.Services.Diagnostics.Gpu;
 using RenlaTo.Services.Diagnostics.Memory;
 using RenlaTo.Services.Diagnostics.Mainboard;
-using RenlaTo.Services.Diagnostics.Network;
 using RenlaTo.Services.Localization;
-using System.Windows;
 using System.Windows.Media;
 
 namespace RenlaTo.ViewModels;

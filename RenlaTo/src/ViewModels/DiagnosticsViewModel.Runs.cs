@@ -1,10 +1,3 @@
-using System;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Windows.Threading;
-using System.Threading;
-using System.Threading.Tasks;
-using RenlaTo.Services.Diagnostics;
 using RenlaTo.Services.Diagnostics.Common;
 using RenlaTo.Services.Diagnostics.Additional;
 using RenlaTo.Services.Diagnostics.Memory;

@@ -1,17 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.Buffers.Binary;
 using System.Diagnostics;
-using System.Linq;
-using System.Numerics;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using RenlaTo.Services;
 using RenlaTo.Services.Diagnostics.Common;
 
 namespace RenlaTo.ViewModels
@@ -35,7 +24,7 @@ namespace RenlaTo.ViewModels
 
                 RenderMandelbrotFrame(pixels, 480, 270, 480 * 4, 128, frameCounter);
 
-                var bitmap = System.Windows.Media.Imaging.BitmapSource.Create(
+                var bitmap = BitmapSource.Create(
                     480,
                     270,
                     96,
@@ -178,7 +167,7 @@ namespace RenlaTo.ViewModels
             // A single finished test is never reported as passed for the CPU area; a clean run is
             // downgraded to NichtVollstaendigBewertbar, while Kritisch and Abgebrochen pass
             // through unchanged.
-            var requestedStatus = status == DiagnosticResultStatus.Bestanden
+            var areaStatus = status == DiagnosticResultStatus.Bestanden
                 ? DiagnosticResultStatus.NichtVollstaendigBewertbar
                 : status;
             var warnings = new List<string>();
@@ -205,7 +194,7 @@ namespace RenlaTo.ViewModels
             var metrics = new List<DiagnosticMetric>
             {
                 Metric("Test", testName, status),
-                Metric("Ausgeführte Tests", $"1 / {CpuStressTests.Count}", requestedStatus),
+                Metric("Ausgeführte Tests", $"1 / {CpuStressTests.Count}", areaStatus),
                 Metric("Abschluss", completionReason, status),
                 Metric("Threads", ThreadCount.ToString("N0"), DiagnosticResultStatus.Bestanden),
                 Metric("Ziel-Last", $"{TargetLoadPercent}%", DiagnosticResultStatus.Bestanden),
@@ -239,7 +228,7 @@ namespace RenlaTo.ViewModels
                 Title = "CPU Tests",
                 StartTime = startTime == default ? DateTime.Now : startTime,
                 EndTime = DateTime.Now,
-                Status = requestedStatus,
+                Status = areaStatus,
                 Summary = status == DiagnosticResultStatus.Bestanden ? ResultSummary + " Der gesamte CPU-Bereich ist erst nach allen CPU-Tests vollständig bewertet." : ResultSummary,
                 TechnicalDetails = details,
                 Metrics = metrics,

@@ -1,8 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -117,7 +114,7 @@ public sealed partial class DiagnosticsViewModel : BaseViewModel
     /// before the first run.
     /// </summary>
     private TimeSpan _remainingTime = TimeSpan.FromSeconds(DefaultDurationSeconds);
-    private TimeSpan _mainboardRemainingTime = TimeSpan.FromSeconds(DefaultDurationSeconds);
+    private TimeSpan _mainboardRemainingTime = TimeSpan.FromSeconds(MainboardDiagnosticDurationSeconds);
     private TimeSpan _elapsedTime;
     private TimeSpan _ramElapsedTime;
     private TimeSpan _mainboardElapsedTime;
